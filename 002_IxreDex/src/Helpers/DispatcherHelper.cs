@@ -1,0 +1,48 @@
+using IxreDex;
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace IxreDex.Helpers
+{
+    /// <summary>
+    /// Dispatcher helper used to dispatch code to background or main thread.
+    /// </summary>
+    public static class DispatcherHelper
+    {
+        /// <summary>
+        /// Dispatches action to a background thread.
+        /// </summary>
+        /// <param name="action">Action to execute.</param>
+        public static async Task DispatchAsync(Action action)
+        {
+            // An exception from the action propagates to the awaiting caller.
+            await Task.Run(() =>
+            {
+                LogHelper.Logger.Trace("Thread is {0} {1}", Thread.CurrentThread.Name, Thread.CurrentThread.ManagedThreadId);
+                action();
+            });
+        }
+
+        /// <summary>
+        /// Dispatches action to main thread, this should be used for Windows Forms related actions.
+        /// </summary>
+        /// <param name="action">Action to execute.</param>
+        public static async Task DispatchMainThreadAsync(Action action)
+        {
+            // Work is queued on the add-in's scheduler so that Windows Forms and Office objects
+            // are touched on the thread that created them.
+            var scheduler = Globals.ThisAddIn.TaskScheduler;
+            var factory = new TaskFactory(CancellationToken.None, TaskCreationOptions.DenyChildAttach, TaskContinuationOptions.None, scheduler);
+
+            // The continuation runs on the same scheduler only to log which thread ran the action.
+            // Exceptions from the action are not propagated, because the continuation swallows the
+            // faulted task.
+            await factory.StartNew(action).ContinueWith(task =>
+            {
+                LogHelper.Logger.Trace("Thread is {0} {1}", Thread.CurrentThread.Name, Thread.CurrentThread.ManagedThreadId);
+            }, scheduler);
+        }
+    }
+}

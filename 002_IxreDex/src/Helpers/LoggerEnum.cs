@@ -1,0 +1,11 @@
+namespace IxreDex.Helpers
+{
+	/// <summary>
+	/// Names of the loggers.
+	/// </summary>
+	public enum LoggerEnum
+	{
+		MFOGeneral,
+		DeltaSync
+	}
+}

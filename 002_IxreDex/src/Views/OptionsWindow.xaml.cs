@@ -1,0 +1,211 @@
+using System;
+using System.Windows;
+using Resources = IxreDex.Resources;
+using MFilesForms = System.Windows.Forms;
+using IxreDex.ViewModels;
+using IxreDex.Shared.Exceptions;
+using System.Diagnostics.CodeAnalysis;
+using System.ComponentModel;
+using NLog;
+using IxreDex.Helpers;
+using IxreDex.Exceptions;
+
+namespace IxreDex.Views
+{
+    [ExcludeFromCodeCoverage]
+    public partial class OptionsWindow
+    {
+        private readonly OptionsViewModel viewModel;
+        private static readonly Logger logger = LogHelper.Logger;
+        private const string ClosingDialogMessage = "Options dialog closed.";
+        private const string OpeningDialogMessage = "Options dialog opened.";
+        /// <summary>
+        /// The view model is created and set as DataContext before InitializeComponent, so bindings
+        /// resolve against it when the XAML loads and Window_Initialized can call InitializeAsync
+        /// on it.
+        /// </summary>
+        public OptionsWindow()
+        {
+            try
+            {
+                viewModel = new OptionsViewModel();
+                DataContext = viewModel;
+
+                InitializeComponent();
+                logger.Info(OpeningDialogMessage);
+            }
+            catch (MFilesClientConnectionException mce)
+            {
+                logger.Error(mce,"Initializing the Options dialog failed.");
+                // DefaultDesktopOnly shows the box on the default desktop, independent of the
+                // half-built window.
+                MFilesForms.MessageBox.Show(
+                    Resources.IxreDex.MFilesClientConnectionExceptionText,
+                    Resources.IxreDex.MFiles,
+                    MFilesForms.MessageBoxButtons.OK,
+                    MFilesForms.MessageBoxIcon.Error,
+                    MFilesForms.MessageBoxDefaultButton.Button1,
+                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                Close();
+            }
+            catch (Exception e)
+            {
+                logger.Error(e,"Initializing the Options dialog failed.");
+                MFilesForms.MessageBox.Show(
+                    Resources.IxreDex.GenericError,
+                    Resources.IxreDex.MFiles,
+                    MFilesForms.MessageBoxButtons.OK,
+                    MFilesForms.MessageBoxIcon.Error,
+                    MFilesForms.MessageBoxDefaultButton.Button1,
+                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                Close();
+            }
+        }
+
+        private void VaultSettings_Click(object sender, RoutedEventArgs e)
+        {
+            viewModel.ToggleVaultSettingsDisplay();
+        }
+
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void ApplyButton_Click(object sender, RoutedEventArgs e)
+        {
+            SaveSettings();
+        }
+
+        private void OkButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (SaveSettings())
+            {
+                Close();
+            }
+        }
+
+        /// <summary>
+        /// Shared by Apply and OK; returns false after showing the view model's error message, so
+        /// OK keeps the dialog open when saving fails.
+        /// </summary>
+        private bool SaveSettings()
+        {
+            if (!viewModel.SaveSettings(out string errorMessage))
+            {
+                MFilesForms.MessageBox.Show(
+                    errorMessage,
+                    Resources.IxreDex.MFiles,
+                    MFilesForms.MessageBoxButtons.OK,
+                    MFilesForms.MessageBoxIcon.Error,
+                    MFilesForms.MessageBoxDefaultButton.Button1,
+                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// async void because it is an event handler; every exception has to be caught here, since
+        /// nothing awaits this method and an escaped exception would go unobserved by the caller.
+        /// </summary>
+        private async void DefaultEmailClass_SelectionChanged(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                await viewModel.HandleVaultChange();
+            }
+            catch (AddinDisablingException ade)
+            {
+                MFilesForms.MessageBox.Show(
+                    ade.Message,
+                    Resources.IxreDex.MFiles,
+                    MFilesForms.MessageBoxButtons.OK,
+                    MFilesForms.MessageBoxIcon.Error,
+                    MFilesForms.MessageBoxDefaultButton.Button1,
+                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+            }
+            catch (MFilesClientConnectionException mce)
+            {
+                logger.Error(mce,"Default Email class change in Options dialog failed.");
+                MFilesForms.MessageBox.Show(
+                    Resources.IxreDex.MFilesClientConnectionExceptionText,
+                    Resources.IxreDex.MFiles,
+                    MFilesForms.MessageBoxButtons.OK,
+                    MFilesForms.MessageBoxIcon.Error,
+                    MFilesForms.MessageBoxDefaultButton.Button1,
+                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+            }
+            catch (EmailClassNotConfiguredException ece)
+            {
+                logger.Error(ece,"Default Email class change in Options dialog failed.");
+                MFilesForms.MessageBox.Show(
+                    Resources.IxreDex.EmailClassNotConfiguredExceptionText,
+                    Resources.IxreDex.MFiles,
+                    MFilesForms.MessageBoxButtons.OK,
+                    MFilesForms.MessageBoxIcon.Error,
+                    MFilesForms.MessageBoxDefaultButton.Button1,
+                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex,"Default Email class change in Options dialog failed.");
+                MFilesForms.MessageBox.Show(
+                    Resources.IxreDex.GenericError,
+                    Resources.IxreDex.Exception,
+                    MFilesForms.MessageBoxButtons.OK,
+                    MFilesForms.MessageBoxIcon.Error,
+                    MFilesForms.MessageBoxDefaultButton.Button1,
+                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+            }
+        }
+
+        private void VaultSettings_CheckBoxChanged(object sender, RoutedEventArgs e)
+        {
+            viewModel.HandleVaultSettingsChange();
+        }
+
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            logger.Info(ClosingDialogMessage);
+        }
+
+        /// <summary>
+        /// Runs when the window is initialized, after the constructor has set viewModel; async
+        /// initialization happens here so the constructor does not block on it.
+        /// </summary>
+        private async void Window_Initialized(object sender, EventArgs e)
+        {
+            try
+            {
+                await viewModel.InitializeAsync();
+                logger.Info("View Model is initialized");
+            }
+            catch (MFilesClientConnectionException mce)
+            {
+                logger.Error(mce,"Initializing the Options dialog failed.");
+                MFilesForms.MessageBox.Show(
+                    Resources.IxreDex.MFilesClientConnectionExceptionText,
+                    Resources.IxreDex.MFiles,
+                    MFilesForms.MessageBoxButtons.OK,
+                    MFilesForms.MessageBoxIcon.Error,
+                    MFilesForms.MessageBoxDefaultButton.Button1,
+                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                Close();
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex,"Initializing the Options dialog failed.");
+                MFilesForms.MessageBox.Show(
+                    Resources.IxreDex.GenericError,
+                    Resources.IxreDex.MFiles,
+                    MFilesForms.MessageBoxButtons.OK,
+                    MFilesForms.MessageBoxIcon.Error,
+                    MFilesForms.MessageBoxDefaultButton.Button1,
+                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                Close();
+            }
+        }
+    }
+}
