@@ -13,7 +13,7 @@ using IxreDex.Shared;
 namespace IxreDex.Installer.CustomActions
 {
     [RunInstaller(true)]
-    public class Program : Installer
+    public class Program : System.Configuration.Install.Installer
     {
         private AnalyticsService Analytics { get; }
         readonly string oldOutlookAddinKey = @"SOFTWARE\Motive\M-Files\<version>\Client\MFOfficeAddin";

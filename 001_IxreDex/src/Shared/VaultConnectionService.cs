@@ -71,13 +71,13 @@ namespace IxreDex.Shared
 
             if (vaultConnection == null)
             {
-                throw new Exceptions.MFilesClientConnectionException(ResourceHelper.GetResource("ErrorVaultNotFound"));
+                throw new Exceptions.MFilesClientConnectionException(ResourceHelper.GetResource("VaultNotFound"));
             }
 
             IVault vault = await LoginAsync(vaultConnection);
             if (vault == null || !vault.LoggedIn)
             {
-                throw new Exceptions.MFilesClientConnectionException(ResourceHelper.GetResource("ErrorCantLogin"));
+                throw new Exceptions.MFilesClientConnectionException(ResourceHelper.GetResource("CantLoginToVault"));
             }
 
             try
@@ -87,8 +87,8 @@ namespace IxreDex.Shared
             }
             catch (Exception ex)
             {
-                logger.Debug(ex, ResourceHelper.GetResource("ErrorCantLogin"));
-                throw new Exceptions.MFilesClientConnectionException(ResourceHelper.GetResource("ErrorCantLogin"));
+                logger.Debug(ex, ResourceHelper.GetResource("CantLoginToVault"));
+                throw new Exceptions.MFilesClientConnectionException(ResourceHelper.GetResource("CantLoginToVault"));
             }
 
             return vault;

@@ -26,6 +26,19 @@ namespace IxreDex.Helpers
         }
 
         /// <summary>
+        /// Dispatches asynchronous work to a background thread and waits for all of it.
+        /// </summary>
+        /// <param name="action">Work to execute.</param>
+        public static async Task DispatchAsync(Func<Task> action)
+        {
+            await Task.Run(async () =>
+            {
+                LogHelper.Logger.Trace("Thread is {0} {1}", Thread.CurrentThread.Name, Thread.CurrentThread.ManagedThreadId);
+                await action();
+            });
+        }
+
+        /// <summary>
         /// Dispatches action to main thread, this should be used for Windows Forms related actions.
         /// </summary>
         /// <param name="action">Action to execute.</param>

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using IxreDex.Analytics;
 
 namespace IxreDex.Helpers
 {
@@ -42,6 +43,25 @@ namespace IxreDex.Helpers
             methodName, vaultId)
         {
             this.thresholdMilliseconds = thresholdMilliseconds;
+        }
+
+        /// <summary>
+        ///     Stops the timer; past the threshold, logs the execution time and sends it to analytics.
+        /// </summary>
+        public void Dispose()
+        {
+            timer.Stop();
+            if (timer.ElapsedMilliseconds <= thresholdMilliseconds)
+            {
+                return;
+            }
+
+            LogHelper.Logger.Warn("{methodName} took {elapsed} ms, over the {threshold} ms threshold.", methodName, timer.ElapsedMilliseconds, thresholdMilliseconds);
+            AnalyticsService.GetInstance(null, null).CreateEvent(AnalyticsEvents.ExecutionTime, vaultId)?
+                .WithProperty(AnalyticsProperties.MethodName, methodName)
+                .WithMetric(AnalyticsMetrics.ElapsedMilliseconds, timer.ElapsedMilliseconds)
+                .WithMetric(AnalyticsMetrics.ThresholdMilliseconds, thresholdMilliseconds)
+                .SendAsync(null, null);
         }
     }
 }

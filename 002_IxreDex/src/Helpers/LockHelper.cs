@@ -14,7 +14,7 @@ namespace IxreDex.Helpers
         /// running, and the checkout is undone afterwards. Returns false without running the action
         /// if no object is found or checkout fails.
         /// </summary>
-        public static async Task<bool> MFilesExclusiveLockExecuteAsync(string vaultId, string messageId, Action action)
+        public static async Task<bool> MFilesExclusiveLockExecuteAsync(string vaultId, string messageId, Func<Task> action)
         {
             var mfClientService = new MFilesClientService();
             var vault = await mfClientService.GetVaultAsync(vaultId);
@@ -54,9 +54,9 @@ namespace IxreDex.Helpers
             try
             {
                 LogHelper.Logger.Trace("Before action started");
-                // The action runs synchronously; the finally block releases the checkout even if
-                // the action throws, and the exception still propagates.
-                action();
+                // The action is awaited; the finally block releases the checkout even if the action
+                // throws, and the exception still propagates.
+                await action();
                 LogHelper.Logger.Trace("Action was finished");
                 return true;
             }

@@ -1,4 +1,3 @@
-using IxreDex.Validators;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -261,7 +260,7 @@ namespace IxreDex.Helpers
 			return results;
 		}
 
-		public static async Task<Office.MailItem[]> SearchEmailsInInboxAndSentFoldersAsync(string[] queries)
+		public static async Task<Office.MailItem[]> SearchEmailsInInboxAndSentFoldersAsync(params string[] queries)
 		{
 			var inbox = GetOutlookInboxFolder();
 			var sent = GetOutlookSentFolder();

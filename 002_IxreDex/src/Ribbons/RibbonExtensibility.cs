@@ -2,6 +2,7 @@ using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Outlook;
 using MFilesAPI;
 using IxreDex.Analytics;
+using IxreDex.Applications;
 using IxreDex.Dto;
 using IxreDex.Helpers;
 using IxreDex.Models;
@@ -38,7 +39,7 @@ namespace IxreDex.Ribbons
 
         private readonly IRecentService recentService;
         private readonly ISuggestionService suggestionService;
-        private readonly Settings settings = Settings.Default;
+        private readonly Properties.Settings settings = Properties.Settings.Default;
 
         private bool isButtonsEnabled;
         private bool isComposeSaveButtonsEnabled;
@@ -65,6 +66,13 @@ namespace IxreDex.Ribbons
         private const string HomeFileEmialButtonId = "Home_FileEmailButton";
         private const string HomeShowEmailButtonId = "Home_ShowInMFilesButton";
         private const string MessageSendAndSaveButtonId = "Message_SendAndSaveButton";
+
+        public RibbonExtensibility(IRecentService recentService, ISuggestionService suggestionService, AnalyticsService analyticsService)
+        {
+            this.recentService = recentService;
+            this.suggestionService = suggestionService;
+            this.analyticsService = analyticsService;
+        }
 
         /// <summary>
         /// Invalidate only when the state actually changes, because invalidating makes Office
@@ -385,20 +393,20 @@ namespace IxreDex.Ribbons
                 var filingObject = await GetFilingObjectFromString(control.Tag.ToString());
 
                 LogHelper.Logger.Info("Filing started.");
-                var viewModel = new FileEmailSetupModel();
-                var filingService = new FilingService();
+                var viewModel = SettingsHelper.GetFileEmailSetupModelFromSettings();
+                var filingService = Globals.ThisAddIn.FilingService;
 
-                DuplicateResultDto duplicateCheckResult = await filingService.IsDuplicated(mailItem);
+                DuplicateResultDto duplicateCheckResult = await filingService.CheckForDuplicatesAsync(settings.DefaultVaultId, mailItem);
                 LogHelper.Logger.Info("Duplicate check done.");
 
-                viewModel.Filing = filingObject;
+                viewModel.FileToObject = ViewModelFilingObjectDto.CreateFromFilingObject(filingObject, SourceType.QuickFiling);
 
                 LogHelper.Logger.Info("Call ThisAddIn.Invoke() <- BackgroundWorker.DoWork().");
                 // Filing runs through ThisAddIn.Invoke with the mail item passed along. The
                 // duplicate check result above is not used by this handler.
                 Globals.ThisAddIn.Invoke(async () =>
                 {
-                    await filingService.FileEmailAsync(mailItem, viewModel);
+                    await filingService.FileEmailAsync(viewModel, mailItem);
                     LogHelper.Logger.Info("FileAndSaveObject() <- BackgroundWorker.DoWork().");
                 }, mailItem);
             }
@@ -424,7 +432,7 @@ namespace IxreDex.Ribbons
                 if (filingObject == null)
                 {
                     var fileEmailWindow = new FileEmailWindow(null, false, true);
-                    dialogResult = fileEmailWindow.ShowDialog();
+                    dialogResult = ApplicationRunner.Instance.ShowDialog(fileEmailWindow);
                     filingObject = fileEmailWindow.FilingObject;
                     fileEmailSetupModel = fileEmailWindow.ViewModel;
                 }
@@ -445,12 +453,35 @@ namespace IxreDex.Ribbons
                     // the send.
                     mailItem.Send();
 
-                    var filingService = new FilingService();
-                    fileEmailSetupModel.Filing = filingObject;
+                    var filingService = Globals.ThisAddIn.FilingService;
+                    fileEmailSetupModel.FileToObject = ViewModelFilingObjectDto.CreateFromFilingObject(filingObject, SourceType.QuickFiling);
 
-                    await filingService.FileEmailAsync(mailItem, fileEmailSetupModel);
+                    await filingService.FileEmailAsync(fileEmailSetupModel, mailItem);
                 }
             }
+        }
+
+        public void FileEmailButton_ClickCallback(IRibbonControl control)
+        {
+            ApplicationRunner.Instance.ShowDialog(new FileEmailWindow(null));
+        }
+
+        public void OpenSaveToMFilesDialogButton_ClickCallback(IRibbonControl control)
+        {
+            ApplicationRunner.Instance.ShowDialog(new FileEmailWindow(null));
+        }
+
+        /// <summary>
+        /// Files the mail being written, which has no message ID yet.
+        /// </summary>
+        public void SaveButton_ClickCallback(IRibbonControl control)
+        {
+            ApplicationRunner.Instance.ShowDialog(new FileEmailWindow(null, true));
+        }
+
+        public void OptionsButton_ClickCallback(IRibbonControl control)
+        {
+            ApplicationRunner.Instance.ShowDialog(new OptionsWindow());
         }
 
         public async void SaveAttachmentsButton_ClickCallback(IRibbonControl control)
@@ -462,22 +493,31 @@ namespace IxreDex.Ribbons
                 {
                     return;
                 }
-                // All attachments of the selected message are filed. Both the last constructor
-                // argument and the options argument are passed as null.
-                var result =
-                    await
-                        new FileAttachmentsService(
-                                new MFilesService(),
-                                new ConfigurationService(),
-                                new TypeMapperService(),
-                                null)
-                            .FileAllAttachmentsAsync(selectedMailItem, null);
+                // All attachments of the selected message are filed to where the message itself was
+                // filed, else to its suggested destination; without either, nothing is filed.
+                var fileEmailSetupModel = SettingsHelper.GetFileEmailSetupModelFromSettings();
+                FilingObjectDto filingObject = await UserPropertiesHelper.GetFilingObjectAsync(selectedMailItem);
+                if (filingObject != null)
+                {
+                    fileEmailSetupModel.VaultId = ((SerializableFilingObjectDto)filingObject).VaultId;
+                }
+                else
+                {
+                    filingObject = await suggestionService.GetSuggestionAsync(fileEmailSetupModel.VaultId, selectedMailItem, fileEmailSetupModel.DefaultEmailClass, CancellationToken.None);
+                }
+
+                FileAttachmentsResultDto result = null;
+                if (filingObject != null)
+                {
+                    fileEmailSetupModel.FileToObject = ViewModelFilingObjectDto.CreateFromFilingObject(filingObject, SourceType.Suggestion);
+                    result = await Globals.ThisAddIn.FilingService.FileAttachmentsAsync(fileEmailSetupModel, selectedMailItem);
+                }
 
                 // A null result is treated the same as a failed one.
-                if (result != null && result.Succeeded)
+                if (result != null && result.AttachmentsFiled > 0)
                 {
                     MessageBox.Show(
-                        string.Format("Files were filed. First M-Files URL - {0}", result.FirstAttemptMfilesUrl),
+                        string.Format("Files were filed. First M-Files URL - {0}", result.VaultName),
                         "M-Files",
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Information,

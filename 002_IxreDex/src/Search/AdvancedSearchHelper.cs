@@ -22,8 +22,8 @@ namespace IxreDex.Search
         ///     Stores message search results by search tag. When AdvancedSearchComplete event is raised it is used to handle
         ///     search results by the search object tag.
         /// </summary>
-        private static readonly ConcurrentDictionary<string, Action<List<Outlook.MailItem>>> searchResultHandlers =
-            new ConcurrentDictionary<string, Action<List<Outlook.MailItem>>>();
+        private static readonly ConcurrentDictionary<string, Func<List<Outlook.MailItem>, Task>> searchResultHandlers =
+            new ConcurrentDictionary<string, Func<List<Outlook.MailItem>, Task>>();
 
         /// <summary>
         ///     Searches for the specified message in the specified folders.
@@ -34,7 +34,7 @@ namespace IxreDex.Search
         /// <param name="folders">Folders where to perform search operation.</param>
         public static async Task SearchMessageInMultipleFoldersAsync(
             string messageId,
-            Action<List<Outlook.MailItem>> resultHandler,
+            Func<List<Outlook.MailItem>, Task> resultHandler,
             params Outlook.OlDefaultFolders[] folders)
         {
             // The GUID suffix keeps tags unique when the same message ID is searched more than
@@ -117,7 +117,7 @@ namespace IxreDex.Search
         ///     AdvancedSearchCompleteEvent handles search results.
         /// </summary>
         /// <param name="searchObject">The Search object that has completed.</param>
-        private static async void AdvancedSearchCompleteAsync(Outlook.Search searchObject)
+        internal static async void AdvancedSearchCompleteAsync(Outlook.Search searchObject)
         {
             Outlook.Results searchResults = null;
             var foundObjects = new List<Outlook.MailItem>();
@@ -125,7 +125,7 @@ namespace IxreDex.Search
             LogHelper.Logger.Trace("Search has been completed. tag={tag}", searchObject.Tag);
 
             var stopWatch = Stopwatch.StartNew();
-            await DispatcherHelper.DispatchAsync(() =>
+            await DispatcherHelper.DispatchAsync(async () =>
             {
                 try
                 {
@@ -148,7 +148,7 @@ namespace IxreDex.Search
                         LogHelper.Logger.Trace("Handle results with provided delegate. tag={tag}", searchObject.Tag);
                         // The handler runs on the dispatcher thread and gets MailItem objects that
                         // are not released here.
-                        resultHandler(foundObjects);
+                        await resultHandler(foundObjects);
                     }
                     else
                     {

@@ -19,14 +19,14 @@ namespace IxreDex.Services
         private static readonly Logger logger = LogHelper.GetLogger(LoggerEnum.DeltaSync);
         private static bool syncInProgress = false;
         private static readonly object syncInProgressLock = new object();
-        private readonly Settings settings;
+        private readonly Properties.Settings settings;
         private readonly ISearchService searchService;
         private readonly ICategoryService categoryService;
         private DateTime lastSyncErrorNotification = DateTime.MinValue;
 
         public DeltaSyncService()
         {
-            settings = Settings.Default;
+            settings = Properties.Settings.Default;
             searchService = new SearchService();
             categoryService = new CategoryService();
         }
@@ -186,7 +186,7 @@ namespace IxreDex.Services
                 var vaultName = syncData.First().VaultName;
                 // The folder query uses a substring match, so the ids are checked again exactly
                 // against the sets below.
-                var filteredItems = await MailItemHelper.SearchEmailsAsync(GetSearchQuery(syncData), folder);
+                var filteredItems = await MailItemHelper.SearchEmailsAsync(GetSearchQuery(syncData), folder, System.Threading.CancellationToken.None);
 
                 var nonDeleted = syncData.Where(a => !a.IsDeleted).Select(a => a.MessageId).ToHashSet();
                 var deleted = syncData.Where(a => a.IsDeleted).Select(a => a.MessageId).ToHashSet();

@@ -133,9 +133,61 @@ namespace IxreDex.Services
             }
 
             logger.Trace("Finished filing email.");
+            savedEmailInfo = operationResult.Data;
             // The result is the vault ID of the new email object, or null when there is no result
             // data.
             return operationResult.Data?.ObjVer.ObjID.ID;
+        }
+
+        /// <summary>
+        /// Files the email, then its attachments unless they are filed as versions of other
+        /// documents. AutoFileAllReplies marks the mail so that its replies are filed to the same
+        /// object; FilePreviousMessages also files the earlier mails of the conversation that the
+        /// vault doesn't hold yet.
+        /// </summary>
+        public async Task FileEmailAsync(bool allowEmptyIds)
+        {
+            if (!await FileEmailWithAttachmentsAsync())
+            {
+                return;
+            }
+
+            if (filingOptions.AutoFileAllReplies)
+            {
+                await UserPropertiesHelper.SetFilingObjectAsync(mailItem, new SerializableFilingObjectDto(filingOptions.FileToObject) { VaultId = filingOptions.VaultId, DefaultEmailClassId = filingOptions.DefaultEmailClass });
+                await UserPropertiesHelper.SetAutoFilingRepliesAsync(mailItem, true);
+            }
+
+            if (filingOptions.FilePreviousMessages)
+            {
+                foreach (var previousMail in await mailItem.GetPreviousEmailsFromInboxAndSentFoldersAsync())
+                {
+                    if (previousMail.SentOn < mailItem.SentOn && !(await CheckForDuplicatesAsync(await previousMail.GetMessageIdAsync(), vault)).hasDuplicate)
+                    {
+                        var previousEmail = new EmailProcessingService(filingSettings, previousMail, filingOptions, vault, allowEmptyIds);
+                        await previousEmail.InitAsync();
+                        await previousEmail.FileEmailWithAttachmentsAsync();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Returns false when the email was not created, e.g. cancelled on the metadata card.
+        /// </summary>
+        private async Task<bool> FileEmailWithAttachmentsAsync()
+        {
+            if (await CreateEmailObjectAsync() == null)
+            {
+                return false;
+            }
+
+            if (!filingOptions.FileAttachmentsAsAVersion)
+            {
+                await CreateAttachmentsAsync();
+            }
+
+            return true;
         }
 
         /// <summary>
@@ -250,7 +302,7 @@ namespace IxreDex.Services
         /// search. The path is filled only when a match exists, and it stays null if building the
         /// view fails.
         /// </summary>
-        public static async Task<(bool found, string duplicatePath)> CheckForDuplicatesAsync(string messageId, IVault vault, MFBuiltInObjectType objectType = MFBuiltInObjectType.MFBuiltInObjectTypeEmail)
+        public static async Task<(bool hasDuplicate, string objectGuid)> CheckForDuplicatesAsync(string messageId, IVault vault, MFBuiltInObjectType objectType = MFBuiltInObjectType.MFBuiltInObjectTypeEmail)
         {
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             string duplicatePath = null;

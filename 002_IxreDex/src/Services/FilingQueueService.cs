@@ -83,18 +83,19 @@ namespace IxreDex.Services
                     searchTasks.Add(MailItemHelper.SearchEmailsAsync(searchString, sentFolder, cancellationTokenSource.Token));
 
                     var searchTasksCount = searchTasks.Count;
-                    // Both folder searches are awaited, and the first result that is not null
-                    // cancels the other. A later result that is not null still overwrites
-                    // mailItem, and an empty result sets it to null.
+                    // Both folder searches run at once; the first one that finds the mail cancels
+                    // the other, which is then no longer awaited. An empty result waits for the
+                    // other search.
                     for (int i = 0; i < searchTasksCount; i++)
                     {
                         var task = await Task.WhenAny(searchTasks);
                         searchTasks.Remove(task);
                         var objects = await task;
-                        if (objects != null)
+                        if (objects?.Count > 0)
                         {
-                            mailItem = objects.FirstOrDefault();
+                            mailItem = objects.First();
                             cancellationTokenSource.Cancel();
+                            break;
                         }
                     }
                 }

@@ -13,6 +13,7 @@ using IxreDex.Helpers;
 using IxreDex.Models;
 using IxreDex.Properties;
 using IxreDex.Resources;
+using IxreDex.Search;
 using IxreDex.Settings.VaultSettings;
 using IxreDex.Shared;
 using NLog;
@@ -32,6 +33,14 @@ namespace IxreDex.Services
         private readonly AnalyticsService analyticsService;
         private readonly IRecentService recentService;
         private readonly MFilesClientService mFilesClientService;
+
+        public FilingService()
+        {
+            categoryService = new CategoryService();
+            analyticsService = AnalyticsService.GetInstance(null, null);
+            recentService = new RecentService();
+            mFilesClientService = new MFilesClientService();
+        }
 
         /// <summary>
         /// Logins to the selected vault.
@@ -107,13 +116,14 @@ namespace IxreDex.Services
             await settings.InitAsync();
             // Settings must be initialised before the processing service is created and
             // initialised, because the service is built from them.
-            var documentToFile = new EmailProcessingService(settings, mailItem, filingOptions, vault, isAutoFiling);
+            var documentToFile = new EmailProcessingService(settings, mailItem, filingOptions, vault, allowEmptyIds);
             await documentToFile.InitAsync();
 
             // The vault category is set only after filing returns. An exception from filing leaves
             // the email untagged.
             await documentToFile.FileEmailAsync(allowEmptyIds);
             await categoryService.SetMFilesCategoryAsync(mailItem, vault.Name);
+            recentService.UpdateRecentListAsync(filingOptions.VaultId, filingOptions.FileToObject);
         }
 
         /// <summary>

@@ -4,6 +4,10 @@ using System.Threading.Tasks;
 
 namespace IxreDex.Services
 {
+	/// <summary>
+	/// Manages the categories that mark mail as filed into a vault; the Task&lt;bool&gt; results
+	/// report the outcome per call.
+	/// </summary>
 	public interface ICategoryService
 	{
 		Task<bool> SetMFilesCategoryAsync(MailItem mailItem, string vaultName);

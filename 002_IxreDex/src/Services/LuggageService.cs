@@ -4,6 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using IxreDex.Dto;
 using IxreDex.Helpers;
+using IxreDex.Search;
 using Microsoft.Office.Interop.Outlook;
 
 namespace IxreDex.Services

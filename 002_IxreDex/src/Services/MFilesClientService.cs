@@ -52,7 +52,7 @@ namespace IxreDex.Services
             // AddinDisablingException.
             if (Version.Parse((await Task.Run(() => vaultConnectionService.GetClientVersion())).Display) < parsedMinClientVersion)
             {
-                Globals.ThisAddIn.DisableAddIn(ErrorType.MFClientVersionTooOld);
+                Globals.ThisAddIn.DisableAddIn(Models.UpgradeReason.MFClientTooOld);
                 throw new AddinDisablingException(String.Format(Resources.IxreDex.ErrorMFClientVersionTooOld,
                     minClientVersion));
             }
@@ -64,7 +64,7 @@ namespace IxreDex.Services
             // missing build component counts as lower: "11.0" is less than "11.0.1".
             if (Version.Parse((await Task.Run(() => vault.GetServerVersionOfVault())).Display) < parsedMinServerVersion)
             {
-                Globals.ThisAddIn.DisableAddIn(ErrorType.MFServerVersionTooOld);
+                Globals.ThisAddIn.DisableAddIn(Models.UpgradeReason.MFServerTooOld);
                 throw new AddinDisablingException(String.Format(Resources.IxreDex.ErrorMFServerVersionTooOld,
                     minServerVersion));
             }

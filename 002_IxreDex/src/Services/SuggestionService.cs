@@ -103,6 +103,8 @@ namespace IxreDex.Services
 				{
 					await UserPropertiesHelper.SetSuggestionAsync(mailItem, Convert(vaultId, filingObject));
 				}
+
+				return filingObject;
 			}
 
 			return null;
@@ -697,13 +699,14 @@ namespace IxreDex.Services
 
 				foreach (var mailItem in mailItems)
 				{
-					savedFilingObject = await UserPropertiesHelper.GetFilingObjectAsync(mailItem);
+					var filingObject = await UserPropertiesHelper.GetFilingObjectAsync(mailItem);
 					// A message's filing data counts only if it has a vault id that equals the
 					// requested one, compared case-insensitively.
-					if (savedFilingObject != null
-						&& !string.IsNullOrWhiteSpace(savedFilingObject.VaultId)
-						&& savedFilingObject.VaultId.Equals(vaultId, StringComparison.OrdinalIgnoreCase))
+					if (filingObject != null
+						&& !string.IsNullOrWhiteSpace(filingObject.VaultId)
+						&& filingObject.VaultId.Equals(vaultId, StringComparison.OrdinalIgnoreCase))
 					{
+						savedFilingObject = filingObject;
 						stopwatch.Stop();
 						logger.Trace("Search took {elapsed}ms.", stopwatch.ElapsedMilliseconds);
 						break;

@@ -17,6 +17,12 @@ namespace IxreDex.Settings
 
         public int SearchTopCount { get; set; }
 
+        public double SearchTextBoxTimerIntervalInSeconds => DelayBetweenKeypressMs / 1000.0;
+
+        public FileEmailSettings() : this(Brushes.Yellow, 500, 3, 10)
+        {
+        }
+
         public FileEmailSettings(Brush backgroundHighlightColor, int delayBetweenKeypressMs, int minCharactersSearchCount, int searchTopCount)
         {
             // The highlight brush is required. The numeric values are stored without any range

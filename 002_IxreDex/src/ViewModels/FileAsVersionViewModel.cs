@@ -1,6 +1,5 @@
 using MFilesAPI;
 using IxreDex.Analytics;
-using IxreDex.Analytics.Models;
 using IxreDex.Exceptions;
 using IxreDex.Helpers;
 using IxreDex.Models;
@@ -24,7 +23,7 @@ namespace IxreDex.ViewModels
     public class FileAsVersionViewModel : ViewModelBase
     {
         private readonly string selectedVaultId;
-        private readonly Settings settings;
+        private readonly Properties.Settings settings;
         private readonly ISearchService searchService;
         private readonly FilingService filingService;
         private static readonly Logger logger = LogHelper.Logger;
@@ -49,6 +48,20 @@ namespace IxreDex.ViewModels
         private Outlook.Attachment attachment;
         private readonly AnalyticsService analyticsService;
         private readonly MFilesClientService mFilesClientService;
+
+        public FileAsVersionViewModel(string vaultId, Outlook.Attachment attachment)
+        {
+            selectedVaultId = vaultId;
+            this.attachment = attachment;
+            settings = Globals.ThisAddIn.Settings;
+            searchService = Globals.ThisAddIn.SearchService;
+            filingService = Globals.ThisAddIn.FilingService;
+            analyticsService = AnalyticsService.GetInstance(null, null);
+            mFilesClientService = new MFilesClientService();
+            previewImagesCache = new Dictionary<string, BitmapImage>();
+            DocumentModels = new ObservableCollection<MetadataModel>();
+            MetadataPropertyModels = new ObservableCollection<MetadataPropertyModel>();
+        }
 
         public ObservableCollection<MetadataModel> DocumentModels { get; }
 
@@ -176,7 +189,7 @@ namespace IxreDex.ViewModels
         }
 
         /// <summary>
-        /// Starts an asynchronous process to file outlook attachment to the selected document as Attachment
+        /// Starts an asynchronous process to file outlook attachment as a new document
         /// </summary>
         public async Task FileAsNewAttachmentAsync()
         {
@@ -185,7 +198,7 @@ namespace IxreDex.ViewModels
 
             try
             {
-                await filingService.FileAttachmentAsNewAttachmentAsync(selectedDocument.DocumentId, attachment);
+                await filingService.FileAttachmentAsync(GetFileEmailSetup(), Globals.ThisAddIn.SelectedMailItem, attachment);
 
                 // because SendTo operation is fast
                 await Task.Delay(2000);
@@ -207,13 +220,23 @@ namespace IxreDex.ViewModels
 
             try
             {
-                await filingService.FileAttachmentAsVersionAsync(selectedDocument.DocumentId, attachment);
+                await filingService.FileAttachmentAsync(GetFileEmailSetup(), Globals.ThisAddIn.SelectedMailItem, attachment, selectedDocument.DocumentId);
                 return true;
             }
             finally
             {
                 Loading(false);
             }
+        }
+
+        /// <summary>
+        /// The filing setup from the settings, in the vault this dialog searches.
+        /// </summary>
+        private FileEmailSetupModel GetFileEmailSetup()
+        {
+            var fileEmailSetup = SettingsHelper.GetFileEmailSetupModelFromSettings();
+            fileEmailSetup.VaultId = selectedVaultId;
+            return fileEmailSetup;
         }
 
         /// <summary>

@@ -11,8 +11,6 @@ namespace IxreDex.ViewModels
     using Services;
     using Settings;
     using Shared;
-    using Shared.Analytics;
-    using Shared.Analytics.Data;
     using Shared.Exceptions;
     using System;
     using System.Collections.Generic;
@@ -92,16 +90,17 @@ namespace IxreDex.ViewModels
         #region Constructors
 
         /// <summary>
-        /// Without app settings, the default filing settings supply the timer interval, search
-        /// limits and analytics path.
+        /// The default filing settings supply the timer interval and search limits.
         /// </summary>
-        public FileEmailViewModel(AppSettings appSettings = null)
+        public FileEmailViewModel(bool allowEmptyIds = false, bool isSaveAndSendCase = false)
         {
+            this.allowEmptyIds = allowEmptyIds;
+            IsSaveAndSendCase = isSaveAndSendCase;
             EmailClassItemsSource = new ObservableCollection<ObjectClassModel>();
             VaultItemsSource = new ObservableCollection<VaultModel>();
             FileToItemsSource = new ObservableCollection<Control>();
 
-            developerSettings = appSettings == null ? new FileEmailSettings() : appSettings.FileEmailSettings;
+            developerSettings = new FileEmailSettings();
 
             filingService = Globals.ThisAddIn.FilingService;
             searchService = Globals.ThisAddIn.SearchService;
@@ -126,7 +125,7 @@ namespace IxreDex.ViewModels
             FileEmailButton = IxreDex.Resources.IxreDex.FileEmail;
             CancelButton = IxreDex.Resources.IxreDex.Cancel;
 
-            analyticsService = AnalyticsService.GetInstance(developerSettings.AnalyticsLogDirectoryPath);
+            analyticsService = AnalyticsService.GetInstance(null, null);
 
             vaultsLoaded = false;
             classesLoaded = false;
@@ -137,6 +136,11 @@ namespace IxreDex.ViewModels
         #endregion Constructors
 
         #region Properties
+
+        /// <summary>
+        /// Send and Save: the dialog only keeps the choice; the caller sends the mail, then files it.
+        /// </summary>
+        public bool IsSaveAndSendCase { get; }
 
         public ObservableCollection<ObjectClassModel> EmailClassItemsSource { get; }
 
@@ -678,6 +682,46 @@ namespace IxreDex.ViewModels
             }
         }
 
+        /// <summary>
+        /// Files the selected mail with the dialog's setup. In the Send and Save case nothing is
+        /// filed here: the choice is kept, and the caller files the mail once it is sent.
+        /// </summary>
+        public async Task FileEmailAsync()
+        {
+            try
+            {
+                Loading(isEnabled: true, openDropdown: true);
+
+                var mailItem = Globals.ThisAddIn.SelectedMailItem;
+
+                if (SelectedFilingObject == null)
+                {
+                    MessageBox.Show(IxreDex.Resources.IxreDex.FilingObjectMustBeSelected_Notification);
+                    return;
+                }
+
+                if (!IsSaveAndSendCase)
+                {
+                    // A mail being written has no message ID yet: a temporary one lets the filed
+                    // email get the real ID once the mail is sent.
+                    if (allowEmptyIds && await mailItem.GetMessageIdAsync() == null && await UserPropertiesHelper.GetTempIdAsync(mailItem) == null)
+                    {
+                        await UserPropertiesHelper.SetTempIdAsync(mailItem, Guid.NewGuid());
+                    }
+
+                    LoadingMessage = IxreDex.Resources.IxreDex.LoadingFiling;
+                    await filingService.FileEmailAsync(GetFileEmailSetup(), mailItem, false, allowEmptyIds);
+                }
+
+                // Save all changes to settings on complete
+                SaveSettings();
+            }
+            finally
+            {
+                Loading(isEnabled: false);
+            }
+        }
+
         public void CustomComboBoxEditableSelectionChangedHandler(object sender, RoutedEventArgs e)
         {
             var combo = sender as CustomComboBox;
@@ -790,7 +834,7 @@ namespace IxreDex.ViewModels
             return !isSystemAdministratorEnrolled;
         }
 
-        private FileEmailSetupModel GetFileEmailSetup()
+        public FileEmailSetupModel GetFileEmailSetup()
         {
             // VaultSelectedItem must be set; startup throws when there is no vault.
             return new FileEmailSetupModel
@@ -856,8 +900,8 @@ namespace IxreDex.ViewModels
                 // The lambda assigns the captured searchResult, so its value after the retry comes
                 // from the last attempt that returned.
                 await RetryHelper.RetryAsync(
-                    errorMessage: $"Searching objects by text \"{searchText}\" failed.",
-                    function: async () => 
+                    failureMessage: $"Searching objects by text \"{searchText}\" failed.",
+                    action: async () => 
                         searchResult = await searchService.SearchFilingObjectsAsync(VaultSelectedItem.Id, searchText, developerSettings.SearchTopCount));
 
                 // topCount goes into the caption as the stated limit; the rows shown are whatever

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using IxreDex.Analytics;
-using IxreDex.Dto.LicenseManager;
 using IxreDex.Helpers;
 using IxreDex.Models;
 using IxreDex.Properties;
@@ -48,6 +47,16 @@ namespace IxreDex.ViewModels
         public ObservableCollection<VaultSettingsModel> VaultSettingsModels { get; }
 
         public AdvancedSuggestionSettings AdvancedSuggestionSettings { get; set; }
+
+        public OptionsViewModel()
+        {
+            applicationService = Globals.ThisAddIn.FilingService;
+            settings = Globals.ThisAddIn.Settings;
+            analyticsService = AnalyticsService.GetInstance(null, null);
+            VaultModels = new ObservableCollection<VaultModel>();
+            EmailClassModels = new ObservableCollection<ObjectClassModel>();
+            VaultSettingsModels = new ObservableCollection<VaultSettingsModel>();
+        }
 
         public bool IsApplyButtonEnabled
         {
@@ -335,6 +344,46 @@ namespace IxreDex.ViewModels
             {
                 classesLoaded = true;
                 Loading(false);
+            }
+        }
+
+        /// <summary>
+        /// Saves what the dialog loaded; the vault and class only when chosen. A failure to save
+        /// gives false and its message.
+        /// </summary>
+        public bool SaveSettings(out string errorMessage)
+        {
+            try
+            {
+                if (DefaultVaultModel != null)
+                {
+                    settings.DefaultVaultId = DefaultVaultModel.Id;
+                }
+
+                if (DefaultEmailClass != null)
+                {
+                    settings.DefaultEmailClassId = DefaultEmailClass.Id;
+                }
+
+                settings.NotifyErrorSync = NotifyErrorSync;
+                settings.NotifyDuplicates = NotifyDuplicates;
+                settings.NotifySyncStat = NotifySyncStat;
+                settings.DetectDuplicates = DetectDuplicates;
+                settings.DiscardDuplicates = DiscardDuplicates;
+                settings.QuickFileEmailsViaRightClick = QuickFileEmailsVsRightClick;
+                settings.AutomaticallyPromptFileEmail = AutomaticallyPromptFileEmail;
+                settings.VaultSettingsJson = VaultSettingsHelper.Serialize(VaultSettingsModels);
+                settings.AdvancedSuggestionSettings = Newtonsoft.Json.JsonConvert.SerializeObject(AdvancedSuggestionSettings);
+                settings.Save();
+                OnPropertyChanged("IsApplyButtonEnabled");
+                errorMessage = null;
+                return true;
+            }
+            catch (Exception exception)
+            {
+                logger.Error(exception, "Saving the options failed.");
+                errorMessage = exception.Message;
+                return false;
             }
         }
 

@@ -40,13 +40,13 @@ namespace IxreDex.Views
             catch (MFilesClientConnectionException exception)
             {
                 logger.Error(exception, "Initializing File As Version window failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.MFilesClientConnectionExceptionText, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Close();
             }
             catch (Exception exception)
             {
                 logger.Error(exception, "Initializing File As Version window failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.GenericError, Resources.IxreDex.Exception, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.GenericError, IxreDex.Resources.IxreDex.Exception, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Close();
             }
         }
@@ -83,19 +83,19 @@ namespace IxreDex.Views
             catch (LookupsNotSupportedException exception)
             {
                 logger.Error(exception, "Filing attachment as a new object failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.IgnoringChooseFromListExceptionMessage, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.IgnoringChooseFromListExceptionMessage, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Topmost = true;
             }
             catch (MFilesClientConnectionException exception)
             {
                 logger.Error(exception, "Filing attachment as a new object failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.MFilesClientConnectionExceptionText, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Topmost = true;
             }
             catch (Exception exception)
             {
                 logger.Error(exception, "Filing attachment as a new object failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.GenericError, Resources.IxreDex.Error, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.GenericError, IxreDex.Resources.IxreDex.Error, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Topmost = true;
             }
         }
@@ -115,19 +115,19 @@ namespace IxreDex.Views
             catch (AddinDisablingException exception)
             {
                 // Shows only the exception text and is not logged, unlike the other failures.
-                WinForms.MessageBox.Show(exception.Message, Resources.IxreDex.MFiles);
+                WinForms.MessageBox.Show(exception.Message, IxreDex.Resources.IxreDex.MFiles);
                 Topmost = true;
             }
             catch (MFilesClientConnectionException exception)
             {
                 logger.Error(exception, "Filing attachment as a version of existing object failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.MFilesClientConnectionExceptionText, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Topmost = true;
             }
             catch (Exception exception)
             {
                 logger.Error(exception, "Filing attachment as a version of existing object failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.GenericError, Resources.IxreDex.Error, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.GenericError, IxreDex.Resources.IxreDex.Error, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Topmost = true;
             }
         }
@@ -158,12 +158,12 @@ namespace IxreDex.Views
             catch (MFilesClientConnectionException exception)
             {
                 logger.Error(exception, "Searching for object to file as version failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.MFilesClientConnectionExceptionText, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
             }
             catch (Exception exception)
             {
                 logger.Error(exception, "Searching for object to file as version failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.GenericError, Resources.IxreDex.Error, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.GenericError, IxreDex.Resources.IxreDex.Error, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
             }
         }
 

@@ -5,6 +5,7 @@ using IxreDex.Applications;
 using IxreDex.Dto;
 using IxreDex.Exceptions;
 using IxreDex.Helpers;
+using IxreDex.Models;
 using IxreDex.Resources;
 using IxreDex.Shared.Exceptions;
 using IxreDex.ViewModels;
@@ -25,6 +26,16 @@ namespace IxreDex.Views
 
         private const string ClosingDialogMessage = "File Email dialog closed.";
         private const string OpeningDialogMessage = "File Email dialog opened.";
+
+        /// <summary>
+        /// The destination chosen in the dialog.
+        /// </summary>
+        public FilingObjectDto FilingObject => viewModel?.SelectedFilingObject;
+
+        /// <summary>
+        /// The filing setup chosen in the dialog.
+        /// </summary>
+        public FileEmailSetupModel ViewModel => viewModel?.GetFileEmailSetup();
 
         public FileEmailWindow() : this(null)
         {
@@ -49,19 +60,19 @@ namespace IxreDex.Views
             catch (MFilesClientConnectionException exception)
             {
                 logger.Error(exception, "Initializing File Email window failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.MFilesClientConnectionExceptionText, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Close();
             }
             catch (EmailClassNotConfiguredException exception)
             {
                 logger.Error(exception, "Initializing File Email window failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.EmailClassNotConfiguredExceptionText, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.EmailClassNotConfiguredExceptionText, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Close();
             }
             catch (Exception exception)
             {
                 logger.Error(exception, "Initializing File Email window failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.GenericError, Resources.IxreDex.Exception, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.GenericError, IxreDex.Resources.IxreDex.Exception, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Close();
             }
         }
@@ -100,7 +111,7 @@ namespace IxreDex.Views
         private void FilingObjectComboBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
             var filterText = "";
-            var box = sender as Controls.CustomComboBox;
+            var box = sender as IxreDex.Controls.CustomComboBox;
 
             if (null != box)
             {
@@ -171,21 +182,27 @@ namespace IxreDex.Views
                 {
                     await viewModel.FileEmailAsync();
                 }
+
+                // Send and Save: the caller sends and files the mail when the dialog says so.
+                if (viewModel.IsSaveAndSendCase && viewModel.SelectedFilingObject != null)
+                {
+                    DialogResult = true;
+                }
             }
             catch (MFilesClientConnectionException exception)
             {
                 logger.Error(exception, "Filing email failed from File Email dialog.");
-                WinForms.MessageBox.Show(Resources.IxreDex.MFilesClientConnectionExceptionText, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
             }
             catch (LookupsNotSupportedException exception)
             {
                 logger.Error(exception, "Filed email, filing attachments failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.IgnoringChooseFromListExceptionMessage, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.IgnoringChooseFromListExceptionMessage, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
             }
             catch (Exception exception)
             {
                 logger.Error(exception, "Filing email failed from File Email dialog.");
-                WinForms.MessageBox.Show(Resources.IxreDex.GenericError, Resources.IxreDex.Exception, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.GenericError, IxreDex.Resources.IxreDex.Exception, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
             }
             Close();
         }
@@ -216,24 +233,24 @@ namespace IxreDex.Views
             }
             catch (AddinDisablingException exception)
             {
-                WinForms.MessageBox.Show(exception.Message, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(exception.Message, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Close();
             }
             catch (MFilesClientConnectionException exception)
             {
                 logger.Error(exception, "Changing Vault on the File Email dialog failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.MFilesClientConnectionExceptionText, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
             }
             catch (EmailClassNotConfiguredException exception)
             {
                 logger.Error(exception, "Initializing File Email window failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.EmailClassNotConfiguredExceptionText, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.EmailClassNotConfiguredExceptionText, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Close();
             }
             catch (Exception exception)
             {
                 logger.Error(exception, "Changing Vault on the File Email dialog failed.");
-                WinForms.MessageBox.Show(Resources.IxreDex.GenericError, Resources.IxreDex.Exception, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.GenericError, IxreDex.Resources.IxreDex.Exception, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
             }
         }
 
@@ -244,7 +261,7 @@ namespace IxreDex.Views
 
         private static void DisplayAttachmentsWarning()
         {
-            WinForms.MessageBox.Show(Resources.IxreDex.NoAttachmentsFoundWarning, Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Information, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+            WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.NoAttachmentsFoundWarning, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Information, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
         }
     }
 }

@@ -40,8 +40,8 @@ namespace IxreDex.Views
                 // DefaultDesktopOnly shows the box on the default desktop, independent of the
                 // half-built window.
                 MFilesForms.MessageBox.Show(
-                    Resources.IxreDex.MFilesClientConnectionExceptionText,
-                    Resources.IxreDex.MFiles,
+                    IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText,
+                    IxreDex.Resources.IxreDex.MFiles,
                     MFilesForms.MessageBoxButtons.OK,
                     MFilesForms.MessageBoxIcon.Error,
                     MFilesForms.MessageBoxDefaultButton.Button1,
@@ -52,8 +52,8 @@ namespace IxreDex.Views
             {
                 logger.Error(e,"Initializing the Options dialog failed.");
                 MFilesForms.MessageBox.Show(
-                    Resources.IxreDex.GenericError,
-                    Resources.IxreDex.MFiles,
+                    IxreDex.Resources.IxreDex.GenericError,
+                    IxreDex.Resources.IxreDex.MFiles,
                     MFilesForms.MessageBoxButtons.OK,
                     MFilesForms.MessageBoxIcon.Error,
                     MFilesForms.MessageBoxDefaultButton.Button1,
@@ -95,7 +95,7 @@ namespace IxreDex.Views
             {
                 MFilesForms.MessageBox.Show(
                     errorMessage,
-                    Resources.IxreDex.MFiles,
+                    IxreDex.Resources.IxreDex.MFiles,
                     MFilesForms.MessageBoxButtons.OK,
                     MFilesForms.MessageBoxIcon.Error,
                     MFilesForms.MessageBoxDefaultButton.Button1,
@@ -120,7 +120,7 @@ namespace IxreDex.Views
             {
                 MFilesForms.MessageBox.Show(
                     ade.Message,
-                    Resources.IxreDex.MFiles,
+                    IxreDex.Resources.IxreDex.MFiles,
                     MFilesForms.MessageBoxButtons.OK,
                     MFilesForms.MessageBoxIcon.Error,
                     MFilesForms.MessageBoxDefaultButton.Button1,
@@ -130,8 +130,8 @@ namespace IxreDex.Views
             {
                 logger.Error(mce,"Default Email class change in Options dialog failed.");
                 MFilesForms.MessageBox.Show(
-                    Resources.IxreDex.MFilesClientConnectionExceptionText,
-                    Resources.IxreDex.MFiles,
+                    IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText,
+                    IxreDex.Resources.IxreDex.MFiles,
                     MFilesForms.MessageBoxButtons.OK,
                     MFilesForms.MessageBoxIcon.Error,
                     MFilesForms.MessageBoxDefaultButton.Button1,
@@ -141,8 +141,8 @@ namespace IxreDex.Views
             {
                 logger.Error(ece,"Default Email class change in Options dialog failed.");
                 MFilesForms.MessageBox.Show(
-                    Resources.IxreDex.EmailClassNotConfiguredExceptionText,
-                    Resources.IxreDex.MFiles,
+                    IxreDex.Resources.IxreDex.EmailClassNotConfiguredExceptionText,
+                    IxreDex.Resources.IxreDex.MFiles,
                     MFilesForms.MessageBoxButtons.OK,
                     MFilesForms.MessageBoxIcon.Error,
                     MFilesForms.MessageBoxDefaultButton.Button1,
@@ -152,8 +152,8 @@ namespace IxreDex.Views
             {
                 logger.Error(ex,"Default Email class change in Options dialog failed.");
                 MFilesForms.MessageBox.Show(
-                    Resources.IxreDex.GenericError,
-                    Resources.IxreDex.Exception,
+                    IxreDex.Resources.IxreDex.GenericError,
+                    IxreDex.Resources.IxreDex.Exception,
                     MFilesForms.MessageBoxButtons.OK,
                     MFilesForms.MessageBoxIcon.Error,
                     MFilesForms.MessageBoxDefaultButton.Button1,
@@ -186,8 +186,8 @@ namespace IxreDex.Views
             {
                 logger.Error(mce,"Initializing the Options dialog failed.");
                 MFilesForms.MessageBox.Show(
-                    Resources.IxreDex.MFilesClientConnectionExceptionText,
-                    Resources.IxreDex.MFiles,
+                    IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText,
+                    IxreDex.Resources.IxreDex.MFiles,
                     MFilesForms.MessageBoxButtons.OK,
                     MFilesForms.MessageBoxIcon.Error,
                     MFilesForms.MessageBoxDefaultButton.Button1,
@@ -198,8 +198,8 @@ namespace IxreDex.Views
             {
                 logger.Error(ex,"Initializing the Options dialog failed.");
                 MFilesForms.MessageBox.Show(
-                    Resources.IxreDex.GenericError,
-                    Resources.IxreDex.MFiles,
+                    IxreDex.Resources.IxreDex.GenericError,
+                    IxreDex.Resources.IxreDex.MFiles,
                     MFilesForms.MessageBoxButtons.OK,
                     MFilesForms.MessageBoxIcon.Error,
                     MFilesForms.MessageBoxDefaultButton.Button1,

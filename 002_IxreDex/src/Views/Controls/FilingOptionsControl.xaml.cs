@@ -55,7 +55,7 @@ namespace IxreDex.Views.Controls
         /// </summary>
         private string GetLogDirectoryPath()
         {
-            var logfileTarget = NLog.LogManager.Configuration.FindTargetByName(Helpers.LoggerEnum.SolviZa.ToString());
+            var logfileTarget = NLog.LogManager.Configuration.FindTargetByName(Helpers.LoggerEnum.MFOGeneral.ToString());
             if (logfileTarget != null)
             {
                 // If the named target is not a FileTarget, config is null and the next access
