@@ -119,6 +119,13 @@ namespace OutlookHost
             var settings = (ApplicationSettingsBase)typeof(ThisAddIn).Assembly.GetType("IxreDex.Properties.Settings").GetProperty("Default").GetValue(null);
             if (string.IsNullOrEmpty((string)settings["DefaultVaultId"]))
             {
+                // Mono saves a setting that still has its default value as empty, so each one is
+                // given its value first.
+                foreach (SettingsProperty property in settings.Properties)
+                {
+                    settings[property.Name] = settings[property.Name];
+                }
+
                 foreach (string name in ConfigurationManager.AppSettings)
                 {
                     settings[name] = Convert.ChangeType(ConfigurationManager.AppSettings[name], settings.Properties[name].PropertyType, CultureInfo.InvariantCulture);

@@ -32,9 +32,10 @@ namespace IxreDex.Helpers
                 logger.Trace("Saving attachment to disk temporarily.");
                 return await Task.Run(() =>
                 {
-                    // Saves under the bare file name in the temp folder, overwriting any earlier
-                    // file of that name.
-                    var tempPath = Path.GetFullPath(Path.GetTempPath());
+                    // Saves under the bare file name in a folder of its own in the temp folder, so
+                    // that two attachments of the same name don't overwrite each other.
+                    var tempPath = Path.GetFullPath(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+                    Directory.CreateDirectory(tempPath);
                     // GetFileName strips any directory part from the attachment name, and the
                     // check below rejects names that still resolve outside the temp folder.
                     var path = Path.GetFullPath(Path.Combine(tempPath, Path.GetFileName(attachment.FileName) ?? string.Empty));
