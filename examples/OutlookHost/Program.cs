@@ -250,7 +250,7 @@ namespace OutlookHost
     /// interfaces as embedded interop types, which another assembly can't name, so they are made
     /// here at run time from the add-in's declarations.
     /// </summary>
-    internal class OfficeObject : RealProxy
+    public class OfficeObject : RealProxy
     {
         private readonly Func<string, object> answer;
 

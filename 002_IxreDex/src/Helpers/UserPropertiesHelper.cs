@@ -165,7 +165,7 @@ namespace IxreDex.Helpers
                                      x => x.PropertyAccessor.SetProperty(propertyName, value));
 
             logger.Info("Custom property {propertyName} with value {value} has been set on email with Message ID " +
-                        "\n\t\t\t\t\t= {messageId}", propertyName, value, await MailItemHelper.GetAsync<string>(mailItem, PropertySchemas.Id));
+                        "\n\t\t\t\t\t= {messageId}", propertyName, value, await MailItemHelper.GetMessageIdAsync(mailItem));
         }
 
         /// <summary>

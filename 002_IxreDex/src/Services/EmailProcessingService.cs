@@ -761,7 +761,7 @@ namespace IxreDex.Services
             });
 
             var successWording = createdSuccessfully ? "succeeded" : "failed";
-            var messageId = await mailItem.GetAsync<string>(PropertySchemas.Id);
+            var messageId = await mailItem.GetMessageIdAsync();
             logger.Debug("Attachment filing {successWording} for email with ID = {messageId}", successWording, messageId);
             logger.Debug("Attachment data:\n{properties}", properties.FormatToString());
 
@@ -796,7 +796,7 @@ namespace IxreDex.Services
             });
 
             var successWording = createdSuccessfully ? "succeeded" : "failed";
-            var messageId = await mailItem.GetAsync<string>(PropertySchemas.Id);
+            var messageId = await mailItem.GetMessageIdAsync();
             logger.Debug("Attachment filing {successWording} for email with ID = {messageId}", successWording, messageId);
             logger.Debug("Attachment data:\n{properties}", properties.FormatToString());
 
@@ -880,7 +880,7 @@ namespace IxreDex.Services
                 return new OperationResult<ObjectVersionAndProperties>(null, OperationStatus.Failure);
             }
             var emailProperties = commonPropertyValues.Clone();
-            var messageId = await mailItem.GetAsync<string>(PropertySchemas.Id);
+            var messageId = await mailItem.GetMessageIdAsync();
             // The running number keeps the names within one conversation apart. For example, a
             // conversation already holding 2 emails gives "Subject (3)".
             var title = $"{mailItem.Subject} ({emailNumber})";
