@@ -11,7 +11,6 @@ using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using System.Xml.Linq;
 using IxreDex;
 using Outlook = Microsoft.Office.Interop.Outlook;
@@ -20,7 +19,7 @@ namespace OutlookHost
 {
     public static class Program
     {
-        private static readonly string[] RibbonIds = { "Microsoft.Outlook.Explorer", "Microsoft.Outlook.Mail.Read", "Microsoft.Outlook.Mail.Compose" };
+        public static readonly string[] RibbonIds = { "Microsoft.Outlook.Explorer", "Microsoft.Outlook.Mail.Read", "Microsoft.Outlook.Mail.Compose" };
 
         public static int Main(string[] args)
         {
@@ -33,7 +32,7 @@ namespace OutlookHost
             GiveUserSettings();
             var context = new HostSynchronizationContext();
             SynchronizationContext.SetSynchronizationContext(context);
-            StartUser();
+            User.Answers(1);
 
             var application = new Outlook.Application(args[0]);
             var addIn = new ThisAddIn(application);
@@ -135,7 +134,7 @@ namespace OutlookHost
             }
         }
 
-        private static object Call(object target, string method, params object[] arguments)
+        public static object Call(object target, string method, params object[] arguments)
         {
             try
             {
@@ -160,28 +159,6 @@ namespace OutlookHost
             {
                 Console.WriteLine(result);
             }
-        }
-
-        /// <summary>
-        /// The user in front of the screen: reads each message box the add-in shows, prints it and
-        /// presses its default button.
-        /// </summary>
-        private static void StartUser()
-        {
-            var textField = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic)?.GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-            var seen = new HashSet<Form>();
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    Thread.Sleep(300);
-                    foreach (var form in Application.OpenForms.Cast<Form>().ToList().Where(f => f.Visible && seen.Add(f)))
-                    {
-                        Console.WriteLine($"message box: {form.Text}: {textField?.GetValue(form)}");
-                        form.BeginInvoke(new Action(() => (form.AcceptButton as Button ?? form.Controls.OfType<Button>().FirstOrDefault())?.PerformClick()));
-                    }
-                }
-            }) { IsBackground = true }.Start();
         }
     }
 

@@ -71,7 +71,7 @@ namespace IxreDex.Tests
         /// <summary>
         /// The ribbon as Office gets it; its callbacks are called by name, as Office calls them.
         /// </summary>
-        public object Ribbon => ribbon ?? (ribbon = Call(ThisAddIn, "CreateRibbonExtensibilityObject"));
+        public object Ribbon => ribbon ?? (ribbon = Program.Call(ThisAddIn, "CreateRibbonExtensibilityObject"));
 
         public Outlook.MailItem Mail(string entryId) => (Outlook.MailItem)Application.Session.GetItemFromID(entryId);
 
@@ -88,7 +88,7 @@ namespace IxreDex.Tests
         /// </summary>
         public object Click(string callback, string controlId, string tag = "")
         {
-            var result = Call(Ribbon, callback, OfficeObject.RibbonControl(controlId, tag));
+            var result = Program.Call(Ribbon, callback, OfficeObject.RibbonControl(controlId, tag));
             WaitForWork();
             return result;
         }
@@ -138,18 +138,6 @@ namespace IxreDex.Tests
 
         public FilingObjectDto ContosoRecent() =>
             ThisAddIn.RecentService.GetRecentByIdAsync(VaultId, CustomerType, Contoso, CancellationToken.None).Result;
-
-        public static object Call(object target, string method, params object[] arguments)
-        {
-            try
-            {
-                return target.GetType().GetMethod(method).Invoke(target, arguments);
-            }
-            catch (System.Reflection.TargetInvocationException exception)
-            {
-                throw exception.InnerException;
-            }
-        }
 
         public void Dispose()
         {

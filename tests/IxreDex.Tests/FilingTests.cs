@@ -4,6 +4,7 @@ using IxreDex.Dto;
 using IxreDex.Helpers;
 using IxreDex.Services;
 using Newtonsoft.Json.Linq;
+using OutlookHost;
 using Xunit;
 
 namespace IxreDex.Tests

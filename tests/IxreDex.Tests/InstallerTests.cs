@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using IxreDex.Installer.CustomActions;
 using Microsoft.Win32;
+using User = OutlookHost.User;
 using Xunit;
 
 namespace IxreDex.Tests

@@ -6,14 +6,12 @@ namespace IxreDex.Tests
 {
     public class RibbonTests
     {
-        private static readonly string[] RibbonIds = { "Microsoft.Outlook.Explorer", "Microsoft.Outlook.Mail.Read", "Microsoft.Outlook.Mail.Compose" };
-
         [Fact]
         public void EveryCallbackOfTheThreeRibbonsExistsAndSelectingAMailEnablesTheMailButtons()
         {
             using (var addIn = new AddIn())
             {
-                var ribbons = RibbonIds.Select(id => XDocument.Parse((string)AddIn.Call(addIn.Ribbon, "GetCustomUI", id))).ToList();
+                var ribbons = OutlookHost.Program.RibbonIds.Select(id => XDocument.Parse((string)OutlookHost.Program.Call(addIn.Ribbon, "GetCustomUI", id))).ToList();
                 var controls = ribbons.SelectMany(xml => xml.Descendants()).Where(e => e.Attribute("id") != null).ToList();
                 var callbacks = ribbons.SelectMany(xml => xml.Descendants().Attributes())
                     .Where(a => a.Name.LocalName.StartsWith("on") || a.Name.LocalName.StartsWith("get"))

@@ -3,11 +3,11 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
-namespace IxreDex.Tests
+namespace OutlookHost
 {
     /// <summary>
-    /// The user in front of the screen (Xvfb): presses a button of every message box that shows
-    /// up while it is answering, and keeps each box's text.
+    /// The user in front of the screen (Xvfb): reads every message box that shows up while it is
+    /// answering, prints it, keeps its text and presses one of its buttons.
     /// </summary>
     public sealed class User : IDisposable
     {
@@ -46,6 +46,7 @@ namespace IxreDex.Tests
                 foreach (var form in Application.OpenForms.Cast<Form>().ToList().Where(f => f.Visible && f.IsHandleCreated))
                 {
                     LastMessage = (string)text.GetValue(form);
+                    Console.WriteLine($"message box: {form.Text}: {LastMessage}");
                     form.BeginInvoke(new Action(() => form.Controls.OfType<Button>().OrderBy(b => b.Left).ElementAt(button - 1).PerformClick()));
                     Thread.Sleep(500);
                 }
