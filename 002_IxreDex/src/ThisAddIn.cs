@@ -57,20 +57,23 @@ namespace IxreDex
         public TaskScheduler TaskScheduler { get; private set; }
 
         /// <summary>
-        /// The mail the user is on: the open inspector's mail, else the one selected in the
-        /// explorer; null when there is none.
+        /// The mail in the window the user is in: an inspector's mail, or the first one selected in
+        /// the explorer; null when that is not a mail.
         /// </summary>
         public Outlook.MailItem SelectedMailItem
         {
             get
             {
-                if (Application.ActiveInspector()?.CurrentItem is Outlook.MailItem mailItem)
+                switch (Application.ActiveWindow())
                 {
-                    return mailItem;
+                    case Outlook.Inspector inspector:
+                        return inspector.CurrentItem as Outlook.MailItem;
+                    case Outlook.Explorer explorer:
+                        var selection = explorer.Selection;
+                        return selection.Count > 0 ? selection[1] as Outlook.MailItem : null;
+                    default:
+                        return null;
                 }
-
-                var selection = Application.ActiveExplorer()?.Selection;
-                return selection?.Count > 0 ? selection[1] as Outlook.MailItem : null;
             }
         }
 

@@ -69,6 +69,7 @@ namespace OutlookHost
                         break;
                     case "select":
                         var explorer = application.ActiveExplorer();
+                        explorer.Activate();
                         explorer.ClearSelection();
                         explorer.AddToSelection(application.Session.GetItemFromID(argument));
                         break;

@@ -22,7 +22,7 @@ namespace Microsoft.Office.Interop.Outlook
     public class Application : ApplicationEvents_11_Event
     {
         private readonly SynchronizationContext context;
-        private readonly Explorer explorer = new Explorer();
+        private readonly Explorer explorer;
         private readonly object quitGate = new object();
         private ApplicationEvents_11_QuitEventHandler quit;
 
@@ -34,10 +34,13 @@ namespace Microsoft.Office.Interop.Outlook
         public Application(string mailboxFolder)
         {
             ReleaseComObjectPatch.Install();
+            SettingsSavePatch.Install();
             this.context = SynchronizationContext.Current;
             this.Mailbox = new Mailbox(this, mailboxFolder);
             this.Session = new NameSpace(this.Mailbox);
             this.Inspectors = new Inspectors();
+            this.explorer = new Explorer(this);
+            this.FrontWindow = this.explorer;
         }
 
         /// <summary>Raised by MailItem.Send() before the mail goes; a handler may set Cancel.</summary>
@@ -77,6 +80,8 @@ namespace Microsoft.Office.Interop.Outlook
 
         internal Mailbox Mailbox { get; }
 
+        internal object FrontWindow { get; set; }
+
         public NameSpace GetNamespace(string Type)
         {
             if (!string.Equals(Type, "MAPI", StringComparison.OrdinalIgnoreCase))
@@ -91,6 +96,16 @@ namespace Microsoft.Office.Interop.Outlook
         public Explorer ActiveExplorer()
         {
             return this.explorer;
+        }
+
+        /// <summary>
+        /// The window brought to the front last (Explorer.Activate, MailItem.Display): the explorer or
+        /// an inspector; the explorer again once that inspector is closed.
+        /// </summary>
+        public object ActiveWindow()
+        {
+            var front = this.FrontWindow;
+            return front is Inspector inspector && !this.Inspectors.IsOpen(inspector) ? this.explorer : front;
         }
 
         /// <summary>The inspector shown last that is still open, or null when none is.</summary>

@@ -2,6 +2,7 @@
 // (Microsoft.Office.Interop.Outlook PIA): the main window's selection and the windows that show one
 // mail. The host selects with Explorer.AddToSelection/ClearSelection and opens a mail with
 // MailItem.Display, as a user would; their events are raised at once, on the caller's thread.
+// Explorer.Activate and MailItem.Display bring their window to the front (Application.ActiveWindow).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,9 +14,11 @@ namespace Microsoft.Office.Interop.Outlook
     public class Explorer
     {
         private readonly List<object> selected = new List<object>();
+        private readonly Application application;
 
-        internal Explorer()
+        internal Explorer(Application application)
         {
+            this.application = application;
         }
 
         public event ExplorerEvents_10_SelectionChangeEventHandler SelectionChange;
@@ -30,6 +33,12 @@ namespace Microsoft.Office.Interop.Outlook
                     return new Selection(this.selected.ToList());
                 }
             }
+        }
+
+        /// <summary>Brings the main window to the front.</summary>
+        public void Activate()
+        {
+            this.application.FrontWindow = this;
         }
 
         /// <summary>Adds an item to the selection; raises SelectionChange if it was not selected.</summary>
@@ -144,8 +153,16 @@ namespace Microsoft.Office.Interop.Outlook
             }
         }
 
+        internal bool IsOpen(Inspector inspector)
+        {
+            lock (this.open)
+            {
+                return this.open.Contains(inspector);
+            }
+        }
+
         /// <summary>Shows a mail: its open inspector, or a new one (raising NewInspector first); it becomes the active one.</summary>
-        internal void Show(MailItem item)
+        internal Inspector Show(MailItem item)
         {
             Inspector inspector;
             bool isNew;
@@ -172,6 +189,8 @@ namespace Microsoft.Office.Interop.Outlook
                     this.active = inspector;
                 }
             }
+
+            return inspector;
         }
 
         internal void Close(Inspector inspector)

@@ -18,6 +18,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using MimeKit;
 using MimeKit.Utils;
 
@@ -43,6 +44,9 @@ namespace Microsoft.Office.Interop.Outlook
         public string EntryID { get; private set; }
 
         public string Subject => this.Message.Subject ?? string.Empty;
+
+        /// <summary>The Thread-Topic header, else the subject without its reply or forward prefixes ("RE: ", "FW: ").</summary>
+        public string ConversationTopic => this.Message.Headers["Thread-Topic"] ?? Regex.Replace(this.Subject, @"^(\s*(re|fw|fwd)\s*:\s*)+", string.Empty, RegexOptions.IgnoreCase);
 
         /// <summary>The first From address, or null when the mail has none (a new draft).</summary>
         public AddressEntry Sender
@@ -458,7 +462,7 @@ namespace Microsoft.Office.Interop.Outlook
         }
 
         /// <summary>
-        /// Opens the mail in an inspector, which becomes the active inspector; a new inspector raises
+        /// Opens the mail in an inspector, which becomes the active inspector and the window in front; a new inspector raises
         /// Inspectors.NewInspector. Opening an unread mail marks it read.
         /// </summary>
         public void Display([Optional] object Modal)
@@ -472,7 +476,7 @@ namespace Microsoft.Office.Interop.Outlook
                 }
             }
 
-            this.mailbox.Application.Inspectors.Show(this);
+            this.mailbox.Application.FrontWindow = this.mailbox.Application.Inspectors.Show(this);
         }
 
         bool IPropertySource.TryGetProperty(string key, out object value)

@@ -78,6 +78,7 @@ namespace IxreDex.Tests
         public Outlook.MailItem Select(string entryId)
         {
             var mail = Mail(entryId);
+            Application.ActiveExplorer().Activate();
             Application.ActiveExplorer().ClearSelection();
             Application.ActiveExplorer().AddToSelection(mail);
             return mail;

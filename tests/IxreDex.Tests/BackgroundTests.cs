@@ -19,19 +19,29 @@ namespace IxreDex.Tests
     public class BackgroundTests
     {
         private const string ReplyId = "<offer-0002@contoso.com>";
+        private const int ConversationProperty = 1021;
         private const string SyncAll = "[{\"VaultId\":\"" + AddIn.VaultId + "\",\"SyncNew\":true,\"SyncExisting\":true,\"SyncDeletes\":true}]";
 
+        /// <summary>
+        /// The user files a mail with its replies: the "RE:" answer sent to it and the "RE:" reply
+        /// that comes back follow it to the same destination and conversation.
+        /// </summary>
         [Fact]
-        public void AReplyToAMailMarkedForAutoFilingIsFiledToTheSameDestination()
+        public void RepliesToAMailFiledWithItsRepliesAreFiledToTheSameDestination()
         {
             using (var addIn = new AddIn())
             {
-                FileSentAnswer(addIn);
+                FilingTests.FileToContoso(addIn, addIn.Mail("Inbox/offer.eml"), autoFileReplies: true);
 
+                addIn.Do(() => addIn.Mail("Drafts/offer-answer.eml").Send());
+                var answer = addIn.Mail("Sent Items/offer-answer.eml");
                 var reply = addIn.Application.DeliverMail(AddIn.Incoming("offer-reply.eml"));
                 addIn.WaitForWork();
 
+                Assert.Equal("Filed to IxreDex Sample Vault", answer.Categories);
+                Assert.Equal(AddIn.Contoso, UserPropertiesHelper.GetFilingObjectAsync(answer).Result.Id);
                 Assert.Equal(new[] { AddIn.Contoso }, AddIn.Property(addIn.Email(ReplyId), AddIn.CustomerProperty).Values<int>());
+                Assert.Equal(AddIn.Property(addIn.Email("<offer-0001@contoso.com>"), ConversationProperty), AddIn.Property(addIn.Email(ReplyId), ConversationProperty));
                 Assert.Equal("Filed to IxreDex Sample Vault", reply.Categories);
             }
         }

@@ -55,6 +55,30 @@ namespace IxreDex.Tests
             }
         }
 
+        /// <summary>
+        /// The buttons act on the mail of the window in front: the one selected in the explorer
+        /// while another mail is open in a window, and the open mail in its own window.
+        /// </summary>
+        [Fact]
+        public void ShowInMFilesActsOnTheMailOfTheWindowInFront()
+        {
+            using (var addIn = new AddIn())
+            using (var user = User.Answers(1))
+            {
+                FileToContoso(addIn, addIn.Mail("Inbox/offer.eml"));
+                addIn.Do(() => addIn.Mail("Inbox/newsletter.eml").Display());
+
+                addIn.Select("Inbox/offer.eml");
+                addIn.Click("ShowInMFilesButton_ClickCallback", "Home_ShowInMFilesButton");
+                var messageForTheSelectedMail = user.LastMessage;
+                addIn.Do(() => addIn.Mail("Inbox/newsletter.eml").Display());
+                addIn.Click("ShowInMFilesButton_ClickCallback", "ShowInMFilesButton");
+
+                Assert.Null(messageForTheSelectedMail);
+                Assert.Equal("The email \"Fabrikam newsletter\" was not found in M-Files.", user.LastMessage);
+            }
+        }
+
         [Fact]
         public void AMailFoundAsADocumentIsShownAndTaggedAgain()
         {

@@ -676,7 +676,7 @@ namespace IxreDex.Helpers
 			{
 				// A blank or whitespace subject gives an empty string, so the LIKE pattern becomes
 				// '%' and matches every subject.
-				return EscapeCharacters(mailItem.Subject);
+				return EscapeCharacters(mailItem.ConversationTopic);
 			}
 
 			return string.Empty;
