@@ -7,8 +7,8 @@
 //   urn:schemas:mailheader:subject / urn:schemas:httpmail:subject.
 //   Jet: [Subject] = 'text', [Categories] = 'text', [Attachment] > 0 (the number of attachments),
 //   with the same operators and connectives.
-// Comparisons of text ignore case, as Outlook's do. In a quoted literal '' stands for ' and, as the
-// add-in writes it, "" for ".
+// Comparisons of text ignore case, as Outlook's do. In a quoted literal its own quote doubled stands
+// for one: '' in 'text', "" in "<schema>".
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -123,7 +123,7 @@ namespace Microsoft.Office.Interop.Outlook
             while (i < text.Length)
             {
                 var c = text[i];
-                if ((c == '\'' || c == '"') && i + 1 < text.Length && text[i + 1] == c)
+                if (c == quote && i + 1 < text.Length && text[i + 1] == c)
                 {
                     builder.Append(c);
                     i += 2;

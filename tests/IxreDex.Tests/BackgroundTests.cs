@@ -8,6 +8,8 @@ using IxreDex.Services;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using NLog;
+using OutlookHost;
 using Xunit;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -148,6 +150,54 @@ namespace IxreDex.Tests
                 addIn.Do(addIn.ThisAddIn.DeltaSyncTimer_Tick);
 
                 Assert.Equal(tagged, addIn.Mail("Inbox/offer.eml").Categories == "Filed to IxreDex Sample Vault");
+            }
+        }
+
+        /// <summary>
+        /// A vault that can't be searched doesn't stop the others, and the next run searches the
+        /// same window again.
+        /// </summary>
+        [Fact]
+        public void AVaultThatCannotBeSearchedKeepsTheDeltaSyncWindowForTheNextRun()
+        {
+            var lastSync = DateTime.UtcNow.AddMinutes(-10);
+            using (var addIn = new AddIn(a =>
+            {
+                a.Settings.VaultSettingsJson = SyncAll.Replace("]", ",{\"VaultId\":\"{00000000-0000-0000-0000-000000000001}\",\"SyncExisting\":true}]");
+                a.Settings.PreviousDeltaSearch = lastSync;
+                a.EditData(data => Change(data, "<offer-0001@contoso.com>", DateTime.UtcNow.AddSeconds(-20), deleted: false));
+            }))
+            {
+                addIn.Do(addIn.ThisAddIn.DeltaSyncTimer_Tick);
+
+                Assert.Equal("Filed to IxreDex Sample Vault", addIn.Mail("Inbox/offer.eml").Categories);
+                Assert.Equal(lastSync, addIn.Settings.PreviousDeltaSearch);
+            }
+        }
+
+        /// <summary>
+        /// Without its target in the logging configuration, a logger is still given, and the user
+        /// is told once.
+        /// </summary>
+        [Fact]
+        public void ALogTargetMissingFromTheConfigurationStillGivesALogger()
+        {
+            var configuration = LogManager.Configuration;
+            var target = configuration.FindTargetByName("DeltaSync");
+            configuration.RemoveTarget("DeltaSync");
+            try
+            {
+                using (var user = User.Answers(1))
+                {
+                    var logger = LogHelper.GetLogger(LoggerEnum.DeltaSync);
+
+                    Assert.NotNull(logger);
+                    Assert.NotNull(user.LastMessage);
+                }
+            }
+            finally
+            {
+                configuration.AddTarget(target);
             }
         }
 

@@ -48,6 +48,7 @@ namespace IxreDex.Tests
                 addIn.ThisAddIn.FilingService.FileAttachmentAsync(Setup(), mail, attachment, (string)Agreement(addIn)["guid"]).Wait();
 
                 Assert.Equal(before, Agreement(addIn)["files"].ToString());
+                Assert.False((bool)Agreement(addIn)["checkedOut"]);
             }
         }
 

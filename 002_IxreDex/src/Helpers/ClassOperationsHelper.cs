@@ -29,11 +29,16 @@ namespace IxreDex.Helpers
             return $"ClassesByObjectType_{vaultId}";
         }
 
+        private static string GetClassesByIdCacheKey(string vaultId)
+        {
+            return $"ClassesById_{vaultId}";
+        }
+
         public static async Task PrepopulateCacheAsync(string vaultId)
         {
             var vault = await VaultHelpers.GetVaultAsync(vaultId);
             // Starts these loads without awaiting them, to warm the cache. Their exceptions are
-            // not observed, and the two calls race on the same shared class list.
+            // not observed.
             _ = GetClassesByObjectTypeIdAsync(vault, 20);
             _ = GetClassesByObjectTypeIdAsync(vault, 21);
             _ = new EmailIntegrationSettings(vault).InitAsync();
@@ -137,10 +142,11 @@ namespace IxreDex.Helpers
                 {
                     LogHelper.Logger.Trace("Add information to the cache");
 
-                    // Appends to the list already in the cache, so every object type and single
-                    // class for a vault share one list under one key. The list is mutated in
-                    // place, and a class fetched twice appears twice.
-                    var list = cachedData as List<ObjectClassModelExtended> ?? new List<ObjectClassModelExtended>();
+                    // Appends to a copy of the list in the cache, so every object type for a vault
+                    // shares one list under one key. A cached list is never changed, so lookups
+                    // running at the same time can read it, and a class fetched twice appears
+                    // twice.
+                    var list = new List<ObjectClassModelExtended>(vaultCachedData.Get(GetClassesByObjectTypeCacheKey(vaultId)) as List<ObjectClassModelExtended> ?? new List<ObjectClassModelExtended>());
                     list.AddRange(classByObjectTypeResult.Result);
                     vaultCachedData.Set(GetClassesByObjectTypeCacheKey(vaultId), list, DateTimeOffset.UtcNow.AddDays(timeIntervalInDays));
 
@@ -163,7 +169,7 @@ namespace IxreDex.Helpers
             return await Task.Run(async () =>
             {
                 LogHelper.Logger.Trace("Checking cache.");
-                var cachedData = vaultCachedData.Get(GetClassesByObjectTypeCacheKey(vaultId));
+                var cachedData = vaultCachedData.Get(GetClassesByIdCacheKey(vaultId));
 
                 if (cachedData != null)
                 {
@@ -205,12 +211,12 @@ namespace IxreDex.Helpers
                 {
                     LogHelper.Logger.Trace("Add information to the cache");
 
-                    // The class is added to the same shared list that object-type lookups use.
-                    // After this, a lookup by object type can return only this one class instead
-                    // of the full set for its type.
-                    var list = cachedData as List<ObjectClassModelExtended> ?? new List<ObjectClassModelExtended>();
+                    // The class is added to a copy of a list of its own, apart from the one that
+                    // object-type lookups use, which would otherwise return only this one class
+                    // instead of the full set for its type.
+                    var list = new List<ObjectClassModelExtended>(vaultCachedData.Get(GetClassesByIdCacheKey(vaultId)) as List<ObjectClassModelExtended> ?? new List<ObjectClassModelExtended>());
                     list.Add(classByIdResult.Result);
-                    vaultCachedData.Set(GetClassesByObjectTypeCacheKey(vaultId), list, DateTimeOffset.UtcNow.AddDays(timeIntervalInDays));
+                    vaultCachedData.Set(GetClassesByIdCacheKey(vaultId), list, DateTimeOffset.UtcNow.AddDays(timeIntervalInDays));
 
                     LogHelper.Logger.Trace("Information added to the cache");
 

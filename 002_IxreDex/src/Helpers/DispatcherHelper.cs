@@ -49,12 +49,12 @@ namespace IxreDex.Helpers
             var scheduler = Globals.ThisAddIn.TaskScheduler;
             var factory = new TaskFactory(CancellationToken.None, TaskCreationOptions.DenyChildAttach, TaskContinuationOptions.None, scheduler);
 
-            // The continuation runs on the same scheduler only to log which thread ran the action.
-            // Exceptions from the action are not propagated, because the continuation swallows the
-            // faulted task.
+            // The continuation runs on the same scheduler to log which thread ran the action, then
+            // rethrows an exception from the action to the awaiting caller.
             await factory.StartNew(action).ContinueWith(task =>
             {
                 LogHelper.Logger.Trace("Thread is {0} {1}", Thread.CurrentThread.Name, Thread.CurrentThread.ManagedThreadId);
+                task.GetAwaiter().GetResult();
             }, scheduler);
         }
     }

@@ -74,8 +74,9 @@ namespace IxreDex.Helpers
                     var isPdf = stream.Split(',')[0].Contains("pdf");
 
                     using (var memoryStream = new MemoryStream(System.Convert.FromBase64String(stream.Split(',')[1])))
+                    using (var bitmap = isPdf ? null : new Drawing.Bitmap(memoryStream))
                     {
-                        return isPdf ? PdfToBitmapImage(memoryStream, fileNameWithExtension) : ToBitmapImage(new Drawing.Bitmap(memoryStream));
+                        return isPdf ? PdfToBitmapImage(memoryStream, fileNameWithExtension) : ToBitmapImage(bitmap);
                     }
                 }
                 #pragma warning disable CA1031

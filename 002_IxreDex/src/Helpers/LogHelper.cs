@@ -34,7 +34,7 @@ namespace IxreDex.Helpers
         /// <summary>
         /// Adds a rule from the configured minimum level up to Fatal for the named target. If that
         /// fails, it falls back to the general logger, or warns the user when the target itself is
-        /// missing. Can return null in that last case.
+        /// missing and returns a logger that writes nowhere.
         /// </summary>
         public static Logger GetLogger(LoggerEnum targetEnum = LoggerEnum.MFOGeneral)
         {
@@ -78,6 +78,7 @@ namespace IxreDex.Helpers
                     MessageBox.Show(Resources.IxreDex.LoggerInitFailed, Resources.IxreDex.MFiles,
                             MessageBoxButtons.OK, MessageBoxIcon.Warning,
                             MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
+                    log = LogManager.GetLogger(target);
                 }
             }
 

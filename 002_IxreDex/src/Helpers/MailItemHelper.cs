@@ -42,13 +42,19 @@ namespace IxreDex.Helpers
 						throw;
 					}
 
-					action?.Invoke(reloadedItem);
-					reloadedItem.Save();
-					stopwatch.Stop();
-					logger.Info("Initial save failed, retry took {elapsed}ms.", stopwatch.ElapsedMilliseconds);
-					// Only the reloaded copy is released; the caller keeps ownership of the item
-					// passed in.
-					Marshal.ReleaseComObject(reloadedItem);
+					try
+					{
+						action?.Invoke(reloadedItem);
+						reloadedItem.Save();
+						stopwatch.Stop();
+						logger.Info("Initial save failed, retry took {elapsed}ms.", stopwatch.ElapsedMilliseconds);
+					}
+					finally
+					{
+						// Only the reloaded copy is released, also when its save fails; the caller
+						// keeps ownership of the item passed in.
+						Marshal.ReleaseComObject(reloadedItem);
+					}
 				}
 			});
 		}
@@ -97,22 +103,21 @@ namespace IxreDex.Helpers
 					var searchTasksCount = searchTasks.Count;
 					for (var i = 0; i < searchTasksCount; i++)
 					{
-						// Both folder searches run at once; the first result taken wins and
-						// cancels the other. Every task is still awaited so none is left
-						// unobserved, and later results are dropped once searchResults is
-						// non-empty.
+						// Both folder searches run at once; the first one that finds the message
+						// wins and cancels the other, which is then no longer awaited.
 						var first = await Task.WhenAny(searchTasks);
 						searchTasks.Remove(first);
 						var result = await first;
-						// A winner that found nothing leaves searchResults empty, so the next
+						// A search that found nothing leaves searchResults empty, so the next
 						// finished search may still supply the answer.
-						if (searchResults.Count != 0)
+						if (result.Count == 0)
 						{
 							continue;
 						}
 
 						searchResults = result;
 						cancellationTokenSource.Cancel();
+						break;
 					}
 				}
 
@@ -158,7 +163,7 @@ namespace IxreDex.Helpers
 			var sent = GetOutlookSentFolder();
 			// The leading % makes the match a suffix match, so replies and forwards whose subject
 			// carries a prefix still match the cleaned subject.
-			var query = "@SQL=\"urn:schemas:mailheader:subject\" LIKE '%" + GetCleanedSubject(item) + "'";
+			var query = "@SQL=\"urn:schemas:mailheader:subject\" LIKE '%" + EscapeCharacters(GetCleanedSubject(item)) + "'";
 
 			var searchTasks = new List<Task<List<Office.MailItem>>>();
 			searchTasks.Add(SearchEmailsAsync(query, inbox, CancellationToken.None));
@@ -304,8 +309,11 @@ namespace IxreDex.Helpers
 					foreach (var query in queries)
 					{
 						// Each query narrows the previous result, so all queries must match; an
-						// empty array returns every item in the folder.
-						items = items.Restrict(query);
+						// empty array returns every item in the folder. Each collection that is
+						// narrowed further is released.
+						var restricted = items.Restrict(query);
+						Marshal.ReleaseComObject(items);
+						items = restricted;
 					}
 
 					results = new List<Office.MailItem>(items.Count);
@@ -675,8 +683,9 @@ namespace IxreDex.Helpers
 			if (!string.IsNullOrWhiteSpace(mailItem.Subject))
 			{
 				// A blank or whitespace subject gives an empty string, so the LIKE pattern becomes
-				// '%' and matches every subject.
-				return EscapeCharacters(mailItem.ConversationTopic);
+				// '%' and matches every subject. The topic is returned as it is: each query escapes
+				// it for its own syntax.
+				return mailItem.ConversationTopic;
 			}
 
 			return string.Empty;
@@ -708,8 +717,8 @@ namespace IxreDex.Helpers
 		}
 
 		/// <summary>
-		/// Single quotes are doubled for the DASL string and double quotes are doubled as well.
+		/// Single quotes are doubled for the DASL string; double quotes need no escaping inside it.
 		/// </summary>
-		private static string EscapeCharacters(string text) => text?.Replace("'", "''")?.Replace("\"", "\"\"");
+		private static string EscapeCharacters(string text) => text?.Replace("'", "''");
 	}
 }

@@ -7,8 +7,8 @@ namespace IxreDex.Helpers
     public class SerializableVaultSettingsEqualityComparer : IEqualityComparer<SerializableVaultSettings>
     {
         /// <summary>
-        /// Two settings whose VaultId is null are equal whatever their sync flags are. GetHashCode
-        /// still hashes the flags, so such pairs may hash differently.
+        /// Two settings whose VaultId is null are equal whatever their sync flags are, and
+        /// GetHashCode gives them all the same hash.
         /// </summary>
         public bool Equals(SerializableVaultSettings x, SerializableVaultSettings y)
         {
@@ -38,8 +38,8 @@ namespace IxreDex.Helpers
 
         public int GetHashCode(SerializableVaultSettings obj)
         {
-            // A null setting hashes to 0, consistent with two nulls being equal.
-            if (obj is not null)
+            // A null setting or VaultId hashes to 0, consistent with such pairs being equal.
+            if (obj?.VaultId is not null)
             {
                 var tuple = Tuple.Create(obj.VaultId, obj.SyncExisting, obj.SyncDeletes, obj.SyncNew);
                 return tuple.GetHashCode();

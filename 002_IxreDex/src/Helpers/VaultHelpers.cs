@@ -109,13 +109,16 @@ namespace IxreDex.Helpers
 				{
 					LogHelper.Logger.Trace("Add information to the cache");
 
-					// The API helper catches its own exceptions and returns default, so the retry
-					// sees no fault then. In that case a default ObjType is appended here as well.
-					// Appending to the cached list and calling Set again pushes the absolute
-					// expiry one more day forward for the whole list, not only for the new entry.
-					var objectTypeData = (cachedData as List<ObjType>) ?? new List<ObjType>();
+					// The new entry goes into a copy of the cached list, which is never changed once
+					// cached, so a lookup running at the same time can read it; a default ObjType is
+					// not cached. Calling Set again pushes the absolute expiry one more day forward
+					// for the whole list, not only for the new entry.
+					var objectTypeData = new List<ObjType>((vaultCachedData.Get(GetObjectTypeCacheKey(vault.GetGUID())) as List<ObjType>) ?? new List<ObjType>());
 
-					objectTypeData.Add(retryResult.Result);
+					if (retryResult.Result != default)
+					{
+						objectTypeData.Add(retryResult.Result);
+					}
 
 					vaultCachedData.Set(
 						GetObjectTypeCacheKey(vault.GetGUID()),
@@ -193,8 +196,11 @@ namespace IxreDex.Helpers
 				{
 					LogHelper.Logger.Trace("Add information to the cache");
 
-					var objectTypeClassData = (cachedData as Dictionary<(int? ClassId, int ObjectTypeID), Dictionary<MFDataType, List<int>>>) ??
-					                          new Dictionary<(int? ClassId, int ObjectTypeID), Dictionary<MFDataType, List<int>>>();
+					// A copy of the cached dictionary, which is never changed once cached, so a lookup
+					// running at the same time can read it.
+					var objectTypeClassData = new Dictionary<(int? ClassId, int ObjectTypeID), Dictionary<MFDataType, List<int>>>(
+						(vaultCachedData.Get(GetObjectTypePropertyDefinitionIdByClassAsyncCacheKey(vault.GetGUID())) as Dictionary<(int? ClassId, int ObjectTypeID), Dictionary<MFDataType, List<int>>>) ??
+						new Dictionary<(int? ClassId, int ObjectTypeID), Dictionary<MFDataType, List<int>>>());
 
 					// The key is the (classId, objectTypeId) pair, and a null classId is a valid
 					// key. For a null or unknown class the API helper returns an empty dictionary,
@@ -272,8 +278,8 @@ namespace IxreDex.Helpers
 		{
 			try
 			{
-				// Any failure, including an unknown ID, is logged and turned into default instead
-				// of propagating.
+				// Any failure, including an unknown ID, is logged and rethrown, so the retry tries
+				// again and then reports the fault.
 				return await Task.Run(() => vault.ObjectTypeOperations.GetObjectType(
 					objectTypeId));
 			}
@@ -282,7 +288,7 @@ namespace IxreDex.Helpers
 				logger.Error(ex,
 					@"Object type with ID = {objectTypeId} in the vault with iD = {vaultGuid} is not
 						found or deleted.", objectTypeId, vault.GetGUID());
-				return default;
+				throw;
 			}
 		}
 		#endregion
@@ -568,11 +574,20 @@ namespace IxreDex.Helpers
 		public static async Task<PropertyValue> CreatePropertyValueAsync(IVault vault,
 			int definitionId, MFDataType dataType, object value)
 		{
-			var definition = await Task.Run(
-				() => vault.PropertyDefOperations.GetPropertyDef(definitionId));
+			PropertyDef definition = default;
+			try
+			{
+				definition = await Task.Run(
+					() => vault.PropertyDefOperations.GetPropertyDef(definitionId));
+			}
+			catch (Exception ex)
+			{
+				logger.Error(ex,
+					"Filing: Getting property definition with ID = {definitionId} failed.", definitionId);
+			}
 
-			// A missing definition and a data type different from the one supplied both return
-			// null rather than throwing. Exceptions from GetPropertyDef itself still propagate.
+			// A missing definition, which GetPropertyDef reports by throwing, and a data type
+			// different from the one supplied both return null rather than throwing.
 			if (definition == default ||
 				definition.DataType != dataType)
 			{

@@ -48,9 +48,9 @@ namespace IxreDex.Helpers
         /// </summary>
         public static bool CompareSettings(this ObservableCollection<VaultSettingsModel> observableCollection, string json)
         {
-            // Unlike Serialize, duplicates are not collapsed here, so a collection with a repeated
-            // vault id can differ in length from what was saved.
-            var current = observableCollection.Select(Convert).ToArray();
+            // As in Serialize, duplicate vault ids collapse to the last entry, so the collection is
+            // compared with what it saves.
+            var current = observableCollection.GroupBy(a => a.VaultId).Select(a => a.Last()).Select(Convert).ToArray();
             var model = Deserialize(json);
 
             if (model == null)

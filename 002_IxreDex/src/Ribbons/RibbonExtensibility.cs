@@ -424,11 +424,11 @@ namespace IxreDex.Ribbons
 
                 var filingObject = await GetFilingObjectFromString(control.Tag.ToString());
 
-                var fileEmailSetupModel = new FileEmailSetupModel();
-                bool? dialogResult = false;
+                var fileEmailSetupModel = SettingsHelper.GetFileEmailSetupModelFromSettings();
+                bool? dialogResult = true;
 
                 // The filing dialog opens only when the tag does not resolve to a recent
-                // destination. Its chosen object and view model then replace the defaults.
+                // destination. Its result, chosen object and view model then replace the defaults.
                 if (filingObject == null)
                 {
                     var fileEmailWindow = new FileEmailWindow(null, false, true);
@@ -437,8 +437,8 @@ namespace IxreDex.Ribbons
                     fileEmailSetupModel = fileEmailWindow.ViewModel;
                 }
 
-                // The message is sent and filed only when dialogResult is true, which only the
-                // dialog can set.
+                // The message is sent and filed for a recent destination, or when the dialog
+                // returns true.
                 if (dialogResult == true)
                 {
                     // The inspector's current item may be something other than a mail item. In
@@ -449,14 +449,25 @@ namespace IxreDex.Ribbons
                         return;
                     }
 
-                    // The message is sent before it is filed, so a filing failure does not stop
-                    // the send.
-                    mailItem.Send();
-
                     var filingService = Globals.ThisAddIn.FilingService;
                     fileEmailSetupModel.FileToObject = ViewModelFilingObjectDto.CreateFromFilingObject(filingObject, SourceType.QuickFiling);
 
-                    await filingService.FileEmailAsync(fileEmailSetupModel, mailItem);
+                    // The message is filed before it is sent, as sending moves it and leaves this
+                    // item invalid; a temporary ID lets the filed email get the real one once the
+                    // mail is sent. A filing failure does not stop the send.
+                    try
+                    {
+                        if (await mailItem.GetMessageIdAsync() == null && await UserPropertiesHelper.GetTempIdAsync(mailItem) == null)
+                        {
+                            await UserPropertiesHelper.SetTempIdAsync(mailItem, Guid.NewGuid());
+                        }
+
+                        await filingService.FileEmailAsync(fileEmailSetupModel, mailItem, false, true);
+                    }
+                    finally
+                    {
+                        mailItem.Send();
+                    }
                 }
             }
         }

@@ -105,6 +105,8 @@ namespace IxreDex.Search
                 {
                     if (advancedSearch != null) Marshal.ReleaseComObject(advancedSearch);
 
+                    if (mapiFolders != null) Array.ForEach(mapiFolders, folder => Marshal.ReleaseComObject(folder));
+
                     if (nameSpace != null) Marshal.ReleaseComObject(nameSpace);
                 }
             });

@@ -23,6 +23,7 @@ namespace IxreDex.Services
         private readonly ISearchService searchService;
         private readonly ICategoryService categoryService;
         private DateTime lastSyncErrorNotification = DateTime.MinValue;
+        private bool syncFailed;
 
         public DeltaSyncService()
         {
@@ -68,6 +69,7 @@ namespace IxreDex.Services
             // progress fall inside the next window.
             var invokeTimeUtc = DateTime.UtcNow;
             var total = 0;
+            syncFailed = false;
 
             try
             {
@@ -96,7 +98,8 @@ namespace IxreDex.Services
                 foreach (var task in tasks)
                 {
                     // The task has already completed, so this await returns the stored result; a
-                    // failed vault search has already been turned into an empty list.
+                    // failed vault search has already been turned into an empty list and marked the
+                    // run as failed.
                     List<EmailDataDto> itemsData = await task.Value;
                     total += await SyncCategoriesAsync(inboxFolder, task.Key, itemsData);
                     total += await SyncCategoriesAsync(sentFolder, task.Key, itemsData);
@@ -109,10 +112,14 @@ namespace IxreDex.Services
                         string.Format(IxreDex.Resources.IxreDex.EmailsSynced, total));
                 }
 
-                // The window only moves forward when the whole run gets through without throwing;
-                // a failure means the same period is searched again next time.
-                settings.PreviousDeltaSearch = invokeTimeUtc;
-                settings.Save();
+                // The window only moves forward when the whole run gets through without a failure,
+                // also in one vault's search or folder update; a failure means the same period is
+                // searched again next time.
+                if (!syncFailed)
+                {
+                    settings.PreviousDeltaSearch = invokeTimeUtc;
+                    settings.Save();
+                }
             }
             catch (Exception ex)
             {
@@ -143,7 +150,7 @@ namespace IxreDex.Services
             DateTime lastSearchDateUtc)
         {
             // Errors are logged and swallowed, so one unreachable vault does not stop the other
-            // vaults from syncing.
+            // vaults from syncing; the run is marked as failed.
             if (vaultSettings.SyncNew || vaultSettings.SyncExisting || vaultSettings.SyncDeletes)
             {
                 try
@@ -160,6 +167,7 @@ namespace IxreDex.Services
                 catch (Exception ex)
                 {
                     logger.Error(ex, "Failed to run delta sync vault call for vault {vaultId}", vaultId);
+                    syncFailed = true;
                 }
             }
 
@@ -168,7 +176,7 @@ namespace IxreDex.Services
 
         /// <summary>
         /// Returns the number of messages in the folder whose categories actually changed; errors
-        /// are logged and return the count reached so far.
+        /// are logged, mark the run as failed and return the count reached so far.
         /// </summary>
         private async Task<int> SyncCategoriesAsync(Microsoft.Office.Interop.Outlook.MAPIFolder folder,
             SerializableVaultSettings vaultSetting, List<EmailDataDto> syncData)
@@ -258,6 +266,7 @@ namespace IxreDex.Services
             catch (Exception ex)
             {
                 logger.Error(ex, "Failed to run delta sync for vault {vaultId}", vaultSetting.VaultId);
+                syncFailed = true;
             }
 
             return totalCategorized;

@@ -221,7 +221,7 @@ namespace IxreDex.Services
         /// <summary>
         /// Replaces the file content of an existing single-file object, found by its GUID, with
         /// this attachment. The object is checked out, the file is overwritten in place and the
-        /// object is checked back in, all inside the retry.
+        /// object is checked back in, all inside the retry; a failed attempt undoes its checkout.
         /// </summary>
         public async Task CreateAttachmentAsync(Attachment attachment, string objectGuid)
         {
@@ -241,19 +241,30 @@ namespace IxreDex.Services
 
                 var objectId = await Task.Run(() => vault.ObjectOperations.GetObjIDByGUID(objectGuid));
                 var objVer = await Task.Run(() => vault.ObjectOperations.CheckOut(objectId));
-                // Only an object with exactly one file is updated, because the code has no rule
-                // for choosing which of several files to overwrite.
-                if (objVer.FilesCount != 1)
+                try
                 {
-                    throw new SystemException($"Failed to identify which file to update. Object GUID: {objVer.ObjectGUID}");
-                }
+                    // Only an object with exactly one file is updated, because the code has no
+                    // rule for choosing which of several files to overwrite.
+                    if (objVer.FilesCount != 1)
+                    {
+                        throw new SystemException($"Failed to identify which file to update. Object GUID: {objVer.ObjectGUID}");
+                    }
 
-                // The index 1 is correct here because vault file collections are 1-based. The file
-                // is written through its path in the default view, so the checked-out copy
-                // receives the new bytes.
-                var path = await Task.Run(() => vault.ObjectFileOperations.GetPathInDefaultViewEx3(objVer.ObjVer, objVer.Files[1].FileVer, MFLatestSpecificBehavior.MFLatestSpecificBehaviorSpecific, false, false));
-                await Task.Run(() => File.WriteAllBytes(path, File.ReadAllBytes(savePath)));
-                await VaultHelpers.TryCheckInAsync(vault, objVer.ObjVer);
+                    // The index 1 is correct here because vault file collections are 1-based. The
+                    // file is written through its path in the default view, so the checked-out
+                    // copy receives the new bytes.
+                    var path = await Task.Run(() => vault.ObjectFileOperations.GetPathInDefaultViewEx3(objVer.ObjVer, objVer.Files[1].FileVer, MFLatestSpecificBehavior.MFLatestSpecificBehaviorSpecific, false, false));
+                    await Task.Run(() => File.WriteAllBytes(path, File.ReadAllBytes(savePath)));
+                    if (!(await VaultHelpers.TryCheckInAsync(vault, objVer.ObjVer)).Succeeded)
+                    {
+                        throw new SystemException($"Failed to check in the updated file. Object GUID: {objVer.ObjectGUID}");
+                    }
+                }
+                catch
+                {
+                    await VaultHelpers.TryUndoCheckOutAsync(vault, objVer.ObjVer);
+                    throw;
+                }
             });
 
             logger.Trace("Finished filing attachment as version.");
@@ -1176,14 +1187,9 @@ namespace IxreDex.Services
                             var lookupsAfterFilter = new Lookups();
                             foreach (Lookup lookupValue in lookupsValue)
                             {
-                                // Only lookup values whose object ID equals the filing object's ID
-                                // are kept. When none pass, no property is added.
-                                if (lookupValue.GetAsObjVer().ID != filingObjectId)
-                                {
-                                    continue;
-                                }
-
-                                if (!await searchService.IsValueInValueList(vault, lookupValue.Item, filingObjId.Type, propertyId))
+                                // Only lookup values that the email's property can take are kept.
+                                // When none pass, no property is added.
+                                if (!await searchService.IsValueInValueList(vault, lookupValue.Item, classProperty.ValueListId, propertyId))
                                 {
                                     continue;
                                 }
@@ -1210,7 +1216,7 @@ namespace IxreDex.Services
                             continue;
                         }
 
-                        if (!await searchService.IsValueInValueList(vault, lookup.Item, filingObjId.Type, propertyId))
+                        if (!await searchService.IsValueInValueList(vault, lookup.Item, classProperty.ValueListId, propertyId))
                         {
                             continue;
                         }
@@ -1567,8 +1573,8 @@ namespace IxreDex.Services
         }
 
         /// <summary>
-        /// Both timestamps are taken from ReceivedTime converted to UTC, and this runs through the
-        /// dispatcher.
+        /// The timestamps are taken from SentOn and ReceivedTime converted to UTC, and this runs
+        /// through the dispatcher.
         /// </summary>
         private async Task SetupCommonPropertyValuesAsync()
         {
@@ -1579,7 +1585,7 @@ namespace IxreDex.Services
                     vault,
                     MFBuiltInPropertyDef.MFBuiltInPropertyDefSentOn,
                     MFDataType.MFDatatypeTimestamp,
-                    mailItem.ReceivedTime.ToUniversalTime())
+                    mailItem.SentOn.ToUniversalTime())
                 );
                 commonPropertyValues.Add(-1, await VaultHelpers.CreateBuiltInPropertyValueAsync(
                     vault,

@@ -257,7 +257,8 @@ namespace IxreDex.Services
             // This is reached when the email has no vault categories, when no connection matches a
             // category name, or when none of the matched vaults held the email.
             ShowInVaultsResultModel defaultVaultSearch = await this.TryShowInDefaultVaultAsync(mailItem);
-            if (defaultVaultSearch.Shown)
+            // A result marked shown because of an exception names no vault, so it is not tagged.
+            if (defaultVaultSearch.Shown && !defaultVaultSearch.HadException)
             {
                 LogHelper.Logger.Trace("Email found, re-adding category tag.");
                 // The category is set again with the vault name the email was found in. The next

@@ -87,10 +87,9 @@ namespace IxreDex.Services
                                         "No filing object found on the sent version of the email.\n" +
                                         "\t\t\t\t\t\t\t\t\t\tIncoming Message ID = {messageId}, Sent Message ID = {sentItem}",
                                         messageId, await sentItem.GetAsync<string>(PropertySchemas.Id));
-                                    // This return leaves the whole callback, not just the current
-                                    // item. Sent items after the first one without a filing object
-                                    // are not categorized.
-                                    return;
+                                    // Only this sent item is skipped; later ones that carry a filing
+                                    // object are still categorized.
+                                    continue;
                                 }
 
                                 LogHelper.Logger.Debug("Categorized corresponding sent item.");

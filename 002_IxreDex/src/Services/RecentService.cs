@@ -68,7 +68,8 @@ namespace IxreDex.Services
         /// <summary>
         /// The method is async void, so callers cannot await it or see its exceptions; it runs
         /// fire-and-forget. It reads the current list, merges the new entry, updates the cache and
-        /// then saves the settings.
+        /// then saves the settings. When the current list cannot be read, the failure is logged
+        /// and the stored list is left as it is.
         /// </summary>
         public async void UpdateRecentListAsync(string vaultId, FilingObjectDto filingObject)
 #pragma warning restore VSTHRD100 // Avoid async void methods
@@ -77,7 +78,17 @@ namespace IxreDex.Services
             {
                 var newRecentFilingObject = Convert(vaultId, filingObject);
                 logger.Trace("Starting updating recent list for vault {vaultId}", vaultId);
-                var vaultFilingObjects = await GetRecentObjectListAsync(vaultId, CancellationToken.None);
+                RecentFilingObjectDto[] vaultFilingObjects;
+                try
+                {
+                    vaultFilingObjects = await GetRecentObjectListAsync(vaultId, CancellationToken.None);
+                }
+                catch (Exception ex)
+                {
+                    logger.Error(ex, "Updating recent list for vault {vaultId} failed.", vaultId);
+                    return;
+                }
+
                 RecentFilingObjectDto[] newVaultFilingObjects = null;
                 if (vaultFilingObjects != null)
                 {
@@ -156,13 +167,14 @@ namespace IxreDex.Services
                     try
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        // If the vault cannot be opened, the error is only logged. The method then
-                        // returns an empty list for this vault rather than throwing.
+                        // If the vault cannot be opened, the error is logged and rethrown, so that no
+                        // caller takes the vault's history for an empty one.
                         vault = await mFilesClientService.GetVaultAsync(vaultId);
                     }
                     catch (Exception ex)
                     {
                         logger.Error(ex, "Getting recent objects list failed for vault with ID = {vaultId}.", vaultId);
+                        throw;
                     }
 
                     cancellationToken.ThrowIfCancellationRequested();
@@ -172,10 +184,10 @@ namespace IxreDex.Services
                         var objectTypes = new Dictionary<int, ObjType>();
                         List<Task<ObjType>> objectTypeTasks = new();
                         List<Task<string>> objectNameTasks = new();
-                        // This maps each name task back to the object ID it was started for, so
-                        // results can be matched as tasks finish in any order.
-                        var taskByObjectId = new Dictionary<Task, int>();
-                        Dictionary<int, string> objectNamesByObjectId = new();
+                        // This maps each name task back to the object type and ID it was started
+                        // for, so results can be matched as tasks finish in any order.
+                        var taskByObjectId = new Dictionary<Task, (int, int)>();
+                        Dictionary<(int, int), string> objectNamesByObjectId = new();
 
                         foreach (var serializableFilingObject in filingObjectsForCurrentVault)
                         {
@@ -184,18 +196,20 @@ namespace IxreDex.Services
                             objectTypeTasks.Add(vault.GetObjectTypeAsync(serializableFilingObject.ObjectTypeId));
 
                             var getObjectNameTask = GetObjectNameAsync(vault, serializableFilingObject.Id, serializableFilingObject.ObjectTypeId);
-                            taskByObjectId.Add(getObjectNameTask, serializableFilingObject.Id);
+                            taskByObjectId.Add(getObjectNameTask, (serializableFilingObject.ObjectTypeId, serializableFilingObject.Id));
                             objectNameTasks.Add(getObjectNameTask);
 
                             if (serializableFilingObject.AdditionalFilingObjectId.HasValue && serializableFilingObject.AdditionalFilingObjectTypeId.HasValue)
                             {
                                 var getAdditionalObjectNameTask = GetObjectNameAsync(vault, serializableFilingObject.AdditionalFilingObjectId.Value, serializableFilingObject.AdditionalFilingObjectTypeId.Value);
-                                taskByObjectId.Add(getAdditionalObjectNameTask, serializableFilingObject.AdditionalFilingObjectId.Value);
+                                taskByObjectId.Add(getAdditionalObjectNameTask, (serializableFilingObject.AdditionalFilingObjectTypeId.Value, serializableFilingObject.AdditionalFilingObjectId.Value));
                                 objectNameTasks.Add(getAdditionalObjectNameTask);
                             }
                         }
 
-                        foreach (var objType in await Task.WhenAll(objectTypeTasks))
+                        // A type that could not be looked up gives null, and its entries are dropped
+                        // below.
+                        foreach (var objType in (await Task.WhenAll(objectTypeTasks)).Where(objType => objType != null))
                         {
                             objectTypes[objType.ID] = objType;
                         }
@@ -215,9 +229,9 @@ namespace IxreDex.Services
                             var objectName = await completedTask;
                             if (objectName != null)
                             {
-                                // Names are keyed by object ID alone, without the object type. A
-                                // null name, from a failed lookup, leaves no key, and the entries
-                                // depending on it are handled below.
+                                // Names are keyed by object type and ID, as IDs are only unique
+                                // within a type. A null name, from a failed lookup, leaves no key,
+                                // and the entries depending on it are handled below.
                                 objectNamesByObjectId[taskByObjectId[completedTask]] = objectName;
                             }
                         }
@@ -239,9 +253,9 @@ namespace IxreDex.Services
 
                             // An entry is dropped when its main object's name could not be
                             // resolved. Only resolved entries are returned and cached.
-                            if (objectNamesByObjectId.ContainsKey(filingObject.Id))
+                            if (objectNamesByObjectId.ContainsKey((filingObject.ObjectTypeId, filingObject.Id)))
                             {
-                                recentFilingObject.Name = objectNamesByObjectId[filingObject.Id];
+                                recentFilingObject.Name = objectNamesByObjectId[(filingObject.ObjectTypeId, filingObject.Id)];
                                 var objectType = await vault.GetObjectTypeAsync(filingObject.ObjectTypeId);
                                 if (objectType != null)
                                 {
@@ -253,9 +267,9 @@ namespace IxreDex.Services
                                         // If the additional object's name was never found, the
                                         // entry is still kept, just without an additional name. An
                                         // entry is skipped only when the name found is blank.
-                                        if (objectNamesByObjectId.ContainsKey(filingObject.AdditionalFilingObjectId.Value))
+                                        if (objectNamesByObjectId.ContainsKey((filingObject.AdditionalFilingObjectTypeId.Value, filingObject.AdditionalFilingObjectId.Value)))
                                         {
-                                            var additionalObjectTypeName = objectNamesByObjectId[filingObject.AdditionalFilingObjectId.Value];
+                                            var additionalObjectTypeName = objectNamesByObjectId[(filingObject.AdditionalFilingObjectTypeId.Value, filingObject.AdditionalFilingObjectId.Value)];
                                             if (!string.IsNullOrWhiteSpace(additionalObjectTypeName))
                                             {
                                                 recentFilingObject.AdditionalFilingObjectName = additionalObjectTypeName;
@@ -283,7 +297,7 @@ namespace IxreDex.Services
                 }
 
                 // An empty result is not cached. A later call reads the settings and asks the
-                // vault again, for instance after the vault could not be opened.
+                // vault again, for instance after no name could be looked up.
                 if (recentFilingObjects.Count > 0)
                 {
                     cachedRecentList[vaultId] = recentFilingObjects.ToArray();

@@ -277,8 +277,8 @@ namespace IxreDex.Services
                                 AddResults(filingDtoList, results, 0, topCount);
 
                                 // Primary results alone can fill the page, so the slower searches
-                                // are cancelled as soon as topCount is reached.
-                                if (results.Count >= topCount)
+                                // are cancelled as soon as they reach topCount.
+                                if (filingDtoList.Count >= topCount)
                                 {
                                     // Cancellation is only observed at
                                     // ThrowIfCancellationRequested points inside

@@ -454,25 +454,29 @@ namespace IxreDex.Services
 					// By subject + From address
 					propDefs.TryGetValue((int)emailIntegrationSettings.Advanced.Subject, out var subjectPropDef);
 					propDefs.TryGetValue((int)emailIntegrationSettings.Advanced.From, out var senderPropDef);
-					var emailPropSearches = new List<PropertySearchModel>
+					// Both property definitions must be in the vault for this search.
+					if (subjectPropDef != null && senderPropDef != null)
 					{
-						new PropertySearchModel()
+						var emailPropSearches = new List<PropertySearchModel>
 						{
-							Property = new ClassPropertyModel(subjectPropDef.Id, subjectPropDef.DataType),
-							SearchText = cleanedSubject
-						},
-						new PropertySearchModel()
-						{
-							Property = new ClassPropertyModel(senderPropDef.Id, senderPropDef.DataType),
-							SearchText = email
-						}
-					};
+							new PropertySearchModel()
+							{
+								Property = new ClassPropertyModel(subjectPropDef.Id, subjectPropDef.DataType),
+								SearchText = cleanedSubject
+							},
+							new PropertySearchModel()
+							{
+								Property = new ClassPropertyModel(senderPropDef.Id, senderPropDef.DataType),
+								SearchText = email
+							}
+						};
 
-					suggestionTasks.Add(
-						this.searchService.SearchFilingObjectPropertiesByKeywords(
-							vaultId,
-							emailPropSearches,
-							previousCheckTimeUtc));
+						suggestionTasks.Add(
+							this.searchService.SearchFilingObjectPropertiesByKeywords(
+								vaultId,
+								emailPropSearches,
+								previousCheckTimeUtc));
+					}
 				}
 			}
 
@@ -508,11 +512,16 @@ namespace IxreDex.Services
 						});
 					}
 
-					suggestionTasks.Add(
-						this.searchService.SearchFilingObjectPropertiesByKeywords(
-							vaultId,
-							emailDomainPropSearches,
-							previousCheckTimeUtc));
+					// Without either property definition in the vault, the search would match any
+					// mail.
+					if (emailDomainPropSearches.Count > 0)
+					{
+						suggestionTasks.Add(
+							this.searchService.SearchFilingObjectPropertiesByKeywords(
+								vaultId,
+								emailDomainPropSearches,
+								previousCheckTimeUtc));
+					}
 				}
 			}
 
@@ -521,20 +530,24 @@ namespace IxreDex.Services
 				// By From address
 				var email = await MailItemHelper.GetSenderEmailAddressAsync(mailItem);
 				propDefs.TryGetValue((int)emailIntegrationSettings.Advanced.From, out var senderPropDef);
-				var senderPropSearches = new List<PropertySearchModel>
+				// The property definition must be in the vault, else the search would match any mail.
+				if (senderPropDef != null)
 				{
-					new PropertySearchModel()
+					var senderPropSearches = new List<PropertySearchModel>
 					{
-						Property = new ClassPropertyModel(senderPropDef.Id, senderPropDef.DataType),
-						SearchText = email
-					}
-				};
+						new PropertySearchModel()
+						{
+							Property = new ClassPropertyModel(senderPropDef.Id, senderPropDef.DataType),
+							SearchText = email
+						}
+					};
 
-				suggestionTasks.Add(
-					this.searchService.SearchFilingObjectPropertiesByKeywords(
-						vaultId,
-						senderPropSearches,
-						previousCheckTimeUtc));
+					suggestionTasks.Add(
+						this.searchService.SearchFilingObjectPropertiesByKeywords(
+							vaultId,
+							senderPropSearches,
+							previousCheckTimeUtc));
+				}
 			}
 
 			// One attachment search is queued for each real attachment, so a message with five

@@ -684,7 +684,7 @@ namespace IxreDex.ViewModels
 
         /// <summary>
         /// Files the selected mail with the dialog's setup. In the Send and Save case nothing is
-        /// filed here: the choice is kept, and the caller files the mail once it is sent.
+        /// filed here: the choice is kept, and the caller files the mail, then sends it.
         /// </summary>
         public async Task FileEmailAsync()
         {

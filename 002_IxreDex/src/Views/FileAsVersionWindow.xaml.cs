@@ -170,26 +170,50 @@ namespace IxreDex.Views
         private async void Preview_TabItem_Selected(object sender, RoutedEventArgs e)
         {
             // The Selected event bubbles up from nested selectors, so tabs are loaded only when
-            // the sender is the TabItem itself.
-            if (sender is System.Windows.Controls.TabItem)
+            // the event comes from the TabItem itself.
+            if (e.OriginalSource == sender)
             {
-                await viewModel.LoadTabsAsync();
+                try
+                {
+                    await viewModel.LoadTabsAsync();
+                }
+                catch (Exception exception)
+                {
+                    logger.Error(exception, "Loading the preview of the selected object failed.");
+                    WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.GenericError, IxreDex.Resources.IxreDex.Error, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+                }
             }
         }
 
         /// <summary>
-        /// No try/catch, so an exception from LoadTabsAsync escapes this async void handler
-        /// unobserved by the window.
+        /// Every exception from LoadTabsAsync is caught here, because one escaping this async void
+        /// handler would reach the dispatcher unhandled.
         /// </summary>
         private async void Document_DataGrid_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
-            await viewModel.LoadTabsAsync();
+            try
+            {
+                await viewModel.LoadTabsAsync();
+            }
+            catch (Exception exception)
+            {
+                logger.Error(exception, "Loading the preview of the selected object failed.");
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.GenericError, IxreDex.Resources.IxreDex.Error, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+            }
         }
 
         private async void Hyperlink_Click(object sender, RoutedEventArgs e)
         {
-            // Awaits the temp path of the attachment and passes it to OpenUrl to open the file.
-            WindowsFunctions.OpenUrl(await viewModel.GetAttachementTempPath());
+            try
+            {
+                // Awaits the temp path of the attachment and passes it to OpenUrl to open the file.
+                WindowsFunctions.OpenUrl(await viewModel.GetAttachementTempPath());
+            }
+            catch (Exception exception)
+            {
+                logger.Error(exception, "Opening the attachment failed.");
+                WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.GenericError, IxreDex.Resources.IxreDex.Error, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Hand, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
+            }
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)

@@ -44,6 +44,7 @@ namespace IxreDex.Views
         /// <summary>
         /// allowEmptyIds and isSaveAndSendCase are passed straight to the view model. A null
         /// filingObject, as from the parameterless constructor, is still handed to InitializeAsync.
+        /// A failure is shown, then rethrown, so that the caller gets no window to open.
         /// </summary>
         public FileEmailWindow(FilingObjectDto filingObject, bool allowEmptyIds = false, bool isSaveAndSendCase = false)
         {
@@ -61,19 +62,19 @@ namespace IxreDex.Views
             {
                 logger.Error(exception, "Initializing File Email window failed.");
                 WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
-                Close();
+                throw;
             }
             catch (EmailClassNotConfiguredException exception)
             {
                 logger.Error(exception, "Initializing File Email window failed.");
                 WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.EmailClassNotConfiguredExceptionText, IxreDex.Resources.IxreDex.MFiles, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
-                Close();
+                throw;
             }
             catch (Exception exception)
             {
                 logger.Error(exception, "Initializing File Email window failed.");
                 WinForms.MessageBox.Show(IxreDex.Resources.IxreDex.GenericError, IxreDex.Resources.IxreDex.Exception, WinForms.MessageBoxButtons.OK, WinForms.MessageBoxIcon.Warning, WinForms.MessageBoxDefaultButton.Button1, WinForms.MessageBoxOptions.DefaultDesktopOnly);
-                Close();
+                throw;
             }
         }
 
@@ -183,7 +184,7 @@ namespace IxreDex.Views
                     await viewModel.FileEmailAsync();
                 }
 
-                // Send and Save: the caller sends and files the mail when the dialog says so.
+                // Send and Save: the caller files and sends the mail when the dialog says so.
                 if (viewModel.IsSaveAndSendCase && viewModel.SelectedFilingObject != null)
                 {
                     DialogResult = true;

@@ -22,7 +22,7 @@ namespace IxreDex.Views
         /// <summary>
         /// The view model is created and set as DataContext before InitializeComponent, so bindings
         /// resolve against it when the XAML loads and Window_Initialized can call InitializeAsync
-        /// on it.
+        /// on it. A failure is shown, then rethrown, so that the caller gets no window to open.
         /// </summary>
         public OptionsWindow()
         {
@@ -46,7 +46,7 @@ namespace IxreDex.Views
                     MFilesForms.MessageBoxIcon.Error,
                     MFilesForms.MessageBoxDefaultButton.Button1,
                     MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
-                Close();
+                throw;
             }
             catch (Exception e)
             {
@@ -58,7 +58,7 @@ namespace IxreDex.Views
                     MFilesForms.MessageBoxIcon.Error,
                     MFilesForms.MessageBoxDefaultButton.Button1,
                     MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
-                Close();
+                throw;
             }
         }
 

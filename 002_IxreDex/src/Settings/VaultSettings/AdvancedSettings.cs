@@ -119,10 +119,10 @@ namespace IxreDex.Settings.VaultSettings
             foreach (AdvancedPropertyDto a in result)
             {
                 // A result whose property definition id is missing from the vault leaves
-                // actPropDef at its default. The data type is replaced with the vault's own type
-                // where the two differ.
+                // actPropDef at its default and keeps its own data type. Otherwise the data type is
+                // replaced with the vault's own type where the two differ.
                 allPropertyDefs.TryGetValue(a.PropertyDefinitionId, out var actPropDef);
-                    if (actPropDef.DataType != a.DataType)
+                    if (actPropDef != null && actPropDef.DataType != a.DataType)
                     {
                         a.UpdateDataType(actPropDef.DataType);
                     }
