@@ -41,8 +41,7 @@ namespace IxreDex.Analytics
         {
             // The version comes from the loaded "IxreDex" assembly's file version. An empty value
             // leaves this instance unusable.
-            FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(Assembly.Load("IxreDex").Location);
-            this.Version = myFileVersionInfo.FileVersion;
+            this.Version = FileVersionInfo.GetVersionInfo(Assembly.Load("IxreDex").Location).FileVersion;
             logTrace?.Invoke("Initialization of the analytics module started.");
 
             if (string.IsNullOrEmpty(this.Version))
@@ -78,13 +77,11 @@ namespace IxreDex.Analytics
         /// </summary>
         private string DecodeKey()
         {
+            if (this.binaryExecutionMode == "PROD" && !this.analyticsDevMode)
             {
-                if (this.binaryExecutionMode == "PROD" && !this.analyticsDevMode)
-                {
-                    return IxreDex.Shared.LicenseHelper.Decode(IxreDex.Shared.LicenseHelper.ProdAnalyticsInstrumentationKey, this.GetType().Name);
-                }
-                return IxreDex.Shared.LicenseHelper.Decode(IxreDex.Shared.LicenseHelper.DevAnalyticsInstrumentationKey, this.GetType().Name);
+                return IxreDex.Shared.LicenseHelper.Decode(IxreDex.Shared.LicenseHelper.ProdAnalyticsInstrumentationKey, this.GetType().Name);
             }
+            return IxreDex.Shared.LicenseHelper.Decode(IxreDex.Shared.LicenseHelper.DevAnalyticsInstrumentationKey, this.GetType().Name);
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage("StyleCop.CSharp.DocumentationRules", "CS1573:ParameterHasNoMatchingParam", Justification = "Analytics is anyway excluded from code coverage in Sonar. Sonar doesn't allow suppression of warning codes, only explanatory text.")]
