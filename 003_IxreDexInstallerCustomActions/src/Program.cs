@@ -35,10 +35,10 @@ namespace IxreDex.Installer.CustomActions
 
         public override void Install(IDictionary savedState)
         {
-            bool bRetry = false;
+            bool outlookClosed = false;
 
             //check if outlook is running, prompt to close outlook
-            while (bRetry == false)
+            while (outlookClosed == false)
             {
                 // Loops until no OUTLOOK process remains; Retry re-checks, and only Cancel leaves
                 // the loop, by aborting the install.
@@ -55,7 +55,7 @@ namespace IxreDex.Installer.CustomActions
                     }
                 }
                 else
-                { bRetry = true; }
+                { outlookClosed = true; }
             }
 
             // mark the legacy VSTO installation of the add-in in HKLM as disabled
