@@ -15,7 +15,7 @@ namespace IxreDex.Controls
         /// </summary>
         public TextBox EditableTextBox => (TextBox)GetTemplateChild(EditableTextBoxTemplateName);
 
-        protected override void OnSelectionChanged(System.Windows.Controls.SelectionChangedEventArgs eventArgs)
+        protected override void OnSelectionChanged(SelectionChangedEventArgs eventArgs)
         {
             // In an editable box, selection changes that only remove items are dropped so typed
             // text is not cleared; the event is marked handled either way.

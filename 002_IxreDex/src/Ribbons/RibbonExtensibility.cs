@@ -428,13 +428,13 @@ namespace IxreDex.Ribbons
                 bool? dialogResult = true;
 
                 // The filing dialog opens only when the tag does not resolve to a recent
-                // destination. Its result, chosen object and view model then replace the defaults.
+                // destination. Its result, chosen object and filing setup then replace the defaults.
                 if (filingObject == null)
                 {
                     var fileEmailWindow = new FileEmailWindow(null, false, true);
                     dialogResult = ApplicationRunner.Instance.ShowDialog(fileEmailWindow);
                     filingObject = fileEmailWindow.FilingObject;
-                    fileEmailSetupModel = fileEmailWindow.ViewModel;
+                    fileEmailSetupModel = fileEmailWindow.FileEmailSetup;
                 }
 
                 // The message is sent and filed for a recent destination, or when the dialog

@@ -353,7 +353,7 @@ namespace IxreDex.ViewModels
         }
 
         /// <summary>
-        /// Change visibiilty and enability of controls in accordance to loading task.
+        /// Change visibility and enabled state of controls in accordance to loading task.
         /// </summary>
         /// <param name="isEnabled">True if loading is active, otherwise false.</param>
         public void Loading(bool isEnabled)

@@ -78,7 +78,7 @@ namespace IxreDex.ViewModels
         private bool showEmailMetadataCardCheckbox;
 
         private ComboBoxItem fileToSelectedItem;
-        private FilingObjectDto rightClickfilingObject;
+        private FilingObjectDto rightClickFilingObject;
         private string fileToText;
         private bool fileToIsFocused;
         private int fileToSelectionStart;
@@ -114,7 +114,6 @@ namespace IxreDex.ViewModels
             searchTextBoxTimer.Interval = TimeSpan.FromSeconds(developerSettings.SearchTextBoxTimerIntervalInSeconds);
             searchTextBoxTimer.Tick += SearchTextBoxTimer_Tick;
 
-            suggestionService = Globals.ThisAddIn.SuggestionService;
             SuggestionLoadingMessage = IxreDex.Resources.IxreDex.Loading;
             SuggestionLoadingVisibility = Visibility.Hidden;
             SuggestionButtonVisibility = Visibility.Hidden;
@@ -513,7 +512,7 @@ namespace IxreDex.ViewModels
 
         public async Task InitializeAsync(FilingObjectDto filingObject)
         {            
-            rightClickfilingObject = filingObject;
+            rightClickFilingObject = filingObject;
             await InitializeVaultComboBoxAsync();
             await InitializeCheckBoxesAsync();
             initialized = true;
@@ -582,10 +581,6 @@ namespace IxreDex.ViewModels
 
                     await SetupShowMetadataCardStateAsync(selectedVault.Id);
                 }
-            }
-            catch
-            {
-                throw;
             }
             finally
             {
@@ -659,8 +654,8 @@ namespace IxreDex.ViewModels
 
                 var mailItem = Globals.ThisAddIn.SelectedMailItem;
 
-                var objectType = SelectedFilingObject;
-                if (objectType == null)
+                var filingObject = SelectedFilingObject;
+                if (filingObject == null)
                 {
                     // This returns from inside the try block, so the finally block still ends the
                     // loading state.
@@ -830,8 +825,8 @@ namespace IxreDex.ViewModels
         {
             // A true result means the vault always shows the metadata card, so the checkbox is not
             // user-editable.
-            var isSystemAdministratorEnrolled = await filingService.IsAlwaysShowMetadataCardEnabledAsync(vaultId);
-            return !isSystemAdministratorEnrolled;
+            var isAlwaysShowMetadataCardEnabled = await filingService.IsAlwaysShowMetadataCardEnabledAsync(vaultId);
+            return !isAlwaysShowMetadataCardEnabled;
         }
 
         public FileEmailSetupModel GetFileEmailSetup()
@@ -884,7 +879,7 @@ namespace IxreDex.ViewModels
                     await Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         FileToItemsSource.Clear();
-                        FileToItemsSource.Add(AddCaption(IxreDex.Resources.IxreDex.KeepTyping));
+                        FileToItemsSource.Add(CreateCaption(IxreDex.Resources.IxreDex.KeepTyping));
                     }));
                     return;
                 }
@@ -1015,7 +1010,7 @@ namespace IxreDex.ViewModels
                     }
                     catch (Exception exception)
                     {
-                        logger.Error(exception, $"Getting recent list within " + $"'{settings.FileEmailBuildInitialFileToResultMaxTimeExecMs}'" + " ms.");
+                        logger.Error(exception, $"Getting recent list within '{settings.FileEmailBuildInitialFileToResultMaxTimeExecMs}' ms.");
                     }
 
                     if (recent != null)
@@ -1026,14 +1021,14 @@ namespace IxreDex.ViewModels
                     // A target passed in from a right-click is preselected only if it appears in
                     // the recent list, matched by object type and id. It is consumed once and
                     // cleared, so later rebuilds do not reselect it.
-                    if (rightClickfilingObject != null)
+                    if (rightClickFilingObject != null)
                     {
-                        var item1 = FileToItemsSource.Select(a => a as ComboBoxItem).Where(a => a != null).Where(a => a.Tag is ViewModelFilingObjectDto).FirstOrDefault(a => (a.Tag as ViewModelFilingObjectDto).ObjectTypeId == rightClickfilingObject.ObjectTypeId && (a.Tag as ViewModelFilingObjectDto).Id == rightClickfilingObject.Id);
-                        if (item1 != null)
+                        var rightClickedItem = FileToItemsSource.Select(a => a as ComboBoxItem).Where(a => a != null).Where(a => a.Tag is ViewModelFilingObjectDto).FirstOrDefault(a => (a.Tag as ViewModelFilingObjectDto).ObjectTypeId == rightClickFilingObject.ObjectTypeId && (a.Tag as ViewModelFilingObjectDto).Id == rightClickFilingObject.Id);
+                        if (rightClickedItem != null)
                         {
-                            FileToSelectedItem = item1;
+                            FileToSelectedItem = rightClickedItem;
                         }
-                        rightClickfilingObject = null;
+                        rightClickFilingObject = null;
                     }
                 }
             }
@@ -1051,11 +1046,11 @@ namespace IxreDex.ViewModels
                     SuggestionLoadingVisibility = Visibility.Visible;
                     SuggestionButtonVisibility = Visibility.Hidden;
                     NoSuggestionsFoundVisibility = Visibility.Hidden;
-                    suggestion = (await suggestionTask);
+                    suggestion = await suggestionTask;
                 }
                 catch (Exception exception)
                 {
-                    logger.Error(exception, $"Getting suggestion within " + $"'{settings.FileEmailBuildInitialFileToResultMaxTimeExecMs}'" + " ms.");
+                    logger.Error(exception, $"Getting suggestion within '{settings.FileEmailBuildInitialFileToResultMaxTimeExecMs}' ms.");
                 }
                 SuggestionLoadingVisibility = Visibility.Hidden;
                 if (suggestion != null)
@@ -1095,13 +1090,13 @@ namespace IxreDex.ViewModels
                 // The capacity is a hint only; the caption and separator make the list two longer
                 // than it.
                 List<Control> buffer = new List<Control>(filingObjects.Count);
-                buffer.Add(AddCaption(caption));
+                buffer.Add(CreateCaption(caption));
                 buffer.Add(new Separator());
-                filingObjects.ForEach((viewModel) => {
+                filingObjects.ForEach((filingObject) => {
                     buffer.Add(new ComboBoxItem
                     {
-                        Content = viewModel.FormattedName,
-                        Tag = viewModel,
+                        Content = filingObject.FormattedName,
+                        Tag = filingObject,
                     });
                 });
                 Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -1121,7 +1116,7 @@ namespace IxreDex.ViewModels
             // A null result and an empty result both show the "no results" caption.
             if(filingObjects?.Count > 0)
             {
-                buffer.Add(AddCaption(string.Format(IxreDex.Resources.IxreDex.TopMatches, topCount)));
+                buffer.Add(CreateCaption(string.Format(IxreDex.Resources.IxreDex.TopMatches, topCount)));
                 buffer.Add(new Separator());
                 for(int i = 0; i < filingObjects.Count; i++)
                 {
@@ -1137,7 +1132,7 @@ namespace IxreDex.ViewModels
             }
             else 
             {
-                buffer.Add(AddCaption(IxreDex.Resources.IxreDex.NoResults));
+                buffer.Add(CreateCaption(IxreDex.Resources.IxreDex.NoResults));
             }
 
             Application.Current.Dispatcher.Invoke(new Action(() =>
@@ -1153,7 +1148,7 @@ namespace IxreDex.ViewModels
         /// Captions are disabled ComboBoxItems without a Tag, so they can't be selected and
         /// SelectedFilingObject ignores them.
         /// </summary>
-        private ComboBoxItem AddCaption(string content)
+        private ComboBoxItem CreateCaption(string content)
         {
             return new ComboBoxItem
             {

@@ -36,7 +36,7 @@ namespace IxreDex.ViewModels
 
         private bool initialized;
 
-        private readonly FilingService applicationService;
+        private readonly FilingService filingService;
         private readonly Properties.Settings settings;
         private readonly AnalyticsService analyticsService;
         private bool vaultsLoaded;
@@ -50,7 +50,7 @@ namespace IxreDex.ViewModels
 
         public OptionsViewModel()
         {
-            applicationService = Globals.ThisAddIn.FilingService;
+            filingService = Globals.ThisAddIn.FilingService;
             settings = Globals.ThisAddIn.Settings;
             analyticsService = AnalyticsService.GetInstance(null, null);
             VaultModels = new ObservableCollection<VaultModel>();
@@ -304,10 +304,10 @@ namespace IxreDex.ViewModels
                     LoadingMessage = LoadingProperties;
                     // The property definitions are fetched before the classes for the same vault,
                     // and the result is not kept here.
-                    await applicationService.GetAllPropertyDefs(DefaultVaultModel.Id);
+                    await filingService.GetAllPropertyDefs(DefaultVaultModel.Id);
 
                     LoadingMessage = LoadingEmailClasses;
-                    foreach (ObjectClassModelExtended emailClass in await applicationService.GetEmailClassesAsync(DefaultVaultModel.Id))
+                    foreach (ObjectClassModelExtended emailClass in await filingService.GetEmailClassesAsync(DefaultVaultModel.Id))
                     {
                         EmailClassModels.Add(emailClass);
                     }
@@ -335,10 +335,6 @@ namespace IxreDex.ViewModels
                         DefaultEmailClass = EmailClassModels.FirstOrDefault();
                     }
                 }
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
@@ -418,36 +414,35 @@ namespace IxreDex.ViewModels
                 Loading(true);
 
                 LoadingMessage = LoadingGettingVaults;
-                foreach (VaultModel vault in await applicationService.GetVaults())
+                foreach (VaultModel vault in await filingService.GetVaults())
                 {
                     VaultModels.Add(vault);
                 }
 
                 string defaultVaultId = settings.DefaultVaultId;
-                VaultModel defaultVaultModel = null;
+                VaultModel selectedVault = null;
 
                 if (!string.IsNullOrWhiteSpace(defaultVaultId))
                 {
                     // When the saved vault id is missing or no longer matches any vault, the first
                     // vault is used instead. DefaultVaultModel stays null only when there are no
                     // vaults at all.
-                    defaultVaultModel = VaultModels.FirstOrDefault(a => a.Id.Equals(defaultVaultId, StringComparison.OrdinalIgnoreCase));
+                    selectedVault = VaultModels.FirstOrDefault(a => a.Id.Equals(defaultVaultId, StringComparison.OrdinalIgnoreCase));
                 }
 
-                if (defaultVaultModel == null)
+                if (selectedVault == null)
                 {
-                    defaultVaultModel = VaultModels.FirstOrDefault();
+                    selectedVault = VaultModels.FirstOrDefault();
                 }
 
-                // The field was assigned through a local, so this assignment goes through the
-                // property setter and its notifications.
-                DefaultVaultModel = defaultVaultModel;
+                // Assigned through the property, so its change notifications are raised.
+                DefaultVaultModel = selectedVault;
 
-                SerializableVaultSettings[] deserialize = VaultSettingsHelper.Deserialize(settings.VaultSettingsJson);
+                SerializableVaultSettings[] savedVaultSettings = VaultSettingsHelper.Deserialize(settings.VaultSettingsJson);
                 // Duplicate vault ids in the saved JSON collapse to the last entry, matched
                 // without regard to case. If the JSON cannot be deserialized (null), every vault
                 // keeps its default sync settings.
-                var temp = deserialize?.GroupBy(p => p.VaultId, StringComparer.OrdinalIgnoreCase)?.ToDictionary(a => a.Key, a => a.Last(), StringComparer.OrdinalIgnoreCase);
+                var savedSettingsByVaultId = savedVaultSettings?.GroupBy(p => p.VaultId, StringComparer.OrdinalIgnoreCase).ToDictionary(a => a.Key, a => a.Last(), StringComparer.OrdinalIgnoreCase);
 
                 foreach (VaultModel vault in VaultModels)
                 {
@@ -459,7 +454,7 @@ namespace IxreDex.ViewModels
                         VaultName = vault.Name
                     };
 
-                    if (temp != null && temp.TryGetValue(vault.Id, out var value))
+                    if (savedSettingsByVaultId != null && savedSettingsByVaultId.TryGetValue(vault.Id, out var value))
                     {
                         vaultSettings.SyncDeletes = value.SyncDeletes;
                         vaultSettings.SyncExisting = value.SyncExisting;

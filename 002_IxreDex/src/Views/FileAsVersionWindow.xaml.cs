@@ -57,7 +57,7 @@ namespace IxreDex.Views
             // the user types. The sender and event arguments are passed as null, and
             // SearchEventHandler never reads them.
             SearchEventHandler(null, null);
-            logger.Info(OpeningDialogMessage, LogLevel.Info);
+            logger.Info(OpeningDialogMessage);
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)

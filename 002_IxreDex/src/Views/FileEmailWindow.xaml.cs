@@ -35,7 +35,7 @@ namespace IxreDex.Views
         /// <summary>
         /// The filing setup chosen in the dialog.
         /// </summary>
-        public FileEmailSetupModel ViewModel => viewModel?.GetFileEmailSetup();
+        public FileEmailSetupModel FileEmailSetup => viewModel?.GetFileEmailSetup();
 
         public FileEmailWindow() : this(null)
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
-using Resources = IxreDex.Resources;
-using MFilesForms = System.Windows.Forms;
+using WinForms = System.Windows.Forms;
 using IxreDex.ViewModels;
 using IxreDex.Shared.Exceptions;
 using System.Diagnostics.CodeAnalysis;
@@ -39,25 +38,25 @@ namespace IxreDex.Views
                 logger.Error(mce,"Initializing the Options dialog failed.");
                 // DefaultDesktopOnly shows the box on the default desktop, independent of the
                 // half-built window.
-                MFilesForms.MessageBox.Show(
+                WinForms.MessageBox.Show(
                     IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText,
                     IxreDex.Resources.IxreDex.MFiles,
-                    MFilesForms.MessageBoxButtons.OK,
-                    MFilesForms.MessageBoxIcon.Error,
-                    MFilesForms.MessageBoxDefaultButton.Button1,
-                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                    WinForms.MessageBoxButtons.OK,
+                    WinForms.MessageBoxIcon.Error,
+                    WinForms.MessageBoxDefaultButton.Button1,
+                    WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 throw;
             }
             catch (Exception e)
             {
                 logger.Error(e,"Initializing the Options dialog failed.");
-                MFilesForms.MessageBox.Show(
+                WinForms.MessageBox.Show(
                     IxreDex.Resources.IxreDex.GenericError,
                     IxreDex.Resources.IxreDex.MFiles,
-                    MFilesForms.MessageBoxButtons.OK,
-                    MFilesForms.MessageBoxIcon.Error,
-                    MFilesForms.MessageBoxDefaultButton.Button1,
-                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                    WinForms.MessageBoxButtons.OK,
+                    WinForms.MessageBoxIcon.Error,
+                    WinForms.MessageBoxDefaultButton.Button1,
+                    WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 throw;
             }
         }
@@ -93,13 +92,13 @@ namespace IxreDex.Views
         {
             if (!viewModel.SaveSettings(out string errorMessage))
             {
-                MFilesForms.MessageBox.Show(
+                WinForms.MessageBox.Show(
                     errorMessage,
                     IxreDex.Resources.IxreDex.MFiles,
-                    MFilesForms.MessageBoxButtons.OK,
-                    MFilesForms.MessageBoxIcon.Error,
-                    MFilesForms.MessageBoxDefaultButton.Button1,
-                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                    WinForms.MessageBoxButtons.OK,
+                    WinForms.MessageBoxIcon.Error,
+                    WinForms.MessageBoxDefaultButton.Button1,
+                    WinForms.MessageBoxOptions.DefaultDesktopOnly);
 
                 return false;
             }
@@ -110,7 +109,7 @@ namespace IxreDex.Views
         /// async void because it is an event handler; every exception has to be caught here, since
         /// nothing awaits this method and an escaped exception would go unobserved by the caller.
         /// </summary>
-        private async void DefaultEmailClass_SelectionChanged(object sender, RoutedEventArgs e)
+        private async void DefaultVault_SelectionChanged(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -118,46 +117,46 @@ namespace IxreDex.Views
             }
             catch (AddinDisablingException ade)
             {
-                MFilesForms.MessageBox.Show(
+                WinForms.MessageBox.Show(
                     ade.Message,
                     IxreDex.Resources.IxreDex.MFiles,
-                    MFilesForms.MessageBoxButtons.OK,
-                    MFilesForms.MessageBoxIcon.Error,
-                    MFilesForms.MessageBoxDefaultButton.Button1,
-                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                    WinForms.MessageBoxButtons.OK,
+                    WinForms.MessageBoxIcon.Error,
+                    WinForms.MessageBoxDefaultButton.Button1,
+                    WinForms.MessageBoxOptions.DefaultDesktopOnly);
             }
             catch (MFilesClientConnectionException mce)
             {
                 logger.Error(mce,"Default Email class change in Options dialog failed.");
-                MFilesForms.MessageBox.Show(
+                WinForms.MessageBox.Show(
                     IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText,
                     IxreDex.Resources.IxreDex.MFiles,
-                    MFilesForms.MessageBoxButtons.OK,
-                    MFilesForms.MessageBoxIcon.Error,
-                    MFilesForms.MessageBoxDefaultButton.Button1,
-                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                    WinForms.MessageBoxButtons.OK,
+                    WinForms.MessageBoxIcon.Error,
+                    WinForms.MessageBoxDefaultButton.Button1,
+                    WinForms.MessageBoxOptions.DefaultDesktopOnly);
             }
             catch (EmailClassNotConfiguredException ece)
             {
                 logger.Error(ece,"Default Email class change in Options dialog failed.");
-                MFilesForms.MessageBox.Show(
+                WinForms.MessageBox.Show(
                     IxreDex.Resources.IxreDex.EmailClassNotConfiguredExceptionText,
                     IxreDex.Resources.IxreDex.MFiles,
-                    MFilesForms.MessageBoxButtons.OK,
-                    MFilesForms.MessageBoxIcon.Error,
-                    MFilesForms.MessageBoxDefaultButton.Button1,
-                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                    WinForms.MessageBoxButtons.OK,
+                    WinForms.MessageBoxIcon.Error,
+                    WinForms.MessageBoxDefaultButton.Button1,
+                    WinForms.MessageBoxOptions.DefaultDesktopOnly);
             }
             catch (Exception ex)
             {
                 logger.Error(ex,"Default Email class change in Options dialog failed.");
-                MFilesForms.MessageBox.Show(
+                WinForms.MessageBox.Show(
                     IxreDex.Resources.IxreDex.GenericError,
                     IxreDex.Resources.IxreDex.Exception,
-                    MFilesForms.MessageBoxButtons.OK,
-                    MFilesForms.MessageBoxIcon.Error,
-                    MFilesForms.MessageBoxDefaultButton.Button1,
-                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                    WinForms.MessageBoxButtons.OK,
+                    WinForms.MessageBoxIcon.Error,
+                    WinForms.MessageBoxDefaultButton.Button1,
+                    WinForms.MessageBoxOptions.DefaultDesktopOnly);
             }
         }
 
@@ -185,25 +184,25 @@ namespace IxreDex.Views
             catch (MFilesClientConnectionException mce)
             {
                 logger.Error(mce,"Initializing the Options dialog failed.");
-                MFilesForms.MessageBox.Show(
+                WinForms.MessageBox.Show(
                     IxreDex.Resources.IxreDex.MFilesClientConnectionExceptionText,
                     IxreDex.Resources.IxreDex.MFiles,
-                    MFilesForms.MessageBoxButtons.OK,
-                    MFilesForms.MessageBoxIcon.Error,
-                    MFilesForms.MessageBoxDefaultButton.Button1,
-                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                    WinForms.MessageBoxButtons.OK,
+                    WinForms.MessageBoxIcon.Error,
+                    WinForms.MessageBoxDefaultButton.Button1,
+                    WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Close();
             }
             catch (Exception ex)
             {
                 logger.Error(ex,"Initializing the Options dialog failed.");
-                MFilesForms.MessageBox.Show(
+                WinForms.MessageBox.Show(
                     IxreDex.Resources.IxreDex.GenericError,
                     IxreDex.Resources.IxreDex.MFiles,
-                    MFilesForms.MessageBoxButtons.OK,
-                    MFilesForms.MessageBoxIcon.Error,
-                    MFilesForms.MessageBoxDefaultButton.Button1,
-                    MFilesForms.MessageBoxOptions.DefaultDesktopOnly);
+                    WinForms.MessageBoxButtons.OK,
+                    WinForms.MessageBoxIcon.Error,
+                    WinForms.MessageBoxDefaultButton.Button1,
+                    WinForms.MessageBoxOptions.DefaultDesktopOnly);
                 Close();
             }
         }

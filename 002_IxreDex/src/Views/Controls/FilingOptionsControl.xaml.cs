@@ -58,13 +58,13 @@ namespace IxreDex.Views.Controls
             var logfileTarget = NLog.LogManager.Configuration.FindTargetByName(Helpers.LoggerEnum.MFOGeneral.ToString());
             if (logfileTarget != null)
             {
-                // If the named target is not a FileTarget, config is null and the next access
+                // If the named target is not a FileTarget, fileTarget is null and the next access
                 // throws; the click handler catches that.
-                var config = logfileTarget as NLog.Targets.FileTarget;
+                var fileTarget = logfileTarget as NLog.Targets.FileTarget;
                 // The file name is a layout that can depend on the event time, so it is rendered
                 // with a current timestamp to get today's path.
-                var d = new NLog.LogEventInfo() { TimeStamp = DateTime.Now };
-                var targetFileLocation = config.FileName.Render(d);
+                var logEvent = new NLog.LogEventInfo() { TimeStamp = DateTime.Now };
+                var targetFileLocation = fileTarget.FileName.Render(logEvent);
                 var path = Path.GetDirectoryName(targetFileLocation);
                 if (Directory.Exists(path))
                 {
