@@ -79,21 +79,21 @@ namespace IxreDex.Helpers
         public static async Task<(bool, T)> TryGetAsync<T>(this Attachment item, string schema)
         {
             T result = default;
-            bool res = false;
+            bool found = false;
             await DispatcherHelper.DispatchAsync(() =>
             {
                 try
                 {
                     result = (T) item.PropertyAccessor.GetProperty(schema);
-                    res = true;
+                    found = true;
                 }
                 catch
                 {
                     result = default;
-                    res = false;
+                    found = false;
                 }
             });
-            return (res, result);
+            return (found, result);
         }
     }
 }

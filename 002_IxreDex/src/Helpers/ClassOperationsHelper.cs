@@ -39,8 +39,8 @@ namespace IxreDex.Helpers
             var vault = await VaultHelpers.GetVaultAsync(vaultId);
             // Starts these loads without awaiting them, to warm the cache. Their exceptions are
             // not observed.
-            _ = GetClassesByObjectTypeIdAsync(vault, 20);
-            _ = GetClassesByObjectTypeIdAsync(vault, 21);
+            _ = GetClassesByObjectTypeIdAsync(vault, (int)MFBuiltInObjectType.MFBuiltInObjectTypeEmail);
+            _ = GetClassesByObjectTypeIdAsync(vault, (int)MFBuiltInObjectType.MFBuiltInObjectTypeEmailConversation);
             _ = new EmailIntegrationSettings(vault).InitAsync();
             _ = new Services.RecentService().GetRecentListAsync(vaultId, System.Threading.CancellationToken.None);
         }
@@ -70,9 +70,9 @@ namespace IxreDex.Helpers
                 }
 
                 LogHelper.Logger.Trace("Try to get data from API");
-                var fallbackAction = $"Cannot get property def information from the vault, vault id = {vaultId}.";
+                var failureMessage = $"Cannot get property def information from the vault, vault id = {vaultId}.";
 
-                var propDefsResult = await RetryHelper.RetryAsync(fallbackAction,
+                var propDefsResult = await RetryHelper.RetryAsync(failureMessage,
                     async () => await GetAllPropertyDefsFromApiAsync(vault));
 
                 if (!propDefsResult.FaultType.HasValue)
@@ -133,9 +133,9 @@ namespace IxreDex.Helpers
                     LogHelper.Logger.Trace("Cache was empty.");
                 }
                 LogHelper.Logger.Trace("Try to get data from API");
-                var fallbackAction = $"Cannot get class information from the vault, vault id = {vaultId}";
+                var failureMessage = $"Cannot get class information from the vault, vault id = {vaultId}";
 
-                var classByObjectTypeResult = await RetryHelper.RetryAsync(fallbackAction,
+                var classByObjectTypeResult = await RetryHelper.RetryAsync(failureMessage,
                     async () => await GetObjectClassesByObjectTypeIdFromApiAsync(vault, objectTypeId));
 
                 if (!classByObjectTypeResult.FaultType.HasValue)
@@ -180,7 +180,7 @@ namespace IxreDex.Helpers
 
                         // The first match wins, so a duplicate left by repeated appends is
                         // harmless here.
-                        var cachedClass = (cachedData as List<ObjectClassModelExtended>)
+                        var cachedClass = cachedList
                             .Where(objectClassModelExtended => objectClassModelExtended.Id == classId)
                             .ToList();
                         if (cachedClass.Count > 0)
@@ -202,9 +202,9 @@ namespace IxreDex.Helpers
 
                 LogHelper.Logger.Trace("Try to get data from API");
 
-                var fallbackAction = $"Cannot get email class information from the vault, vault id = {vaultId}.";
+                var failureMessage = $"Cannot get email class information from the vault, vault id = {vaultId}.";
 
-                var classByIdResult = await RetryHelper.RetryAsync(fallbackAction,
+                var classByIdResult = await RetryHelper.RetryAsync(failureMessage,
                     async () => await GetObjectClassByIdFromApiAsync(vault, classId));
 
                 if (!classByIdResult.FaultType.HasValue)
@@ -343,13 +343,12 @@ namespace IxreDex.Helpers
                 }
 
                 LogHelper.Logger.Trace("Setting up abstraction for class {classId}", classId);
-                var objectClassExtendedModel = new ObjectClassModelExtended(
+                return new ObjectClassModelExtended(
                     objectClass.ID,
                     objectClass.Name,
                     objectClass.ObjectType,
                     requiredProps,
                     classPropertyDefs);
-                return objectClassExtendedModel;
             });
         }
 

@@ -67,13 +67,13 @@ namespace IxreDex.Helpers
                     var ovaps = await Task.Run(() => vault.ObjectOperations.GetLatestObjectVersionAndProperties(objId, true, false));
                     // Files[1] assumes COM one-based indexing and uses the first file only; an
                     // empty document throws and falls back to the icon.
-                    var stream = await Task.Run(() => vault.ObjectFileOperations.DownloadFileAsDataURIEx(ovaps.ObjVer,
+                    var dataUri = await Task.Run(() => vault.ObjectFileOperations.DownloadFileAsDataURIEx(ovaps.ObjVer,
                         ovaps.VersionData.Files[1].FileVer));
                     // The data URI has the form "data:<mime>;base64,<data>". The MIME header
                     // chooses the pdf renderer, and the part after the comma is decoded.
-                    var isPdf = stream.Split(',')[0].Contains("pdf");
+                    var isPdf = dataUri.Split(',')[0].Contains("pdf");
 
-                    using (var memoryStream = new MemoryStream(System.Convert.FromBase64String(stream.Split(',')[1])))
+                    using (var memoryStream = new MemoryStream(System.Convert.FromBase64String(dataUri.Split(',')[1])))
                     using (var bitmap = isPdf ? null : new Drawing.Bitmap(memoryStream))
                     {
                         return isPdf ? PdfToBitmapImage(memoryStream, fileNameWithExtension) : ToBitmapImage(bitmap);

@@ -8,7 +8,7 @@ namespace IxreDex.Helpers
     ///     Helper class. Allows to log execution time.
     ///     Should be used within using keyword.
     /// </summary>
-    public partial class ExecutionTimeStatistic : IDisposable
+    public class ExecutionTimeStatistic : IDisposable
     {
         private readonly string methodName;
         private readonly Stopwatch timer;

@@ -20,11 +20,11 @@ namespace IxreDex.Helpers
             var vault = await mfClientService.GetVaultAsync(vaultId);
             LogHelper.Logger.Trace("Get vault");
 
-            var sConds = mfClientService.CreateSearchConditionsByMessageId(messageId);
+            var searchConditions = mfClientService.CreateSearchConditionsByMessageId(messageId);
             LogHelper.Logger.Trace("SearchConditions was created");
 
             // Asks for at most one result, so only the first match can serve as the lock.
-            var objectVersions = await mfClientService.SearchObjectsByConditionsAsync(vault, sConds, 1);
+            var objectVersions = await mfClientService.SearchObjectsByConditionsAsync(vault, searchConditions, 1);
             if((objectVersions is null) || objectVersions.Count == 0)
             {
                 LogHelper.Logger.Error("Cannot find objects that satisfy the defined conditions");
@@ -49,7 +49,7 @@ namespace IxreDex.Helpers
                 LogHelper.Logger.Warn("Cannot check out object for lock");
                 return false;
             }
-            var checkOutedObjVer = result.ObjectVersion;
+            var checkedOutObjectVersion = result.ObjectVersion;
 
             try
             {
@@ -62,11 +62,11 @@ namespace IxreDex.Helpers
             }
             finally
             {
-                if (checkOutedObjVer.ObjectCheckedOut)
+                if (checkedOutObjectVersion.ObjectCheckedOut)
                 {
                     // Undo instead of check-in, so the lock leaves no new version on the object.
-                    bool isCheckedIn = await VaultHelpers.TryUndoCheckOutAsync(vault, checkOutedObjVer.ObjVer);
-                    if (isCheckedIn)
+                    bool isCheckOutUndone = await VaultHelpers.TryUndoCheckOutAsync(vault, checkedOutObjectVersion.ObjVer);
+                    if (isCheckOutUndone)
                     {
                         LogHelper.Logger.Trace("Lock object was checked out");
                     }

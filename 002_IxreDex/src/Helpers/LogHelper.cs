@@ -40,15 +40,15 @@ namespace IxreDex.Helpers
         {
             string target = targetEnum.ToString();
             Logger log = null;
-            var targetFileName = NLog.LogManager.Configuration.FindTargetByName(target);
+            var logTarget = NLog.LogManager.Configuration.FindTargetByName(target);
             // LogLevel is stored as a double and cast to an NLog level ordinal, e.g. 2 becomes
             // Info.
-            double sLogLevel = Properties.Settings.Default.LogLevel;
+            double logLevelOrdinal = Properties.Settings.Default.LogLevel;
 
             try
             {
                 NLog.LogManager.Configuration.AddRule(
-                        LogLevel.FromOrdinal((int)sLogLevel), LogLevel.Fatal, targetFileName, target, true);
+                        LogLevel.FromOrdinal((int)logLevelOrdinal), LogLevel.Fatal, logTarget, target, true);
                 // Existing loggers only pick up the new rule after reconfiguration.
                 LogManager.ReconfigExistingLoggers();
                 log = LogManager.GetLogger(target);
@@ -56,20 +56,20 @@ namespace IxreDex.Helpers
             }
             catch
             {
-                if (targetFileName != null)
+                if (logTarget != null)
                 {
-                    string def = LoggerEnum.MFOGeneral.ToString();
+                    string defaultLoggerName = LoggerEnum.MFOGeneral.ToString();
                     // Reuses the cached general logger instead of adding a duplicate rule.
                     if (!(logger is null))
                     {
-                        logger.Warn("Failed to create {Target} logger, falling back to {Default}.", target, def);
+                        logger.Warn("Failed to create {Target} logger, falling back to {Default}.", target, defaultLoggerName);
                         return logger;
                     }
 
-                    NLog.LogManager.Configuration.AddRule(LogLevel.Info, LogLevel.Fatal, targetFileName, def, true);
+                    NLog.LogManager.Configuration.AddRule(LogLevel.Info, LogLevel.Fatal, logTarget, defaultLoggerName, true);
                     LogManager.ReconfigExistingLoggers();
-                    log = LogManager.GetLogger(def);
-                    log.Warn("Failed to create {Target} logger, falling back to {Default}.", target, def);
+                    log = LogManager.GetLogger(defaultLoggerName);
+                    log.Warn("Failed to create {Target} logger, falling back to {Default}.", target, defaultLoggerName);
                 }
                 else
                 {

@@ -150,9 +150,7 @@ namespace IxreDex.Helpers
 			var relatedItems = await item.GetPreviousEmailsFromInboxAndSentFoldersUsingQueryAsync();
 			var conversationId = item.GetConversationIdFromMailItem();
 
-			var mailItems = relatedItems.Where(x => x.ConversationID == conversationId).OrderBy(a => a.SentOn).ToList();
-
-			return mailItems;
+			return relatedItems.Where(x => x.ConversationID == conversationId).OrderBy(a => a.SentOn).ToList();
 		}
 
 		private static async Task<IEnumerable<Office.MailItem>> GetPreviousEmailsFromInboxAndSentFoldersUsingQueryAsync(this Office.MailItem item)
@@ -524,8 +522,7 @@ namespace IxreDex.Helpers
 
 			// A missing session or current user makes the awaited task null; awaiting null throws
 			// NullReferenceException rather than returning null.
-			var email = (await mailItem.Session?.CurrentUser?.GetEmailAddressesAsync())?.FirstOrDefault();
-			return email;
+			return (await mailItem.Session?.CurrentUser?.GetEmailAddressesAsync())?.FirstOrDefault();
 		}
 
 		private static bool IsRealAttachment(Office.MailItem item, int flags, string fileName, string contentId, bool isHidden)
@@ -671,8 +668,8 @@ namespace IxreDex.Helpers
 					continue;
 				}
 
-				var selectedEmailAddress = await recipient.GetEmailAddressesAsync();
-				returnList.AddRange(selectedEmailAddress);
+				var emailAddresses = await recipient.GetEmailAddressesAsync();
+				returnList.AddRange(emailAddresses);
 			}
 
 			return returnList.Distinct().ToList();

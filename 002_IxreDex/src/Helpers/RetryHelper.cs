@@ -32,7 +32,7 @@ namespace IxreDex.Helpers
             Policy.Handle(ExceptionPredicate)
                 .Retry(MaxAttempts, (exception, retryCount, context) =>
                 {
-                    Retry(failureMessage, exception, retryCount);
+                    LogFailedAttempt(failureMessage, exception, retryCount);
                 })
                 #pragma warning disable CA1031
                 .ExecuteAndCapture(action);
@@ -46,7 +46,7 @@ namespace IxreDex.Helpers
         public static PolicyResult<T> RetryWithDelay<T>(string failureMessage, Func<T> action) =>
             Policy.Handle(ExceptionPredicate)
                 .WaitAndRetry(MaxAttempts, retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt - 1)),
-                    (exception, timeSpan, retryCount, context) => Retry(failureMessage, exception, retryCount))
+                    (exception, timeSpan, retryCount, context) => LogFailedAttempt(failureMessage, exception, retryCount))
                 #pragma warning disable CA1031
                 .ExecuteAndCapture(action);
                 #pragma warning restore CA1031 
@@ -56,7 +56,7 @@ namespace IxreDex.Helpers
             await Policy.Handle(ExceptionPredicate)
                 .RetryAsync(MaxAttempts, (exception, retryCount, context) =>
                 {
-                    Retry(failureMessage, exception, retryCount);
+                    LogFailedAttempt(failureMessage, exception, retryCount);
                 })
                 #pragma warning disable CA1031
                 .ExecuteAndCaptureAsync(action);
@@ -70,7 +70,7 @@ namespace IxreDex.Helpers
             await Policy.Handle(ExceptionPredicate)
                 .RetryAsync(MaxAttempts, (exception, retryCount, context) =>
                 {
-                    Retry(failureMessage, exception, retryCount);
+                    LogFailedAttempt(failureMessage, exception, retryCount);
                 })
                 #pragma warning disable CA1031
                 .ExecuteAndCaptureAsync(action);
@@ -79,14 +79,14 @@ namespace IxreDex.Helpers
         public static async Task<PolicyResult<T>> RetryWithDelayAsync<T>(string failureMessage, Func<Task<T>> action) =>
             await Policy.Handle(ExceptionPredicate)
                 .WaitAndRetryAsync(MaxAttempts, retryAttempt => TimeSpan.FromSeconds(Math.Pow(2, retryAttempt - 1)),
-                    (exception, timeSpan, retryCount, context) => Retry(failureMessage, exception, retryCount))
+                    (exception, timeSpan, retryCount, context) => LogFailedAttempt(failureMessage, exception, retryCount))
                 #pragma warning disable CA1031
                 .ExecuteAndCaptureAsync(action);
                 #pragma warning restore CA1031 
         /// <summary>
         /// Logs each failed attempt with its retry number, starting at 1.
         /// </summary>
-        private static void Retry(string failureMessage, Exception exception, int retryCount)
+        private static void LogFailedAttempt(string failureMessage, Exception exception, int retryCount)
         {
             logger.Error(exception, "{failureMessage} (attempt {retryCount})", failureMessage, retryCount);
         }

@@ -26,7 +26,7 @@ namespace IxreDex.Helpers
                 .AddText(subject)
                 .AddButton(new ToastButton()
                     .SetContent(Strings.Notification_DuplicateButton)
-                    .AddArgument(ActionArgumentName, "openInMFiles")
+                    .AddArgument(ActionArgumentName, NotificationActions.OpenInMFiles)
                     .AddArgument(UrlArgumentName, url))
                 .SetToastDuration(ToastDuration.Short)
                 .Show(toast => { toast.ExpirationTime = DateTime.Now.AddSeconds(ExpirationTime); });
@@ -69,7 +69,7 @@ namespace IxreDex.Helpers
             // the matching action.
             new ToastContentBuilder()
                 .AddText(Strings.InvalidConfigMessage_Failure)
-                .AddArgument(ActionArgumentName, "handleCorruptConfig")
+                .AddArgument(ActionArgumentName, NotificationActions.HandleCorruptConfig)
                 .Show(toast => { toast.ExpirationTime = DateTime.Now.AddSeconds(ExpirationTime); });
         }
 
@@ -77,7 +77,7 @@ namespace IxreDex.Helpers
         {
             new ToastContentBuilder()
                 .AddText(Strings.UpgradeRequired)
-                .AddArgument(ActionArgumentName, "handleUpgradeRequired")
+                .AddArgument(ActionArgumentName, NotificationActions.HandleUpgradeRequired)
                 .Show(toast => { toast.ExpirationTime = DateTime.Now.AddSeconds(ExpirationTime); });
         }
 
@@ -93,15 +93,15 @@ namespace IxreDex.Helpers
             {
                 switch (action)
                 {
-                    case "openInMFiles":
+                    case NotificationActions.OpenInMFiles:
                         // Indexing throws if the url argument is missing, so only toasts that set
                         // it should use this action.
                         WindowsFunctions.OpenUrl(args[UrlArgumentName]);
                         break;
-                    case "handleCorruptConfig":
+                    case NotificationActions.HandleCorruptConfig:
                         Globals.ThisAddIn.ThisAddIn_Quit();
                         break;
-                    case "handleUpgradeRequired":
+                    case NotificationActions.HandleUpgradeRequired:
                         Globals.ThisAddIn.RollBackSettingsAndQuit();
                         break;
                 }

@@ -47,12 +47,12 @@ namespace IxreDex.Helpers
 
         public static async Task<SerializableFilingObjectDto> GetFilingObjectAsync(MailItem mailItem)
         {
-            var filingObject = await FindUserPropertyAsync(mailItem, FilingObjectKey);
+            var json = await FindUserPropertyAsync(mailItem, FilingObjectKey);
             // Whitespace-only or absent values count as "no filing object" and yield null without
             // attempting to parse.
-            if (!string.IsNullOrWhiteSpace(filingObject))
+            if (!string.IsNullOrWhiteSpace(json))
             {
-                return DeserializeFilingObject(filingObject);
+                return DeserializeFilingObject(json);
             }
 
             return null;
@@ -71,10 +71,10 @@ namespace IxreDex.Helpers
 
         public static async Task<SerializableSuggestionFilingObjectDto> GetSuggestionAsync(MailItem mailItem)
         {
-            var filingObject = await FindUserPropertyAsync(mailItem, SuggestionKey);
-            if (!string.IsNullOrWhiteSpace(filingObject))
+            var json = await FindUserPropertyAsync(mailItem, SuggestionKey);
+            if (!string.IsNullOrWhiteSpace(json))
             {
-                return DeserializeSuggestionObject(filingObject);
+                return DeserializeSuggestionObject(json);
             }
 
             return null;
@@ -100,10 +100,10 @@ namespace IxreDex.Helpers
 
         public static async Task<SerializableSuggestionTimestampDto> GetSuggestionTimestampAsync(MailItem mailItem)
         {
-            var filingObject = await FindUserPropertyAsync(mailItem, SuggestionTimestampKey);
-            if (!string.IsNullOrWhiteSpace(filingObject))
+            var json = await FindUserPropertyAsync(mailItem, SuggestionTimestampKey);
+            if (!string.IsNullOrWhiteSpace(json))
             {
-                return DeserializeSuggestionTimestampObject(filingObject);
+                return DeserializeSuggestionTimestampObject(json);
             }
 
             return null;

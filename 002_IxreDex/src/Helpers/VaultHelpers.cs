@@ -135,7 +135,7 @@ namespace IxreDex.Helpers
 				// tries the API again.
 				LogHelper.Logger.Error(retryResult.FinalException,
 					"Getting email class info failed with all retry attempts");
-				LogHelper.Logger.Error($"Class not found.");
+				LogHelper.Logger.Error("Class not found.");
 				return default;
 			});
 		}
@@ -222,7 +222,7 @@ namespace IxreDex.Helpers
 
 				LogHelper.Logger.Error(retryResult.FinalException,
 					"Getting class data for object type failed.");
-				LogHelper.Logger.Error($"Object type class not found.");
+				LogHelper.Logger.Error("Object type class not found.");
 				return default;
 			});
 		}
@@ -245,12 +245,12 @@ namespace IxreDex.Helpers
 					// Save to a local variable so that we can filter it later and
 					// simplify the noise level, we also get information about
 					// extended class properties, but we dont need it
-					var localClass = @class.ClassProperties;
+					var classProperties = @class.ClassProperties;
 
 					// Filter class properties for direct property matches or
 					// lookup of the object we are interested
 					var propsWithObjectTypeId =
-						localClass.Where(propDef =>
+						classProperties.Where(propDef =>
 							propDef.ValueListId == objectTypeId &&
 							propDef.ValueListId != 0 &&
 							propDef.UpdateType == default(MFUpdateType)
@@ -303,7 +303,7 @@ namespace IxreDex.Helpers
 			// Check-out, check-in and undo use the delayed retry. On a final failure they log and
 			// carry a default version instead of throwing.
 			var checkOutResult = await RetryHelper.RetryWithDelayAsync(
-				$"Checking out object with {$"ID = {objectId.ID} failed."}",
+				$"Checking out object with ID = {objectId.ID} failed.",
 				async () => await Task.Run(
 					() => vault.ObjectOperations.CheckOut(objectId)));
 
@@ -383,7 +383,7 @@ namespace IxreDex.Helpers
 			{
 				// Null or empty input gives an empty string. Any exception while formatting is
 				// logged and also gives an empty string.
-				if (default == propertyValues || propertyValues.Count == default(int))
+				if (propertyValues == null || propertyValues.Count == 0)
 				{
 					return string.Empty;
 				}
@@ -409,10 +409,9 @@ namespace IxreDex.Helpers
 		public static List<int> GetIds(this PropertyValues propertyValues)
 		{
 			// Null entries are skipped. Order and duplicate definition IDs are kept.
-			var returnList = propertyValues.Cast<PropertyValue>()
-				.Where(x => default != x).Select(
+			return propertyValues.Cast<PropertyValue>()
+				.Where(x => x != null).Select(
 					x => x.PropertyDef).ToList();
-			return returnList;
 		}
 
 		public static async Task<int> GetObjectTypeDefaultPropertyDefinitionIdAsync(
