@@ -63,7 +63,7 @@ namespace IxreDex.Ribbons
         private const string SaveButtonId = "SaveButton";
         private const string SaveAttachmentsButtonId = "SaveAttachmentsButton";
 
-        private const string HomeFileEmialButtonId = "Home_FileEmailButton";
+        private const string HomeFileEmailButtonId = "Home_FileEmailButton";
         private const string HomeShowEmailButtonId = "Home_ShowInMFilesButton";
         private const string MessageSendAndSaveButtonId = "Message_SendAndSaveButton";
 
@@ -80,40 +80,36 @@ namespace IxreDex.Ribbons
         /// </summary>
         public void ChangeButtonsState(bool isEmailSelected)
         {
-            var newState = isEmailSelected;
-            if(isButtonsEnabled != newState)
+            if(isButtonsEnabled != isEmailSelected)
             {
-                isButtonsEnabled = newState;
+                isButtonsEnabled = isEmailSelected;
                 Invalidate();
             }
         }
 
         public void ChangeComposeSaveButtonsState(bool hasData)
         {
-            var newState = hasData;
-            if (isComposeSaveButtonsEnabled != newState)
+            if (isComposeSaveButtonsEnabled != hasData)
             {
-                isComposeSaveButtonsEnabled = newState;
+                isComposeSaveButtonsEnabled = hasData;
                 Invalidate();
             }
         }
 
         public void ChangeComposeSendButtonsState(bool hasData)
         {
-            var newState = hasData;
-            if (isComposeSendButtonsEnabled != newState)
+            if (isComposeSendButtonsEnabled != hasData)
             {
-                isComposeSendButtonsEnabled = newState;
+                isComposeSendButtonsEnabled = hasData;
                 Invalidate();
             }
         }
 
         public void ChangeComposeAttachmentsButtonsState(bool hasData)
         {
-            var newState = hasData;
-            if (isComposeSaveAttachmentsButtonEnabled != newState)
+            if (isComposeSaveAttachmentsButtonEnabled != hasData)
             {
-                isComposeSaveAttachmentsButtonEnabled = newState;
+                isComposeSaveAttachmentsButtonEnabled = hasData;
                 Invalidate();
             }
         }
@@ -194,7 +190,7 @@ namespace IxreDex.Ribbons
             switch (control.Id)
             {
                 case FileEmailButtonId:
-                case HomeFileEmialButtonId:
+                case HomeFileEmailButtonId:
                     return IxreDex.Resources.IxreDex.FileEmail;
 
                 case ShowEmailButtonId:
@@ -237,7 +233,7 @@ namespace IxreDex.Ribbons
             switch (control.Id)
             {
                 case FileEmailButtonId:
-                case HomeFileEmialButtonId:
+                case HomeFileEmailButtonId:
                 case ShowEmailButtonId:
                 case HomeShowEmailButtonId:
                 case ShowEmailContextMenuButtonId:
@@ -271,7 +267,7 @@ namespace IxreDex.Ribbons
         {
             using (new ExecutionTimeStatistic("ShowInMFilesButton_ClickCallback", settings.DefaultVaultId))
             {
-                var result = await ShowInMFiles(Globals.ThisAddIn.SelectedMailItem);
+                await ShowInMFiles(Globals.ThisAddIn.SelectedMailItem);
             }
         }
 
@@ -279,7 +275,7 @@ namespace IxreDex.Ribbons
         {
             using (new ExecutionTimeStatistic("ShowInMFilesButton_ClickCallback", settings.DefaultVaultId))
             {
-                var result = await ShowInMFiles(Globals.ThisAddIn.SelectedMailItem);
+                await ShowInMFiles(Globals.ThisAddIn.SelectedMailItem);
             }
         }
 
@@ -361,18 +357,18 @@ namespace IxreDex.Ribbons
 
                     // Add the "Other..." button.
                     var otherButton =
-                        $"<button id=\"otherHeaderId\" " +
+                        "<button id=\"otherHeaderId\" " +
                         $"label=\"{IxreDex.Resources.IxreDex.Other}\" " +
                         @"onAction=""OpenSaveToMFilesDialogButton_ClickCallback""/>";
 
                     // The returned XML must use the 2009/07 customui namespace for Office to
                     // accept the dynamic menu.
                     return
-                        $@"<menu xmlns=""http://schemas.microsoft.com/office/2009/07/customui"">" +
+                        @"<menu xmlns=""http://schemas.microsoft.com/office/2009/07/customui"">" +
                         $@"<button id=""recentHeaderId"" label=""{IxreDex.Resources.IxreDex.Recent}"" enabled=""false""/>" + // Recent:
-                        $@"{recentsXml}" +
-                        $@"<menuSeparator id=""otherSeparator"" />" +
-                        $@"{otherButton}" +
+                        recentsXml +
+                        @"<menuSeparator id=""otherSeparator"" />" +
+                        otherButton +
                         "</menu>";
                 }
             }
@@ -382,7 +378,7 @@ namespace IxreDex.Ribbons
         {
             using (new ExecutionTimeStatistic("SaveToMFilesButton_ClickCallback", settings.DefaultVaultId))
             {
-                MailItem	mailItem = Globals.ThisAddIn.SelectedMailItem;
+                MailItem mailItem = Globals.ThisAddIn.SelectedMailItem;
                 if (mailItem == null)
                 {
                     return;

@@ -90,10 +90,10 @@ namespace IxreDex.Services
                     {
                         var task = await Task.WhenAny(searchTasks);
                         searchTasks.Remove(task);
-                        var objects = await task;
-                        if (objects?.Count > 0)
+                        var foundMailItems = await task;
+                        if (foundMailItems?.Count > 0)
                         {
-                            mailItem = objects.First();
+                            mailItem = foundMailItems.First();
                             cancellationTokenSource.Cancel();
                             break;
                         }

@@ -24,7 +24,7 @@ namespace IxreDex.Services
     [ExcludeFromCodeCoverage]
     public class FilingService : IExternalService
     {
-        private const int EmailObjectTypeId = 20;
+        private const int EmailObjectTypeId = (int)MFBuiltInObjectType.MFBuiltInObjectTypeEmail;
 
         private static readonly Logger logger = LogHelper.Logger;
         private static readonly IxreDex.Shared.VaultConnectionService vaultConnectionService = IxreDex.Shared.VaultConnectionService.GetInstance();

@@ -140,10 +140,9 @@ namespace IxreDex.Services
                 // Walks back from the newest chain entry down to, but not including, the base.
                 for (int i = previousEmails.Count - 1; i > index; i--)
                 {
-                    string vaultId = propertyData.VaultId;
                     string previousMessageId = await previousEmails[i].GetAsync<string>(PropertySchemas.Id);
 
-                    FilingQueueHelper.Enqueue(new SerializableQueueFilingObjectDto(vaultId, previousMessageId));
+                    FilingQueueHelper.Enqueue(new SerializableQueueFilingObjectDto(propertyData.VaultId, previousMessageId));
                 }
             }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -9,8 +8,6 @@ using IxreDex.Exceptions;
 using IxreDex.Helpers;
 using IxreDex.Shared;
 using NLog;
-using ReqMfClientVersion = IxreDex.Properties.Settings;
-using ReqMfServerVersion = IxreDex.Properties.Settings;
 
 namespace IxreDex.Services
 {
@@ -21,7 +18,7 @@ namespace IxreDex.Services
 
         private const int MaxTextTypeLength = 100;
 
-        private const int MessageIdPropertyDefId = 83;
+        private const int MessageIdPropertyDefId = (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefMessageID;
 
         private static readonly Logger logger = LogHelper.Logger;
         private static readonly VaultConnectionService vaultConnectionService = VaultConnectionService.GetInstance();
@@ -44,7 +41,7 @@ namespace IxreDex.Services
 
             // Both minimums are read from application settings and parsed with Version.Parse, so a
             // setting that is not a dotted version throws FormatException before any check runs.
-            string minClientVersion = ReqMfClientVersion.Default.RequiredMFClientVersion;
+            string minClientVersion = Properties.Settings.Default.RequiredMFClientVersion;
             var parsedMinClientVersion = Version.Parse(minClientVersion);
 
             // The client version is compared first. When it is older than the minimum, the add-in
@@ -57,7 +54,7 @@ namespace IxreDex.Services
                     minClientVersion));
             }
 
-            string minServerVersion = ReqMfServerVersion.Default.RequiredMFServerVersion;
+            string minServerVersion = Properties.Settings.Default.RequiredMFServerVersion;
             var parsedMinServerVersion = Version.Parse(minServerVersion);
 
             // Version comparison is numeric per component, so "10.2" is greater than "9.9". A
@@ -105,8 +102,7 @@ namespace IxreDex.Services
 
             // ObjectVersions only exposes the non-generic IEnumerable, so it is cast to
             // ObjectVersion before it can be indexed.
-            IEnumerable searchEnumerable = objectVersions;
-            var searchResultCasted = searchEnumerable.Cast<ObjectVersion>().ToList();
+            var searchResultCasted = objectVersions.Cast<ObjectVersion>().ToList();
             var result = new ObjectVersionAndProperties[searchResultCasted.Count];
 
             var lockObj = new object();
@@ -137,7 +133,7 @@ namespace IxreDex.Services
 
         public async Task<ObjectVersion> GetObjectInfoAsync(IVault vault, int objectId, int objectTypeId)
         {
-            var objId = new ObjVer
+            var objVer = new ObjVer
             {
                 ObjID = new ObjID
                 {
@@ -146,7 +142,7 @@ namespace IxreDex.Services
                 Type = objectTypeId
             };
 
-            return await Task.Run(() => vault.ObjectOperations.GetObjectInfo(objId, true, false));
+            return await Task.Run(() => vault.ObjectOperations.GetObjectInfo(objVer, true, false));
         }
 
         /// <summary>
@@ -188,14 +184,14 @@ namespace IxreDex.Services
                     false
                 )
             );
-            // Results are restricted to object type 20.
+            // Results are restricted to the email object type.
             conditions.Add(
                 2,
                 VaultHelpers.CreateSearchCondition(
                     MFConditionType.MFConditionTypeEqual
                     , MFStatusType.MFStatusTypeObjectTypeID,
                     MFDataType.MFDatatypeLookup,
-                    (MFBuiltInObjectType)20
+                    MFBuiltInObjectType.MFBuiltInObjectTypeEmail
                 )
             );
 

@@ -269,14 +269,14 @@ namespace IxreDex.Services
                                         // entry is skipped only when the name found is blank.
                                         if (objectNamesByObjectId.ContainsKey((filingObject.AdditionalFilingObjectTypeId.Value, filingObject.AdditionalFilingObjectId.Value)))
                                         {
-                                            var additionalObjectTypeName = objectNamesByObjectId[(filingObject.AdditionalFilingObjectTypeId.Value, filingObject.AdditionalFilingObjectId.Value)];
-                                            if (!string.IsNullOrWhiteSpace(additionalObjectTypeName))
+                                            var additionalObjectName = objectNamesByObjectId[(filingObject.AdditionalFilingObjectTypeId.Value, filingObject.AdditionalFilingObjectId.Value)];
+                                            if (!string.IsNullOrWhiteSpace(additionalObjectName))
                                             {
-                                                recentFilingObject.AdditionalFilingObjectName = additionalObjectTypeName;
+                                                recentFilingObject.AdditionalFilingObjectName = additionalObjectName;
                                             }
                                             else
                                             {
-                                                logger.Warn($"Getting recent objects list failed.");
+                                                logger.Warn("Getting recent objects list failed.");
                                                 skip = true;
                                             }
                                         }

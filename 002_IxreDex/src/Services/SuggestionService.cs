@@ -401,13 +401,7 @@ namespace IxreDex.Services
 			logger.Trace("Checking local suggestions - From Address.");
 			// The last resort matches any filed message with the same subject, whatever its sender
 			// or conversation.
-			var fromMatch = await SearchForSuggestionAsync(vaultId, emailsWithSameSubject, cancellationToken);
-			if (fromMatch != null)
-			{
-				return fromMatch;
-			}
-
-			return null;
+			return await SearchForSuggestionAsync(vaultId, emailsWithSameSubject, cancellationToken);
 		}
 		
 
@@ -559,14 +553,14 @@ namespace IxreDex.Services
 				foreach (var fileName in fileNames)
 				{
 					// Name or title can be anything. Make sure to not use this property for anything else.
-					const int placeholdePropId = 0;
+					const int placeholderPropId = 0;
 					var propertySearches = new List<PropertySearchModel>
 					{
 						new PropertySearchModel
 						{
 							// Property id 0 acts only as a marker for the attachment search, and
 							// the text type goes with it.
-							Property = new ClassPropertyModel(placeholdePropId, MFDataType.MFDatatypeText),
+							Property = new ClassPropertyModel(placeholderPropId, MFDataType.MFDatatypeText),
 							SearchText = fileName
 						}
 					};
@@ -583,16 +577,16 @@ namespace IxreDex.Services
 			// The first non-null result wins, so conversation matches have no priority over sender
 			// or attachment matches. Searches still running after a hit keep running, and their
 			// results are discarded.
-			var tasks = suggestionTasks.Count;
-			for (var task = 0; task < tasks; ++task)
+			var suggestionTaskCount = suggestionTasks.Count;
+			for (var i = 0; i < suggestionTaskCount; ++i)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
-				var suggestion = await Task.WhenAny(suggestionTasks);
-				suggestionTasks.Remove(suggestion);
+				var completedTask = await Task.WhenAny(suggestionTasks);
+				suggestionTasks.Remove(completedTask);
 
 				// Awaiting a faulted search rethrows its exception here, which ends the whole
 				// vault search even if other searches could still have produced a hit.
-				var filingObject = await suggestion;
+				var filingObject = await completedTask;
 				cancellationToken.ThrowIfCancellationRequested();
 
 				if (filingObject != null)
@@ -613,7 +607,6 @@ namespace IxreDex.Services
 			List<Attachment> attachments,
 			CancellationToken cancellationToken)
 		{
-			var stopwatch = Stopwatch.StartNew();
 			var filteredEmailsWithAttachments = new List<MailItem>();
 
 			// The Outlook item access below runs through the dispatcher, as the class summary
@@ -671,11 +664,9 @@ namespace IxreDex.Services
 
 			// With no candidates, the dispatch in SearchForSuggestionAsync is skipped and null is
 			// returned.
-			var filingObject = filteredEmailsWithAttachments.Count > 0
+			return filteredEmailsWithAttachments.Count > 0
 				? await SearchForSuggestionAsync(vaultId, filteredEmailsWithAttachments.ToArray(), cancellationToken)
 				: null;
-			
-			return filingObject;
 			
 		}
 		
@@ -776,7 +767,7 @@ namespace IxreDex.Services
 			// last entry in the list wins.
 			var vaultSettings = VaultSettingsHelper
 				.Deserialize(Properties.Settings.Default.VaultSettingsJson)?
-				.GroupBy(p => p.VaultId, StringComparer.OrdinalIgnoreCase)?
+				.GroupBy(p => p.VaultId, StringComparer.OrdinalIgnoreCase)
 				.ToDictionary(a => a.Key, a => a.Last(), StringComparer.OrdinalIgnoreCase);
 
 			if (vaultSettings != null && vaultSettings.TryGetValue(vaultId, out var vaultSetting) && vaultSetting != null)
