@@ -23,8 +23,7 @@ namespace IxreDex.Models
         {
             try
             {
-                var result = JsonConvert.DeserializeObject<AdvancedSuggestionSettings>(advancedSuggestionSettings);
-                return result;
+                return JsonConvert.DeserializeObject<AdvancedSuggestionSettings>(advancedSuggestionSettings);
             }
             catch (System.Exception)
             {

@@ -116,16 +116,16 @@ namespace IxreDex.Settings.VaultSettings
 
             Dictionary<int, IxreDex.Models.ClassPropertyModel> allPropertyDefs = await ClassOperationsHelper.GetAllPropertyDefsAsync(vault);
 
-            foreach (AdvancedPropertyDto a in result)
+            foreach (AdvancedPropertyDto property in result)
             {
                 // A result whose property definition id is missing from the vault leaves
                 // actPropDef at its default and keeps its own data type. Otherwise the data type is
                 // replaced with the vault's own type where the two differ.
-                allPropertyDefs.TryGetValue(a.PropertyDefinitionId, out var actPropDef);
-                    if (actPropDef != null && actPropDef.DataType != a.DataType)
-                    {
-                        a.UpdateDataType(actPropDef.DataType);
-                    }
+                allPropertyDefs.TryGetValue(property.PropertyDefinitionId, out var actPropDef);
+                if (actPropDef != null && actPropDef.DataType != property.DataType)
+                {
+                    property.UpdateDataType(actPropDef.DataType);
+                }
             }
 
             return result;

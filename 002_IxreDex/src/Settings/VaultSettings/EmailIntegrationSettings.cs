@@ -29,7 +29,7 @@ namespace IxreDex.Settings.VaultSettings
             if (!intialized)
             {
                 // The named-value reads run on a pool thread, off the calling thread.
-                await System.Threading.Tasks.Task.Run(async () =>
+                await Task.Run(async () =>
                 {
                     await converter.InitAsync();
                     Advanced = converter.GetFromNVS<AdvancedSettings>();

@@ -145,7 +145,6 @@ namespace IxreDex.Settings.VaultSettings
 
                 for (int i = 0; i < properties.Length; i++)
                 {
-                    Type itemType = properties[i].PropertyType;
                     NVSKeyAttribute attribute = (NVSKeyAttribute)Attribute.GetCustomAttribute(properties[i], typeof(NVSKeyAttribute));
 
                     if (attribute.Name.Equals("AdditionalFilingObjectTypes"))
