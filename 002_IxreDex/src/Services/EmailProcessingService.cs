@@ -313,7 +313,7 @@ namespace IxreDex.Services
         /// search. The path is filled only when a match exists, and it stays null if building the
         /// view fails.
         /// </summary>
-        public static async Task<(bool hasDuplicate, string objectGuid)> CheckForDuplicatesAsync(string messageId, IVault vault, MFBuiltInObjectType objectType = MFBuiltInObjectType.MFBuiltInObjectTypeEmail)
+        public static async Task<(bool hasDuplicate, string duplicatePath)> CheckForDuplicatesAsync(string messageId, IVault vault, MFBuiltInObjectType objectType = MFBuiltInObjectType.MFBuiltInObjectTypeEmail)
         {
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             string duplicatePath = null;
@@ -329,8 +329,7 @@ namespace IxreDex.Services
             {
                 // Only whether a match exists matters here, so at most 1 result is requested, with
                 // a 60-second search timeout.
-                var result = vault.ObjectSearchOperations.SearchForObjectsByConditionsEx(conditions, MFSearchFlags.MFSearchFlagReturnLatestVisibleVersion, true, 1, 60);
-                return result;
+                return vault.ObjectSearchOperations.SearchForObjectsByConditionsEx(conditions, MFSearchFlags.MFSearchFlagReturnLatestVisibleVersion, true, 1, 60);
             });
 
             var found = results.Count > 0;
@@ -453,12 +452,12 @@ namespace IxreDex.Services
                 // example through a workflow state change, and the lookups must come from the
                 // stored version.
                 var getResults = await Task.Run(() => vault.ObjectOperations.GetLatestObjectVersionAndProperties(ov.ObjVer.ObjID, true, false));
-                var conversationPropDefid = await VaultHelpers.GetObjectTypeDefaultPropertyDefinitionIdAsync(vault, 21);
+                var conversationPropDefid = await VaultHelpers.GetObjectTypeDefaultPropertyDefinitionIdAsync(vault, (int)MFBuiltInObjectType.MFBuiltInObjectTypeEmailConversation);
                 var conversationPropertyValue = getResults.Properties.SearchForProperty(conversationPropDefid);
                 var conversationPropertyValueLookups = conversationPropertyValue.Value.GetValueAsLookups();
-                foreach (Lookup convs in conversationPropertyValueLookups)
+                foreach (Lookup conversationLookup in conversationPropertyValueLookups)
                 {
-                    var objVer = convs.GetAsObjVer();
+                    var objVer = conversationLookup.GetAsObjVer();
 
                     PropertyValue conversationIdValue = null;
                     try
@@ -630,8 +629,7 @@ namespace IxreDex.Services
 
                         foreach (SourceObjectFile sourceFile in sourceFiles)
                         {
-                            var result = await CreateSFDAttachmentAsync(attachmentsProperties, allProperties, sourceFile, vault);
-                            if (result)
+                            if (await CreateSFDAttachmentAsync(attachmentsProperties, allProperties, sourceFile, vault))
                             {
                                 attachmentsSaved++;
                             }
@@ -763,11 +761,11 @@ namespace IxreDex.Services
             fileCollection.Add(-1, file);
 
             var createdSuccessfully = false;
-            await RetryHelper.RetryAsync($"Creation of an attachment failed.", async () =>
+            await RetryHelper.RetryAsync("Creation of an attachment failed.", async () =>
             {
-                // Object type 0 is passed, and the new object is created as single-file and
-                // checked in.
-                await Task.Run(() => vault.ObjectOperations.CreateNewObjectEx(0, properties, fileCollection, true, true, null));
+                // The document object type is passed, and the new object is created as single-file
+                // and checked in.
+                await Task.Run(() => vault.ObjectOperations.CreateNewObjectEx((int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, properties, fileCollection, true, true, null));
                 createdSuccessfully = true;
             });
 
@@ -791,11 +789,11 @@ namespace IxreDex.Services
             fileCollection.Add(-1, file);
 
             var createdSuccessfully = false;
-            await RetryHelper.RetryAsync($"Creation of an attachment with ignored required properties failed.", async () =>
+            await RetryHelper.RetryAsync("Creation of an attachment with ignored required properties failed.", async () =>
             {
                 logger.Trace("Creating new object version for attachment.");
 
-                var attachmentObjVer = await Task.Run(() => vault.ObjectOperations.CreateNewObjectEx(0, allProperties, fileCollection, true, true, null));
+                var attachmentObjVer = await Task.Run(() => vault.ObjectOperations.CreateNewObjectEx((int)MFBuiltInObjectType.MFBuiltInObjectTypeDocument, allProperties, fileCollection, true, true, null));
 
                 logger.Trace("Object version created for attachment.");
                 logger.Trace("Settings the properties for the attachment.");
@@ -1047,7 +1045,7 @@ namespace IxreDex.Services
         private async Task AddFilingObject(PropertyValues emailProperties, int? defaultClassId, int objectTypeId, string filingObjectName, int filingObjectId)
         {
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-            var stringLookup = new Lookup
+            var filingObjectLookup = new Lookup
             {
                 DisplayValue = filingObjectName,
                 Item = filingObjectId,
@@ -1055,20 +1053,18 @@ namespace IxreDex.Services
             };
 
             var lookups = new Lookups();
-            lookups.Add(-1, stringLookup);
+            lookups.Add(-1, filingObjectLookup);
 
             //dict of value list with properties with this value as default lookup/mslookup
-            var getObjectTypePropertyDefinitions = await VaultHelpers.GetObjectTypePropertyDefinitionIdByClassAsync(vault, defaultClassId, objectTypeId);
+            var propertyIdsByDataType = await VaultHelpers.GetObjectTypePropertyDefinitionIdByClassAsync(vault, defaultClassId, objectTypeId);
 
-            if (!getObjectTypePropertyDefinitions.Any())
+            if (!propertyIdsByDataType.Any())
             {
                 logger.Trace("Object type properties was empty. objectTypeId={objectTypeId}", objectTypeId);
             }
 
-            foreach (var item in getObjectTypePropertyDefinitions)
+            foreach (var property in propertyIdsByDataType) //lookup property definition foreign key of value list
             {
-                var property = item;//lookup property definition foreign key of value list
-
                 if (property.Key == MFDataType.MFDatatypeMultiSelectLookup)
                 {
                     foreach (var propertyId in property.Value)
@@ -1113,7 +1109,7 @@ namespace IxreDex.Services
                                 vault,
                                 propertyId,
                                 property.Key,
-                                stringLookup));
+                                filingObjectLookup));
                     }
                 }
             }
@@ -1153,9 +1149,8 @@ namespace IxreDex.Services
                     logger.Trace("Object type properties was empty.");
                 }
 
-                foreach (var itemInner in filingObjectPropertyToItemType)
+                foreach (var property in filingObjectPropertyToItemType)
                 {
-                    var property = itemInner;
                     foreach (var propertyId in property.Value)
                     {
                         if (emailProperties.SearchForPropertyLocal(propertyId) != null)
@@ -1201,13 +1196,13 @@ namespace IxreDex.Services
                                 continue;
                             }
 
-                            var ov = new PropertyValue
+                            var filteredPropertyValue = new PropertyValue
                             {
                                 PropertyDef = filingObjectProperty.PropertyDef
                             };
-                            ov.TypedValue.SetValueToMultiSelectLookup(lookupsAfterFilter);
+                            filteredPropertyValue.TypedValue.SetValueToMultiSelectLookup(lookupsAfterFilter);
 
-                            emailProperties.Add(-1, ov);
+                            emailProperties.Add(-1, filteredPropertyValue);
                             continue;
                         }
                         //MFDatatypeLookup
@@ -1357,7 +1352,7 @@ namespace IxreDex.Services
         {
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             var sourceObjectFiles = new SourceObjectFiles();
-            var emailPath = await Task.Run(() => $"{Path.GetTempPath()}{Guid.NewGuid()}.{SaveType}");
+            var emailPath = $"{Path.GetTempPath()}{Guid.NewGuid()}.{SaveType}";
 
             await Task.Run(() => mailItem.SaveAs(emailPath, OutlookSaveType));
 
@@ -1433,11 +1428,7 @@ namespace IxreDex.Services
                 searchCriteria.FullTextSearchFlags = MFFullTextSearchFlags.MFFullTextSearchFlagAfterConfigureLastUsed |
                                                         MFFullTextSearchFlags.MFFullTextSearchFlagMetadata;
 
-                var resultView = await Task.Run(() =>
-                {
-                    var result = vault.ViewOperations.AddTemporarySearchViewEx(tempView, searchCriteria, true);
-                    return result;
-                });
+                var resultView = await Task.Run(() => vault.ViewOperations.AddTemporarySearchViewEx(tempView, searchCriteria, true));
 
                 return await Task.Run(() => vault.ViewOperations.GetViewLocationInClient(resultView.ID, true));
             }
@@ -1727,7 +1718,7 @@ namespace IxreDex.Services
                 return customersFromContactPersons;
             }
 
-            var contactPersosnsLookupCollection = (from ObjectVersion x in searchResults select new Lookup { DisplayValue = x.Title, Item = x.ObjVer.ID, Version = -1 }).ToList();
+            var contactPersonsLookupCollection = (from ObjectVersion x in searchResults select new Lookup { DisplayValue = x.Title, Item = x.ObjVer.ID, Version = -1 }).ToList();
             if (filingSettings.General.Email.HasValue)
             {
                 var itemsIndexesForRemove = new List<int>();
@@ -1761,32 +1752,30 @@ namespace IxreDex.Services
                         continue;
                     }
 
-                    var contactOwnerProperty =
-                        propertyValuesOfMultipleObjects[i][contactOwnerIndex];
                     // A contact that has the owner property is added to the customer list, even if
                     // it is dropped from the contact property.
-                    customersFromContactPersons.Add(contactPersosnsLookupCollection[i - 1]);
+                    customersFromContactPersons.Add(contactPersonsLookupCollection[i - 1]);
 
                 }
 
                 for (int i = 0; i < itemsIndexesForRemove.Count; i++)
                 {
-                    contactPersosnsLookupCollection.RemoveAt(itemsIndexesForRemove[i] - i);
+                    contactPersonsLookupCollection.RemoveAt(itemsIndexesForRemove[i] - i);
                 }
             }
 
-            if (contactPersosnsLookupCollection.Count <= 0)
+            if (contactPersonsLookupCollection.Count <= 0)
             {
                 return customersFromContactPersons;
             }
 
-            contactPersosnsLookupCollection = contactPersosnsLookupCollection
+            contactPersonsLookupCollection = contactPersonsLookupCollection
                 .OrderBy(x => x.Item)
                 .Distinct(new LookupComparer())
                 .ToList();
 
             var cLookups = new Lookups();
-            contactPersosnsLookupCollection.ForEach(x => cLookups.Add(-1, x));
+            contactPersonsLookupCollection.ForEach(x => cLookups.Add(-1, x));
             propertyValues.Add(-1, await VaultHelpers.CreatePropertyValueAsync(vault, contactPersonPropertyDefinition.Value, MFDataType.MFDatatypeMultiSelectLookup, cLookups));
 
             return customersFromContactPersons;

@@ -84,7 +84,7 @@ namespace IxreDex.Services
             var vault = await GetVaultAsync(vaultId);
             // Duplicates are looked up by the message ID property, not by the Outlook EntryID.
             var duplicateCheck = await EmailProcessingService.CheckForDuplicatesAsync(await MailItemHelper.GetAsync<string>(mailItem, PropertySchemas.Id), vault);
-            return new DuplicateResultDto(duplicateCheck.hasDuplicate, duplicateCheck.objectGuid);
+            return new DuplicateResultDto(duplicateCheck.hasDuplicate, duplicateCheck.duplicatePath);
         }
 
         public async Task<IVault> GetVaultAsync(string vaultId)
@@ -292,17 +292,17 @@ namespace IxreDex.Services
                     // Both checks always run against the vault. A hit in the email-object check
                     // wins over a hit in the document check; a hit without an object GUID counts
                     // as not found.
-                    if (firstDuplicateCheck.hasDuplicate && !String.IsNullOrEmpty(firstDuplicateCheck.objectGuid))
+                    if (firstDuplicateCheck.hasDuplicate && !String.IsNullOrEmpty(firstDuplicateCheck.duplicatePath))
                     {
                         result.Shown = true;
                         result.FoundInVaultName = vault.Name;
-                        WindowsFunctions.OpenUrl(firstDuplicateCheck.objectGuid);
+                        WindowsFunctions.OpenUrl(firstDuplicateCheck.duplicatePath);
                     }
-                    else if (secondDuplicateCheck.hasDuplicate && !String.IsNullOrEmpty(secondDuplicateCheck.objectGuid))
+                    else if (secondDuplicateCheck.hasDuplicate && !String.IsNullOrEmpty(secondDuplicateCheck.duplicatePath))
                     {
                         result.Shown = true;
                         result.FoundInVaultName = vault.Name;
-                        WindowsFunctions.OpenUrl(secondDuplicateCheck.objectGuid);
+                        WindowsFunctions.OpenUrl(secondDuplicateCheck.duplicatePath);
                     }
                 }
                 else
@@ -346,7 +346,7 @@ namespace IxreDex.Services
                     IVault vault = await GetVaultAsync(connection.ServerVaultGUID);
                     var firstDuplicateCheck = await EmailProcessingService.CheckForDuplicatesAsync(messageId, vault);
                     var secondDuplicateCheck = await EmailProcessingService.CheckForDuplicatesAsync(messageId, vault, MFBuiltInObjectType.MFBuiltInObjectTypeDocument);
-                    if (firstDuplicateCheck.hasDuplicate && !String.IsNullOrEmpty(firstDuplicateCheck.objectGuid))
+                    if (firstDuplicateCheck.hasDuplicate && !String.IsNullOrEmpty(firstDuplicateCheck.duplicatePath))
                     {
                         result.Shown = true;
                         // FoundInVaultNumber is 1-based while the logged iteration is 0-based. A
@@ -354,18 +354,18 @@ namespace IxreDex.Services
                         result.FoundInVaultNumber = i + 1;
                         result.FoundInVaultName = vault.Name;
                         LogHelper.Logger.Info("Email was found in iteration '{i}' of '{count}'.", i, connections.Count);
-                        WindowsFunctions.OpenUrl(firstDuplicateCheck.objectGuid);
+                        WindowsFunctions.OpenUrl(firstDuplicateCheck.duplicatePath);
                         // The search stops at the first vault containing the email, so the order
                         // of the connection list decides which vault opens.
                         break;
                     }
-                    else if (secondDuplicateCheck.hasDuplicate && !String.IsNullOrEmpty(secondDuplicateCheck.objectGuid))
+                    else if (secondDuplicateCheck.hasDuplicate && !String.IsNullOrEmpty(secondDuplicateCheck.duplicatePath))
                     {
                         result.Shown = true;
                         result.FoundInVaultNumber = i + 1;
                         result.FoundInVaultName = vault.Name;
                         LogHelper.Logger.Info("Email was found in iteration '{i}' of '{count}'.", i, connections.Count);
-                        WindowsFunctions.OpenUrl(secondDuplicateCheck.objectGuid);
+                        WindowsFunctions.OpenUrl(secondDuplicateCheck.duplicatePath);
                         break;
                     }
                 }

@@ -22,7 +22,7 @@ namespace IxreDex.Services
         Task<List<EmailDataDto>> SearchLastChangedObjectsAsync(string vaultId, bool searchDeleted, DateTime sinceModifiedDateUtc);
 
         /// <summary>
-        /// A null since-date presumably means no time limit; the result is the object a
+        /// A null since-date means no time limit; the result is the object a
         /// conversation was filed to.
         /// </summary>
         Task<FilingObjectDto> SearchFilingObjectByConversationId(string vaultId, string conversationId, int? defaultEmailClass, DateTime? sinceModifiedDateUtc);

@@ -380,7 +380,7 @@ namespace IxreDex.Services
                                                     MFExternalDBRefreshType.MFExternalDBRefreshTypeNone,
                                                     true,
                                                     propertyDefId, 5000));
-            return (searchResults.Count > 0);
+            return searchResults.Count > 0;
         }
 
         /// <summary>
@@ -488,7 +488,7 @@ namespace IxreDex.Services
                                 Lookup objectClassLookup = classPropertyValue.TypedValue.GetValueAsLookup();
                                 int objectClassId = objectClassLookup.Item;
 
-                                Dictionary<MFDataType, List<int>> propertyIdsByDataTypeDict = await VaultHelpers.GetObjectTypePropertyDefinitionIdByClassAsync(vault, classPropertyValue.TypedValue.GetValueAsLookup()?.Item, primaryFilingObjectTypeId);
+                                Dictionary<MFDataType, List<int>> propertyIdsByDataTypeDict = await VaultHelpers.GetObjectTypePropertyDefinitionIdByClassAsync(vault, objectClassId, primaryFilingObjectTypeId);
                                 if (propertyIdsByDataTypeDict.Count > 0)
                                 {
                                     cancellationToken.ThrowIfCancellationRequested();
@@ -801,9 +801,9 @@ namespace IxreDex.Services
                                                                   MFDataType.MFDatatypeBoolean,
                                                                   false));
 
-            // Property ID 0 with Contains matches the search text against the object name.
+            // The name-or-title property with Contains matches the search text against the object name.
             conditions.Add(-1, VaultHelpers.CreateSearchCondition(MFConditionType.MFConditionTypeContains,
-                                                                  0,
+                                                                  (int)MFBuiltInPropertyDef.MFBuiltInPropertyDefNameOrTitle,
                                                                   MFDataType.MFDatatypeText,
                                                                   searchText));
 
@@ -839,7 +839,7 @@ namespace IxreDex.Services
             // The ID is cut to its first 100 characters and matched with StartsWith, so longer
             // stored IDs still match by prefix. For example, a 150-character ID is searched by its
             // first 100 characters.
-            string conversationIDValue = conversationId.Length > 100 ? conversationId.Substring(0, 100) : conversationId;
+            string conversationIDValue = conversationId.Length > EmailProcessingService.MaxTextTypeLength ? conversationId.Substring(0, EmailProcessingService.MaxTextTypeLength) : conversationId;
 
             SearchConditions conditions = new SearchConditions();
 
@@ -1105,12 +1105,12 @@ namespace IxreDex.Services
             return result;
         }
 
-        private static async Task<SearchConditions> AddFilingObjectSearchConditions(IVault vault, SearchConditions searchConditions, int classId, int filingObjectId)
+        private static async Task<SearchConditions> AddFilingObjectSearchConditions(IVault vault, SearchConditions searchConditions, int classId, int filingObjectTypeId)
         {
             var conditions = CopySearchConditions(searchConditions);
             // Every property of the class that points to the filing type must be filled. A class
             // with no such property leaves only the copied e-mail conditions.
-            var propertyIdsByDataTypeDict = await VaultHelpers.GetObjectTypePropertyDefinitionIdByClassAsync(vault, classId, filingObjectId);
+            var propertyIdsByDataTypeDict = await VaultHelpers.GetObjectTypePropertyDefinitionIdByClassAsync(vault, classId, filingObjectTypeId);
             foreach (var propertyIdsKeyPair in propertyIdsByDataTypeDict)
             {
                 MFDataType dataType = propertyIdsKeyPair.Key;
